@@ -59,29 +59,6 @@ public static class PcanKonstanten
     public const uint BusAnyMaske = 262172u;
 }
 
-public struct PcanNachricht
-{
-    public uint Kennung;
-    public byte Art;
-    public byte Laenge;
-    /// <summary>
-    /// Fixed at eight bytes for marshalling, so Laenge states how many of them are valid.
-    /// </summary>
-    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
-    public byte[] Daten;
-}
-
-public struct PcanZeit
-{
-    /// <summary>
-    /// The full time is Millis plus MillisUeberlauf times 2^32 milliseconds, plus Mikros
-    /// microseconds.
-    /// </summary>
-    public uint Millis;
-    public ushort MillisUeberlauf;
-    public ushort Mikros;
-}
-
 public interface IKvaserBibliothek
 {
     void Initialisiere();

@@ -5,8 +5,6 @@ using System.Windows.Forms;
 
 public sealed partial class Fenster : Form
 {
-    public static Fenster Aktuell = null;
-
     public static readonly string ZuendungHinweis = Meldetext.Zwei(
         "Aufnahme vor dem Einschalten der Zündung starten.",
         "So sind die Anmeldungen der Geräte am Bus im Mitschnitt.");

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 
-namespace BusMonitor
-{
     /// Rollfläche für den Zeitverlauf: je Spur ein Rahmen mit Kopf, Linien-
     /// grafik und einer Zeile Quelle/Annahme, darunter Zeitachse, Markierungen
     /// und Hinweise.
@@ -854,4 +852,3 @@ namespace BusMonitor
             }
         }
     }
-}

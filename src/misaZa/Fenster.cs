@@ -4,8 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 
-namespace misaZa
-{
     public sealed partial class Fenster
     {
         /// <summary>
@@ -698,4 +696,3 @@ namespace misaZa
             if (kiSchluesselOffen) kiSchluesselFeld.Fokus();
         }
     }
-}

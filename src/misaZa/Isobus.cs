@@ -10,8 +10,6 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 #pragma warning disable 618,675
-namespace misaZa
-{
 public sealed class IsobusDdopGeraet
 {
     public string Bezeichner;        // DVC
@@ -293,5 +291,4 @@ public sealed class IsobusDiagnoseGeraet
     public byte Lampen, Blinken;            // MIL, RSL, AWL, PL / SA, MIL, RSL, AWL, PL
     public long CodesVerworfen;              // Codes jenseits der Anzeigegrenze (je Schlüssel gezählt)
     public System.Collections.Generic.List<IsobusDiagnoseCode> Codes = new System.Collections.Generic.List<IsobusDiagnoseCode>();
-}
 }
