@@ -4,7 +4,7 @@ using System.Collections.Generic;
 public sealed class Adapterwahl
 {
     public readonly AdapterArt Art;
-    // Nur bei Art == Extern: der nutzbare Fremdadapter (sonst null).
+    // Nur bei Art == Fremd: der nutzbare Fremdadapter (sonst null).
     public readonly FremdGeraet Geraet;
     public readonly string DciText;
     // Warum ein gefundener Adapter nicht nutzbar ist (sonst leer).
@@ -45,7 +45,7 @@ public sealed class Adapterwahl
         string sperre = gesperrt == null ? "" : Meldetext.Zwei(
             gesperrt.Anzeigename + " nicht nutzbar.", ErsterTeil(gesperrt.Grund, ";"));
         bool sucht = !string.IsNullOrEmpty(suchfehler);
-        return new Adapterwahl(nutzbar != null ? AdapterArt.Extern : AdapterArt.Keiner,
+        return new Adapterwahl(nutzbar != null ? AdapterArt.Fremd : AdapterArt.Keiner,
             nutzbar, dciText, sperre, InfoFuer(sperre, hinweise, suchfehler), sucht ? Stufe.Fehler : Stufe.Info);
     }
 

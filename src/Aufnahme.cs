@@ -25,7 +25,7 @@ public sealed class Aufnahme
     public Ausgang Ausgang = Ausgang.Gestoppt;
     private TrcSchreiber schreiberAktiv = null;
     // Einordnung des Fehlers, mit dem der Thread abbrach.
-    public Fehlerbild Bild = null;
+    public Fehlerbild Bild;
 
     public Aufnahme(Messdaten z, string trcPfad)
     {

@@ -340,7 +340,7 @@ public sealed partial class Fenster : Form {
 
         foreach(KnopfFlach k in new KnopfFlach[] {btnStartStopp, btnStartKnopf}) {
             k.Enabled = f.StartStoppKnopf;
-            k.Stil = f.Stopp ? KnopfStil.Gefahr : KnopfStil.Haupt;
+            k.Stil = f.Stopp ? KnopfStil.Stopp : KnopfStil.Haupt;
             k.Text = f.Stopp ? "Aufnahme stoppen" : "Aufnahme starten";
             k.Zeichen = f.Stopp ? Symbol.Stopp : Symbol.Start;
         }

@@ -246,7 +246,7 @@ public sealed partial class Fenster : Form
 
     private void MeldeKopiert(Seite ort, TextAnsicht.KopierErgebnis ergebnis)
     {
-        if (ergebnis == TextAnsicht.KopierErgebnis.Ok)
+        if (ergebnis == TextAnsicht.KopierErgebnis.Kopiert)
             Melde(ort, Stufe.Ok, "Kopiert.", 6);
         else if (ergebnis == TextAnsicht.KopierErgebnis.Leer)
             Melde(ort, Stufe.Info, "Nichts zu kopieren.", 6);

@@ -44,6 +44,11 @@ internal static class KiNetz {
     // Der öffentliche Dienst verlangt TLS 1.2.
     static KiNetz() {
         System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+        // Stand-in des Dienstes auf diesem Rechner (stubs/ki), etwa MISAZA_KI_BASIS=http://127.0.0.1:5123; der Browser bleibt Process.Start.
+        string basis = Environment.GetEnvironmentVariable("MISAZA_KI_BASIS");
+        if (!string.IsNullOrEmpty(basis)) {
+            TestBasen(basis.TrimEnd('/'), basis.TrimEnd('/'), null);
+        }
     }
 
     /// <summary>Für den eingebauten Netztest: zeigt die Hilfsklasse auf den eigenen Gegenpart auf dem Rechner, und nur auf diesen.</summary>

@@ -468,7 +468,7 @@ public sealed class ListeFlach : Control, IRollbar, IHintergrund
         Color farbe = leerStufe == Stufe.Info ? Farben.Gedaempft : Farben.Stufenfarbe(leerStufe);
         int oben = KopfHoehe + Skala.Px(28);
         int y1 = oben + Skala.Px(1);
-        Symbole.Zeichne(g, leerStufe == Stufe.Info ? Symbol.InfoRund : Farben.Stufensymbol(leerStufe),
+        Symbole.Zeichne(g, leerStufe == Stufe.Info ? Symbol.Info : Farben.Stufensymbol(leerStufe),
                         new Rectangle(rand, Zeichnen.SymbolOben(zeilenSchrift, y1, luft), luft, luft), farbe);
         bool erschoepft;
         var zeilen = Zeichnen.Begrenzt(leerText, zeilenSchrift, spalte, 4, out erschoepft);

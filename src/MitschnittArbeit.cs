@@ -158,7 +158,7 @@ public static class MitschnittArbeit {
             erg.Verlauf = d.VerlaufSammler;
             // The marks read here are handed to the time series recorded during decoding; a hint
             // about them is stored in erg.MarkenHinweis.
-            long[] marken = ZeitverlaufMarken.Lies(trcPfad, out erg.MarkenHinweis);
+            List<KeyValuePair<double, string>> marken = ZeitverlaufMarken.Lies(trcPfad, out erg.MarkenHinweis);
             erg.Verlauf.UebernimmMarkenMs(marken);
             erg.Erfolg = true;
         } catch (IOException e) {

@@ -30,7 +30,7 @@ public static class Schwaerzen
     {
         // Records that are not CAN frames pass through without being counted. Gesamt counts every
         // CAN frame, including the ones returned unchanged below.
-        if (r == null || r.Art != ArtRahmen.Can) return r;
+        if (r == null || r.Art != RekordArt.Rahmen) return r;
         z.Gesamt++;
         if (!r.Erweitert || r.Daten == null) return r;
         uint pgn;

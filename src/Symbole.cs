@@ -51,7 +51,7 @@ public static class Symbole
     // Zeichnet ein Bildchen in das Feld, auf die Mitte des 24er-Kastens ausgerichtet, mit runden Strichenden.
     public static void Zeichne(Graphics g, Symbol s, Rectangle feld, Color farbe)
     {
-        if (s == Symbol.Ohne)
+        if (s == Symbol.Keins)
         {
             return;
         }

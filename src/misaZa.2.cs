@@ -56,7 +56,7 @@ public static class Vergleich {
 	private static Sammlung Sammle(IEnumerable<Rekord> rekords) {
 		Sammlung s = new Sammlung();
 		foreach (Rekord r in rekords) {
-			if (r == null || r.Art != RahmenArt.CBus) continue;
+			if (r == null || r.Art != RekordArt.Rahmen) continue;
 			s.Rahmen++;
 			// Standard (11-bit) identifiers get bit 31 set and extended ones do not, so an 11-bit
 			// and a 29-bit identifier with the same number stay separate; Zeile decodes this bit

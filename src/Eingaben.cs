@@ -1,0 +1,37 @@
+using System.Globalization;
+
+/// <summary>
+/// Prüfung von Eingaben, bevor sie in eine Datei gehen.
+/// </summary>
+public static class Eingaben
+{
+    /// <summary>Längster Markierungstext (nach dem Kürzen der Leerzeichen an den Rändern).</summary>
+    public const int MaxMarkierungZeichen = 200;
+
+    /// <summary>
+    /// Checks a marker text before it is written. Returns null when it may be written, otherwise
+    /// the message for the hint row. An empty text is allowed (the marker then has only its time).
+    /// Line breaks and other control characters are refused: the marker is one line in the note
+    /// (.md, "- Uhrzeit · Text") and one record in the .marker.csv.
+    /// </summary>
+    public static string PruefeMarkierung(string text)
+    {
+        string t = (text ?? "").Trim();
+        if (t.Length == 0) return null;
+        foreach (char c in t)
+        {
+            UnicodeCategory art = char.GetUnicodeCategory(c);
+            if (char.IsControl(c) || art == UnicodeCategory.LineSeparator || art == UnicodeCategory.ParagraphSeparator)
+            {
+                return Meldetext.Zwei("Markierung nicht gesetzt.",
+                    "Der Text darf keine Zeilenumbrüche oder Steuerzeichen enthalten.");
+            }
+        }
+        if (t.Length > MaxMarkierungZeichen)
+        {
+            return Meldetext.Zwei("Markierung nicht gesetzt.",
+                "Der Text ist zu lang: " + t.Length + " Zeichen, höchstens " + MaxMarkierungZeichen + ".");
+        }
+        return null;
+    }
+}
