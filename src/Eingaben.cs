@@ -5,9 +5,6 @@ using System.Globalization;
 /// </summary>
 public static class Eingaben
 {
-    /// <summary>Längster Markierungstext (nach dem Kürzen der Leerzeichen an den Rändern).</summary>
-    public const int MaxMarkierungZeichen = 200;
-
     /// <summary>
     /// Checks a marker text before it is written. Returns null when it may be written, otherwise
     /// the message for the hint row. An empty text is allowed (the marker then has only its time).
@@ -26,11 +23,6 @@ public static class Eingaben
                 return Meldetext.Zwei("Markierung nicht gesetzt.",
                     "Der Text darf keine Zeilenumbrüche oder Steuerzeichen enthalten.");
             }
-        }
-        if (t.Length > MaxMarkierungZeichen)
-        {
-            return Meldetext.Zwei("Markierung nicht gesetzt.",
-                "Der Text ist zu lang: " + t.Length + " Zeichen, höchstens " + MaxMarkierungZeichen + ".");
         }
         return null;
     }
