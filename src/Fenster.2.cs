@@ -65,7 +65,9 @@ public sealed partial class Fenster : Form {
         Seite ort = aktuelleSeite;
         try {
             Directory.CreateDirectory(AusgabeOrdner);
-            Process.Start("explorer.exe", "\"" + AusgabeOrdner + "\"");
+            // Outside Windows the folder goes to xdg-open, started explicitly: Mono finds no explorer.exe.
+            if(Environment.OSVersion.Platform == PlatformID.Win32NT) Process.Start("explorer.exe", "\"" + AusgabeOrdner + "\"");
+            else Process.Start(new ProcessStartInfo("xdg-open", "\"" + AusgabeOrdner + "\"") { UseShellExecute = false });
         } catch(Win32Exception e) {
             MeldeOrdnerFehler(ort, e.Message);
         } catch(IOException e) {

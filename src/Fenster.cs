@@ -360,6 +360,8 @@ public sealed partial class Fenster : Form
         DciAdapter.Meldung = new Action<string>(z.Melde);
         string exeAuslassung;
         startmenueNoetig = !Startmenue.ZeigtAufDieseExe(out exeAuslassung);
+        // Leftovers go before the window is built, so the start page's list never shows them.
+        RaeumeResteAuf();
         BaueFenster();
         if (Schriften.Hinweis != null)
         {
@@ -371,7 +373,6 @@ public sealed partial class Fenster : Form
             Melde(Seite.Info, Stufe.Warnung, exeAuslassung, 60);
         }
         SetzeZustand(BedienZustand.KeinAdapter, statusKurz, "", Stufe.Info);
-        RaeumeResteAuf();
         StarteDemo();
         ZeigeEinstellungsHinweis();
         // Aktuell is published only after the window is fully built and the demo started, so code

@@ -181,7 +181,7 @@ public static class Reste
 {
     private const string Marke = ".tmp-";
     private const int KennungLaenge = 8;
-    private static readonly string[] DateiEndungen = new string[] { ".csv", ".log", ".trc", ".md", ".asc", ".candump" };
+    private static readonly string[] DateiEndungen = new string[] { ".csv", ".log", ".trc", ".md", ".asc", ".candump", ".pdf" };
 
     public static List<string> Entferne(string ordner, List<string> entfernt)
     {

@@ -93,12 +93,26 @@ public static class Programm {
 		bool zuerst;
 		// The mutex is held until Starte returns, so a second start sees it for the whole run and
 		// brings that window forward instead.
-		using (new Mutex(true, DemoPfad != null ? MutexNameDemo : MutexName, out zuerst)) {
+		using (new Mutex(true, DemoPfad != null ? MutexNameDemo : MutexName, out zuerst))
+		using (FileStream sperre = SperreUnterMono(DemoPfad != null ? MutexNameDemo : MutexName, ref zuerst)) {
 			// Returns 0 because a second start counts as success even when only the message box
 			// appears.
 			if (!zuerst) { HoleVorhandenes(); return 0; }
 			return Starte();
 		}
+	}
+
+	/// <summary>
+	/// Mono shares named mutexes only inside one process, so there a locked file in the temp folder
+	/// marks the running instance, per user and X display as the Local prefix is per session;
+	/// elsewhere the mutex alone decides and this returns null.
+	/// </summary>
+	private static FileStream SperreUnterMono(string name, ref bool zuerst) {
+		if (Type.GetType("Mono.Runtime") == null || !zuerst) return null;
+		FileStream datei = new FileStream(Path.Combine(Path.GetTempPath(), name.Replace('\\', '.') + "." +
+		    Environment.UserName + Environment.GetEnvironmentVariable("DISPLAY") + ".sperre"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+		try { datei.Lock(0, 1); } catch (IOException) { datei.Dispose(); zuerst = false; return null; }
+		return datei;
 	}
 
 	/// <summary>misaZa.exe --demo datei.trc: prüft, dass die Datei da ist, BEVOR die Fensterkette

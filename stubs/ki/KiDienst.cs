@@ -22,7 +22,8 @@
 // An unknown model gives the service's 400 error "model_not_found"; AblaufSekunden sets the
 // lifetime of new access tokens, so a short one makes misaZa refresh.
 //
-// By hand: mono KiDienst.exe [port]   (prints the address for MISAZA_KI_BASIS; Ctrl+C ends it)
+// By hand: mono KiDienst.exe [port [pauseMs]]   (prints the address for MISAZA_KI_BASIS; Ctrl+C ends it;
+// pauseMs sets PauseMs, e.g. 500 to slow the stream enough to abort it by hand)
 
 using System;
 using System.Collections.Generic;
@@ -99,6 +100,7 @@ public sealed class KiDienst : IDisposable
         using (ManualResetEvent ende = new ManualResetEvent(false))
         {
             dienst.Protokoll = Console.Out;
+            if (args.Length > 1) dienst.PauseMs = int.Parse(args[1]);
             dienst.Start(port);
             Console.WriteLine("KiDienst (Stand-in) läuft: MISAZA_KI_BASIS=" + dienst.Basis);
             Console.WriteLine("Beenden mit Strg+C.");
