@@ -65,9 +65,7 @@ public sealed partial class Fenster : Form {
         Seite ort = aktuelleSeite;
         try {
             Directory.CreateDirectory(AusgabeOrdner);
-            // Outside Windows the folder goes to xdg-open, started explicitly: Mono finds no explorer.exe.
-            if(Environment.OSVersion.Platform == PlatformID.Win32NT) Process.Start("explorer.exe", "\"" + AusgabeOrdner + "\"");
-            else Process.Start(new ProcessStartInfo("xdg-open", "\"" + AusgabeOrdner + "\"") { UseShellExecute = false });
+            if(!Programm.OeffneAusserhalbWindows(AusgabeOrdner)) Process.Start("explorer.exe", "\"" + AusgabeOrdner + "\"");
         } catch(Win32Exception e) {
             MeldeOrdnerFehler(ort, e.Message);
         } catch(IOException e) {
@@ -87,21 +85,24 @@ public sealed partial class Fenster : Form {
 
     /* Legt die Verknüpfung im Startmenü an. */
     private void LegeInsStartmenue() {
+        // Info and Einstellungen both offer this; the message goes to the page it was asked from.
+        Seite ort = aktuelleSeite;
         try {
             string datei = Startmenue.Anlegen();
             // The flag is cleared before SetzeZustand so the button text and enablement switch to
             // "already created" immediately.
             startmenueNoetig = false;
             SetzeZustand(zustand, statusKurz, hinweisText, hinweisStufe);
-            Melde(Seite.Info, Stufe.Ok,
+            Melde(ort, Stufe.Ok,
                 Meldetext.Zwei("Verknüpfung „misaZa“ angelegt.", datei));
         } catch(Exception e) {
             // Only failures the user can fix by moving the program are reported; anything else is
-            // rethrown to the general error handling.
+            // rethrown to the general error handling. An ArgumentException is the empty path of a
+            // Programs folder the system does not name (Mono outside Windows).
             if(e is COMException || e is IOException
                     || e is UnauthorizedAccessException
-                    || e is InvalidCastException) {
-                Melde(Seite.Info, Stufe.Fehler,
+                    || e is InvalidCastException || e is ArgumentException) {
+                Melde(ort, Stufe.Fehler,
                     Meldetext.Zwei("Verknüpfung nicht angelegt.",
                         "Programm in einen Ordner mit Schreibrecht legen. " + e.Message));
                 return;

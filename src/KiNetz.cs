@@ -44,12 +44,10 @@ internal static class KiNetz {
     // Der öffentliche Dienst verlangt TLS 1.2.
     static KiNetz() {
         System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-        // Stand-in des Dienstes auf diesem Rechner (stubs/ki), etwa MISAZA_KI_BASIS=http://127.0.0.1:5123. Der Browser ist
-        // xdg-open, ausdrücklich gestartet: Mono 6.8 findet es für Process.Start(adresse), startet es aber nicht.
+        // Stand-in des Dienstes auf diesem Rechner (stubs/ki), etwa MISAZA_KI_BASIS=http://127.0.0.1:5123.
         string basis = Environment.GetEnvironmentVariable("MISAZA_KI_BASIS");
         if (!string.IsNullOrEmpty(basis)) {
-            TestBasen(basis.TrimEnd('/'), basis.TrimEnd('/'),
-                adresse => Process.Start(new ProcessStartInfo("xdg-open", "\"" + adresse + "\"") { UseShellExecute = false }));
+            TestBasen(basis.TrimEnd('/'), basis.TrimEnd('/'), null);
         }
     }
 
@@ -479,7 +477,7 @@ internal static class KiNetz {
             return;
         }
         try {
-            Process.Start(anmeldeAdresse);
+            if (!Programm.OeffneAusserhalbWindows(anmeldeAdresse)) Process.Start(anmeldeAdresse);
         } catch (System.ComponentModel.Win32Exception) {
             throw new KiAusnahme(KiFehler.Einfach(
                 "Der Browser ließ sich nicht öffnen. Bitte prüfen Sie, ob ein Standardbrowser eingerichtet ist."));

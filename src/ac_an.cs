@@ -281,6 +281,17 @@ public static class DciAdapter
             text = "gefunden";
             return true;
         }
+        catch (DllNotFoundException)
+        {
+            // Without setupapi/WinUSB (not Windows) no DCI adapter can be present.
+            text = "Kein Gerät mit " + PfadMuster + " gefunden.";
+            return false;
+        }
+        catch (EntryPointNotFoundException)
+        {
+            text = "Kein Gerät mit " + PfadMuster + " gefunden.";
+            return false;
+        }
         catch (Exception e)
         {
             text = e.Message;

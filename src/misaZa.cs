@@ -285,6 +285,13 @@ public static class Fremdadapter
                 if (typ.Art == FremdArt.GsUsb) geraete.AddRange(ErkenneGsUsb(typ, SetupApi.Schnittstellenpfade(typ.Klasse)));
                 else geraete.AddRange(ErkennePorts(typ, SetupApi.Geraete(KlassePorts)));
             }
+            catch (DllNotFoundException)
+            {
+                // Without setupapi (not Windows) there is nothing of this type to find.
+            }
+            catch (EntryPointNotFoundException)
+            {
+            }
             catch (Exception ex)
             {
                 fehler.Add(typ.Name + ": " + ex.GetType().Name + ": " + ex.Message);

@@ -63,6 +63,16 @@ public static class Programm {
 
 	public static string DemoPfad = null;
 
+	/// <summary>
+	/// Outside Windows Mono finds neither explorer.exe nor a program for an address, so there
+	/// xdg-open opens the folder or page, started directly; returns false on Windows.
+	/// </summary>
+	public static bool OeffneAusserhalbWindows(string ziel) {
+		if (Environment.OSVersion.Platform == PlatformID.Win32NT) return false;
+		System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + ziel + "\"") { UseShellExecute = false });
+		return true;
+	}
+
 	[STAThread]
 	private static int Main(string[] args) {
 		// Symbole und Strich müssen für jede Systemskalierung eindeutig verrechnet werden;
@@ -139,10 +149,11 @@ public static class Programm {
 			return 0;
 		} catch (Exception ex) {
 			// Only the expected failures of creating a shortcut (COM, file system, access, a
-			// failed COM cast) become a warning; any other exception is rethrown.
+			// failed COM cast, the empty path of an unnamed Programs folder) become a warning;
+			// any other exception is rethrown.
 			if (!(ex is System.Runtime.InteropServices.COMException) &&
 			    !(ex is IOException) && !(ex is UnauthorizedAccessException) &&
-			    !(ex is InvalidCastException)) throw;
+			    !(ex is InvalidCastException) && !(ex is ArgumentException)) throw;
 			MessageBox.Show("Die Verknüpfung konnte nicht angelegt werden:\n" + ex.Message, Titel,
 			                MessageBoxButtons.OK, MessageBoxIcon.Warning);
 			return 1;

@@ -224,7 +224,7 @@ using System.Windows.Forms;
             if (!KopiereFuerKi(KiBesprechen.Text(ansichtText.AllerText()))) return;
             try
             {
-                System.Diagnostics.Process.Start("explorer.exe", ziel);
+                if (!Programm.OeffneAusserhalbWindows(ziel)) System.Diagnostics.Process.Start("explorer.exe", ziel);
                 Melde(Seite.Mitschnitte, Stufe.Ok, KiBesprechen.Erfolg, DwmDunkleTitelleiste);
             }
             catch (System.ComponentModel.Win32Exception)
