@@ -281,14 +281,9 @@ public static class DciAdapter
             text = "gefunden";
             return true;
         }
-        catch (DllNotFoundException)
+        catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
         {
             // Without setupapi/WinUSB (not Windows) no DCI adapter can be present.
-            text = "Kein Gerät mit " + PfadMuster + " gefunden.";
-            return false;
-        }
-        catch (EntryPointNotFoundException)
-        {
             text = "Kein Gerät mit " + PfadMuster + " gefunden.";
             return false;
         }

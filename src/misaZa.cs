@@ -285,12 +285,9 @@ public static class Fremdadapter
                 if (typ.Art == FremdArt.GsUsb) geraete.AddRange(ErkenneGsUsb(typ, SetupApi.Schnittstellenpfade(typ.Klasse)));
                 else geraete.AddRange(ErkennePorts(typ, SetupApi.Geraete(KlassePorts)));
             }
-            catch (DllNotFoundException)
+            catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
             {
                 // Without setupapi (not Windows) there is nothing of this type to find.
-            }
-            catch (EntryPointNotFoundException)
-            {
             }
             catch (Exception ex)
             {
