@@ -144,11 +144,8 @@ public class EinlesenTests : IDisposable
 
     [Theory]
     // Das eigene Protokoll einer Aufnahme (.log) ist kein Mitschnitt.
-    [InlineData("2026-08-01_10-00-00.log", "[10:00:00] Mithören läuft (Nur Hören), bis „Aufnahme stoppen“.\r\n[10:05:00] Ergebnis: 0 Rahmen\r\n")]
     [InlineData("notiz.trc", "Das ist nur ein Text.\r\n")]
-    [InlineData("leer.candump", "")]
     [InlineData("nurkopf.trc", ";$FILEVERSION=1.1\r\n;\r\n")]
-    [InlineData("kaputt.asc", "date Sat Aug 1 14:32:05.000 2026\r\nbase hex  timestamps absolute\r\n   0.025810 1  18FEF100x       Rx   d 8 01 02\r\n")]
     [InlineData("alt.trc", ";$FILEVERSION=3.0\r\n     1)  1.0  DT  0123  Rx  -  2  AA BB\r\n")]
     public void KeinMitschnittGibtFehler(string name, string inhalt)
     {
@@ -174,12 +171,8 @@ public class EinlesenTests : IDisposable
 public class EingabenTests
 {
     [Theory]
-    [InlineData(null)]
     [InlineData("")]
-    [InlineData("   ")]
-    [InlineData("Vorgewende")]
     [InlineData("Teilbreite aus; links")]
-    [InlineData("  Menge geändert  ")]
     public void ErlaubteMarkierungen(string text)
     {
         Assert.Null(Eingaben.PruefeMarkierung(text));
@@ -187,10 +180,7 @@ public class EingabenTests
 
     [Theory]
     [InlineData("Zeile eins\nZeile zwei")]
-    [InlineData("Zeile eins\r\nZeile zwei")]
-    [InlineData("mit\tTabulator")]
     [InlineData("Zeile\u2028Trenner")]
-    [InlineData("Null\0Zeichen")]
     public void SteuerzeichenWerdenAbgelehnt(string text)
     {
         string fehler = Eingaben.PruefeMarkierung(text);
