@@ -190,13 +190,16 @@ public class FensterJobTests : IDisposable
     }
 
     [Fact]
-    public void LizenztexteEnthaltenGplUndNennenFehlende()
+    public void LizenztexteEnthaltenAlleFuenfTexte()
     {
         List<string> z = Lizenztexte.Zusammenstellen();
-        int gpl = z.IndexOf("GNU General Public License, Version 3 (misaZa)");
-        Assert.True(gpl > 0);
+        Assert.True(z.IndexOf("GNU General Public License, Version 3 (misaZa)") > 0);
         Assert.Contains(z, s => s.Trim() == "GNU GENERAL PUBLIC LICENSE");
-        Assert.Contains("Der Text „MIT-Lizenz (AgIsoStack++)“ ist in diesem Programm nicht enthalten.", z);
+        Assert.Contains(z, s => s.StartsWith("This Font Software is licensed under the SIL Open Font License"));
+        Assert.Contains("Copyright (c) 2022-2024 The Open-Agriculture Developers", z);
+        Assert.Contains(z, s => s.Trim() == "Apache License");
+        Assert.Equal("Lizenzen der Bestandteile von misaZa", z[0]);
+        Assert.DoesNotContain(z, s => s.Contains("ist in diesem Programm nicht enthalten"));
     }
 
     [Fact]
