@@ -1,6 +1,8 @@
 using Microsoft.Win32.SafeHandles;
 using System;
 using System.Runtime.InteropServices;
+// Die WinUSB-Aufrufe, Konstanten und WINUSB_SETUP_PACKET teilt sich dieser Weg mit dem DCI-Adapter.
+using static DciAdapter;
 
 /// <summary>
 /// Der Weg zu einem gs_usb-Adapter über WinUSB: Steueranfragen an dessen Schnittstelle und Lesen
@@ -10,16 +12,7 @@ using System.Runtime.InteropServices;
 public sealed class GsUsbWinUsb : IGsUsbTransport
 {
     // ── Plattform ─────────────────────────────────────────────────────────
-    private const uint GENERIC_READ = 0x80000000;
-    private const uint GENERIC_WRITE = 0x40000000;
-    private const uint FILE_SHARE_READ = 0x01;
-    private const uint FILE_SHARE_WRITE = 0x02;
-    private const uint OPEN_EXISTING = 3;
-    private const uint FILE_ATTRIBUTE_NORMAL = 0x80;
-    private const uint FILE_FLAG_OVERLAPPED = 0x40000000;
-    private const uint PIPE_TRANSFER_TIMEOUT = 0x03;
     private const int UsbdPipeTypeBulk = 2;
-    private const int FehlerZeitlimit = 121;
 
     // bmRequestType: Herstelleranfrage an die Schnittstelle, Geräte→Host bzw. Host→Gerät.
     private const byte AnfrageLesen = 0xC1;
@@ -31,8 +24,6 @@ public sealed class GsUsbWinUsb : IGsUsbTransport
     private const byte EpDatenInStandard = 0x81;
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    private struct WINUSB_SETUP_PACKET { public byte RequestType, Request; public ushort Value, Index, Length; }
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
     private struct USB_INTERFACE_DESCRIPTOR
     {
         public byte bLength, bDescriptorType, bInterfaceNumber, bAlternateSetting, bNumEndpoints;
@@ -41,22 +32,10 @@ public sealed class GsUsbWinUsb : IGsUsbTransport
     [StructLayout(LayoutKind.Sequential)]
     private struct WINUSB_PIPE_INFORMATION { public int PipeType; public byte PipeId; public ushort MaximumPacketSize; public byte Interval; }
 
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern SafeFileHandle CreateFile(string name, uint zugriff, uint teilen, IntPtr sicherheit, uint erzeugen, uint flags, IntPtr vorlage);
-    [DllImport("winusb.dll", SetLastError = true)]
-    private static extern bool WinUsb_Initialize(SafeFileHandle geraet, out IntPtr usb);
-    [DllImport("winusb.dll", SetLastError = true)]
-    private static extern bool WinUsb_Free(IntPtr usb);
     [DllImport("winusb.dll", SetLastError = true)]
     private static extern bool WinUsb_QueryInterfaceSettings(IntPtr usb, byte alternative, out USB_INTERFACE_DESCRIPTOR beschreibung);
     [DllImport("winusb.dll", SetLastError = true)]
     private static extern bool WinUsb_QueryPipe(IntPtr usb, byte alternative, byte index, out WINUSB_PIPE_INFORMATION pipe);
-    [DllImport("winusb.dll", SetLastError = true)]
-    private static extern bool WinUsb_ControlTransfer(IntPtr usb, WINUSB_SETUP_PACKET paket, byte[] puffer, uint laenge, out uint uebertragen, IntPtr ueberlappt);
-    [DllImport("winusb.dll", SetLastError = true)]
-    private static extern bool WinUsb_ReadPipe(IntPtr usb, byte endpunkt, byte[] puffer, uint laenge, out uint uebertragen, IntPtr ueberlappt);
-    [DllImport("winusb.dll", SetLastError = true)]
-    private static extern bool WinUsb_SetPipePolicy(IntPtr usb, byte endpunkt, uint richtlinie, uint laenge, ref uint wert);
 
     private readonly string pfad;
     private SafeFileHandle datei = null;

@@ -40,21 +40,21 @@ public static class DciAdapter
     private const uint KommandoZeitlimitMs = 1000;
     private const int LesePuffer = 4096;
 
-    private const int FehlerZeitlimit = 121;
+    internal const int FehlerZeitlimit = 121;
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    private struct WINUSB_SETUP_PACKET { public byte RequestType, Request; public ushort Value, Index, Length; }
+    internal struct WINUSB_SETUP_PACKET { public byte RequestType, Request; public ushort Value, Index, Length; }
     // ── Plattform ─────────────────────────────────────────────────────────
 
     private const uint DIGCF_PRESENT = 0x02;
     private const uint DIGCF_DEVICEINTERFACE = 0x10;
-    private const uint GENERIC_READ = 0x80000000;
-    private const uint GENERIC_WRITE = 0x40000000;
-    private const uint FILE_SHARE_READ = 0x01;
-    private const uint FILE_SHARE_WRITE = 0x02;
-    private const uint OPEN_EXISTING = 3;
-    private const uint FILE_ATTRIBUTE_NORMAL = 0x80;
-    private const uint FILE_FLAG_OVERLAPPED = 0x40000000;
-    private const uint PIPE_TRANSFER_TIMEOUT = 0x03;
+    internal const uint GENERIC_READ = 0x80000000;
+    internal const uint GENERIC_WRITE = 0x40000000;
+    internal const uint FILE_SHARE_READ = 0x01;
+    internal const uint FILE_SHARE_WRITE = 0x02;
+    internal const uint OPEN_EXISTING = 3;
+    internal const uint FILE_ATTRIBUTE_NORMAL = 0x80;
+    internal const uint FILE_FLAG_OVERLAPPED = 0x40000000;
+    internal const uint PIPE_TRANSFER_TIMEOUT = 0x03;
 
     [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern IntPtr SetupDiGetClassDevs(ref Guid klasse, IntPtr enumerator, IntPtr fenster, uint flags);
@@ -65,19 +65,19 @@ public static class DciAdapter
     [DllImport("setupapi.dll", SetLastError = true)]
     private static extern bool SetupDiDestroyDeviceInfoList(IntPtr liste);
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern SafeFileHandle CreateFile(string name, uint zugriff, uint teilen, IntPtr sicherheit, uint erzeugen, uint flags, IntPtr vorlage);
+    internal static extern SafeFileHandle CreateFile(string name, uint zugriff, uint teilen, IntPtr sicherheit, uint erzeugen, uint flags, IntPtr vorlage);
     [DllImport("winusb.dll", SetLastError = true)]
-    private static extern bool WinUsb_Initialize(SafeFileHandle geraet, out IntPtr usb);
+    internal static extern bool WinUsb_Initialize(SafeFileHandle geraet, out IntPtr usb);
     [DllImport("winusb.dll", SetLastError = true)]
-    private static extern bool WinUsb_Free(IntPtr usb);
+    internal static extern bool WinUsb_Free(IntPtr usb);
     [DllImport("winusb.dll", SetLastError = true)]
-    private static extern bool WinUsb_ControlTransfer(IntPtr usb, WINUSB_SETUP_PACKET paket, byte[] puffer, uint laenge, out uint uebertragen, IntPtr ueberlappt);
+    internal static extern bool WinUsb_ControlTransfer(IntPtr usb, WINUSB_SETUP_PACKET paket, byte[] puffer, uint laenge, out uint uebertragen, IntPtr ueberlappt);
     [DllImport("winusb.dll", SetLastError = true)]
     private static extern bool WinUsb_WritePipe(IntPtr usb, byte endpunkt, byte[] puffer, uint laenge, out uint uebertragen, IntPtr ueberlappt);
     [DllImport("winusb.dll", SetLastError = true)]
-    private static extern bool WinUsb_ReadPipe(IntPtr usb, byte endpunkt, byte[] puffer, uint laenge, out uint uebertragen, IntPtr ueberlappt);
+    internal static extern bool WinUsb_ReadPipe(IntPtr usb, byte endpunkt, byte[] puffer, uint laenge, out uint uebertragen, IntPtr ueberlappt);
     [DllImport("winusb.dll", SetLastError = true)]
-    private static extern bool WinUsb_SetPipePolicy(IntPtr usb, byte endpunkt, uint richtlinie, uint laenge, ref uint wert);
+    internal static extern bool WinUsb_SetPipePolicy(IntPtr usb, byte endpunkt, uint richtlinie, uint laenge, ref uint wert);
 
     private static IntPtr usb = IntPtr.Zero;
     private static SafeFileHandle datei = null;
