@@ -315,7 +315,7 @@ public sealed partial class Fenster : Form
 		EinstellungenWerte w = LeseEinstellungenFelder();
 		if (w == null)
 			return;
-		bool ordner = !string.Equals(w.Ordner, Einstellungen.Aktuell.Ordner, StringComparison.Ordinal);
+		bool ordner = !string.Equals(w.Ordner, Einstellungen.Aktuell.Ordner ?? "", StringComparison.Ordinal);
 		// The folder cannot change during a recording, because the running recording writes into
 		// the current folder.
 		if (ordner && zustand == BedienZustand.Aufnahme)
