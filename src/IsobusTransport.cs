@@ -45,6 +45,7 @@ public sealed class IsobusTransport
 		public double Start;
 		public int Prio;
 		public int Rahmen;
+		public HashSet<long> Adressen;
 	}
 
 	/// <summary>
@@ -234,6 +235,7 @@ public sealed class IsobusTransport
 			s.Rahmen = 1;
 			if (InhaltNoetig(s.Pgn))
 				s.Puffer = new byte[Math.Min(s.Groesse, (long)MaxPuffer)];
+			s.Adressen = new HashSet<long>();
 			Begrenze(etp);
 			if (etp.ContainsKey(schluessel))
 				Melde("ETP von " + Sa(n.Quelle) + " an " + Sa(n.Ziel) + " bei " + Zeit(n.Ms)
@@ -262,7 +264,7 @@ public sealed class IsobusTransport
 		s.Rahmen++;
 		// Example: offset 2 and seq 3 give byte (2+2)*7 = 28.
 		long adr = (s.Offset + (seq - 1)) * 7L;
-		if (adr >= 0 && adr < s.Groesse)
+		if (adr >= 0 && adr < s.Groesse && s.Adressen.Add(adr))
 		{
 			// The last packet may carry fewer than 7 useful bytes.
 			long n2 = Math.Min(7L, s.Groesse - adr);
@@ -270,7 +272,7 @@ public sealed class IsobusTransport
 				Array.Copy(n.Daten, 1, s.Puffer, (int)adr, (int)n2);
 			s.Empfangen += n2;
 		}
-		// Repeated packets add to Empfangen again, so a session can be completed early.
+		// Repeated packets are counted only once in Empfangen.
 		if (s.Empfangen < s.Groesse)
 			return null;
 		etp.Remove(schluessel);

@@ -224,4 +224,20 @@ public class MitschnittTests : IDisposable
             Assert.Equal(rein[i].Ms, raus[i].Ms, 3);
         }
     }
+
+    [Fact]
+    public void EtpMitWiederholtemPaketWirdErstMitDemLetztenPaketFertig()
+    {
+        // ETP von 0x81 an 0xF7, 20 Bytes PGN CB00 in drei Paketen; Paket 2 kommt zweimal.
+        IsobusTransport t = new IsobusTransport();
+        Assert.Null(t.Verarbeite(0, 0x1CC8F781, new byte[] { 20, 20, 0, 0, 0, 0x00, 0xCB, 0x00 }));
+        Assert.Null(t.Verarbeite(1, 0x1CC8F781, new byte[] { 22, 3, 0, 0, 0, 0x00, 0xCB, 0x00 }));
+        Assert.Null(t.Verarbeite(2, 0x1CC7F781, new byte[] { 1, 1, 2, 3, 4, 5, 6, 7 }));
+        Assert.Null(t.Verarbeite(3, 0x1CC7F781, new byte[] { 2, 8, 9, 10, 11, 12, 13, 14 }));
+        Assert.Null(t.Verarbeite(4, 0x1CC7F781, new byte[] { 2, 8, 9, 10, 11, 12, 13, 14 }));
+        IsobusNachricht n = t.Verarbeite(5, 0x1CC7F781, new byte[] { 3, 15, 16, 17, 18, 19, 20, 0xFF });
+        Assert.Equal("ETP", n.Mehrteilig);
+        Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20 }, n.Daten);
+    }
+
 }
