@@ -128,9 +128,9 @@ public sealed class KiFehler
     private static KiFehler NachStatus(int s, string code, string meldung, KiKontext kontext,
                                        bool schluessel)
     {
-        // With an own key, 401 means the key is wrong and re-login would not help; without one it
-        // means the session is gone.
-        if (s == 401)
+        // With an own key, 401 means the key is wrong and re-login would not help; without one and
+        // outside login it means the session is gone.
+        if (s == 401 && (schluessel || kontext != KiKontext.Anmeldung))
             return schluessel
                 ? Mit(s, "Der API-Schlüssel wurde abgelehnt. Bitte prüfen Sie ihn.")
                 : Abgelaufen(s);

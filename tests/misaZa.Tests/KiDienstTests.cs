@@ -113,6 +113,14 @@ public sealed class KiDienstTests : IDisposable
     }
 
     [Fact]
+    public void AnmeldungMit401_IstAbgelehntOhneNeuanmeldung()
+    {
+        KiFehler f = KiFehler.Aus(401, "", "", KiKontext.Anmeldung, false);
+        Assert.Equal("Die Anmeldung wurde abgelehnt (Status 401). Bitte versuchen Sie es erneut.", f.Text);
+        Assert.False(f.NeuAnmelden);
+    }
+
+    [Fact]
     public void GestreamteAntwort_IstAusDemGesendetenBerichtBerechnet()
     {
         KiAuswertung ki = new KiAuswertung(ordner);
