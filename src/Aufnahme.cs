@@ -97,8 +97,8 @@ public sealed class Aufnahme
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(trcPfad)));
         protokoll = new StreamWriter(Path.ChangeExtension(trcPfad, ".log"), false, Encoding.UTF8);
-        // The log is passed under the model's lock so Melde doesn't write to a half-set stream.
-        lock (z.Sperre) { z.Protokoll = protokoll; }
+        // The setter takes the model's locks itself, so Melde doesn't write to a half-set stream.
+        z.Protokoll = protokoll;
 
         byte[] geraet = DciAdapter.OeffneUndPruefe();
         string device, version, fs;
@@ -181,7 +181,7 @@ public sealed class Aufnahme
         }
         SchliesseTrc();
         // Detached from the model before closing so no message goes to a closed writer.
-        lock (z.Sperre) { z.Protokoll = null; }
+        z.Protokoll = null;
         if (protokoll != null)
         {
             try { protokoll.Close(); }

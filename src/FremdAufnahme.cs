@@ -82,7 +82,7 @@ public sealed class FremdAufnahme
         System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(trcPfad)));
         // log zuerst: Fehlt hier der Platz, kommt die Nennung samt Firmware noch ins Protokoll statt still zu verschwinden.
         protokoll = new System.IO.StreamWriter(System.IO.Path.ChangeExtension(trcPfad, ".log"), false, System.Text.Encoding.UTF8);
-        lock (z.Sperre) z.Protokoll = protokoll;
+        z.Protokoll = protokoll;
         z.Melde("Adapter: " + quelle.Bezeichnung);
 
         quelle.Oeffne();
@@ -160,7 +160,7 @@ public sealed class FremdAufnahme
         catch (Exception ex) { z.Melde("Ergebnis konnte nicht gemeldet werden: " + ex.Message); }
         // The summary is written before the log is detached, so it still reaches the .log file.
         SchliesseTrc();
-        try { lock (z.Sperre) z.Protokoll = null; } catch (Exception ex) { z.Melde("Protokoll konnte nicht abgehängt werden: " + ex.Message); }
+        try { z.Protokoll = null; } catch (Exception ex) { z.Melde("Protokoll konnte nicht abgehängt werden: " + ex.Message); }
         if (protokoll != null)
         {
             try { protokoll.Close(); }

@@ -67,7 +67,7 @@ public sealed class Messdaten {
 			lock (Sperre) { return protokoll; }
 		}
 		set {
-			lock (Sperre) {
+			lock (schreibSperre) lock (Sperre) {
 				// On closing, the lines still waiting are written to the old writer while the lock
 				// is held, so no line ends up in the next file.
 				if (value == null && protokoll != null) {
