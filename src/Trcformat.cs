@@ -459,7 +459,8 @@ public static class TrcLeser
         }
         // candump seconds become milliseconds. An ID longer than three digits counts as extended,
         // for example 123 standard and 00000123 extended.
-        r = Neu(Zahl(m.Groups[1].Value) * 1000, kennung, kennung.Length > 3, HexAusText(rest, 8));
+        r = Neu(Zahl(m.Groups[1].Value) * 1000, kennung, kennung.Length > 3,
+            HexAusText(rest, m.Groups[4].Value == "##" ? 64 : 8));
         return Gut;
     }
 

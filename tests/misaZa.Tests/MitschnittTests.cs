@@ -240,4 +240,13 @@ public class MitschnittTests : IDisposable
         Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20 }, n.Daten);
     }
 
+    [Fact]
+    public void CandumpFdRahmenBehaeltAlleDatenbytes()
+    {
+        LeseStatistik st = new LeseStatistik();
+        List<Rekord> r = new List<Rekord>(TrcLeser.Lese(new StringReader(
+            "(1700000000.025810) can0 18FEF100##1000102030405060708090A0B\n"), ".candump", st));
+        Assert.Single(r);
+        Assert.Equal(new byte[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11 }, r[0].Daten);
+    }
 }
