@@ -256,7 +256,7 @@ public struct VerlaufSkala {
 			v.Hi = klein + v.Schritt;
 		} else if (vonNull && klein >= 0) {
 			v.Lo = 0;
-			v.Hi = ZaehlObergrenze(Math.Max(gross, KonstantToleranz));
+			v.Hi = ZaehlObergrenze(gross > KonstantToleranz ? gross : 1);
 			v.Schritt = v.Hi / 4;
 		} else {
 			// Adds 8% margin on both sides and aims for four steps. Example: 0 to 100 gives margin

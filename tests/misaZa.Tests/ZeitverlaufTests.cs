@@ -221,4 +221,12 @@ public class ZeitverlaufTests
         Assert.Empty(v.Marken);
         Assert.Equal(0, v.MarkenAusserhalb);
     }
+
+    [Fact]
+    public void ZaehlerNurNullHatLesbareAchse()
+    {
+        VerlaufSkala s = VerlaufSkala.Fuer(0, 0, true);
+        Assert.Equal(0.0, s.Lo);
+        Assert.Equal("1,2", s.Text(s.Hi));
+    }
 }
