@@ -20,23 +20,23 @@ public sealed class PcanWindows : IPcanBibliothek {
     }
 
     public uint SetzeNurHoeren(ushort kanal) {
-        uint an = 0x0001;
+        uint an = PcanKonstanten.ParamAn;
         // Must be called before CAN_Initialize. PcanQuelle reads the value back after opening.
-        return CAN_SetValue(kanal, 0x08, ref an, 4);
+        return CAN_SetValue(kanal, PcanKonstanten.ParamNurHoeren, ref an, 4);
     }
 
     public uint LeseNurHoeren(ushort kanal, out uint wert) {
-        return CAN_GetValue(kanal, 0x08, out wert, 4);
+        return CAN_GetValue(kanal, PcanKonstanten.ParamNurHoeren, out wert, 4);
     }
 
     public uint LeseKanalZustand(ushort kanal, out uint zustand) {
-        return CAN_GetValue(kanal, 0x0D, out zustand, 4);
+        return CAN_GetValue(kanal, PcanKonstanten.ParamKanalZustand, out zustand, 4);
     }
 
     // BTR0BTR1 0x011C (250 kbit/s), Hardwaretyp, IO-Port und Interrupt 0
     public uint Oeffne250k(ushort kanal) {
         // Zero for hardware type, port and interrupt is the plug-and-play form of CAN_Initialize.
-        return CAN_Initialize(kanal, 0x011C, 0, 0, 0);
+        return CAN_Initialize(kanal, PcanKonstanten.Baud250k, 0, 0, 0);
     }
 
     public uint Lies(ushort kanal, out PcanNachricht nachricht, out PcanZeit zeit) {

@@ -91,7 +91,7 @@ public sealed class IsobusDekoder
         // PGN 65226 is stored as Dm 1 and every other diagnostic PGN as Dm 2. With the source byte
         // times 4 plus Dm, the two kinds from one source get separate keys, for example source
         // 0x80 gives 513 and 514.
-        int dm = n.Pgn == 65226u ? 1 : 2;
+        int dm = n.Pgn == IsobusDiagnose.PgnDm1 ? 1 : 2;
         int schluessel = (n.Quelle & 0xFF) * 4 + dm;
         IsobusDiagnoseGeraet geraet;
         if (!diagnose.TryGetValue(schluessel, out geraet))
@@ -447,7 +447,7 @@ public sealed class IsobusDekoder
 
     private static bool IstWertBefehl(int befehl)
     {
-        return befehl == 3 || befehl == 10;
+        return befehl == IsobusProzess.WertBefehl || befehl == IsobusProzess.WertSetzenBefehl;
     }
 
     private void Prozessdatum(IsobusProzessdatum pd)
@@ -735,7 +735,7 @@ public sealed class IsobusDekoder
             t.Verschiedene = zaehler.Werte.Count;
             t.Nachricht = string.Concat(new object[]
             {
-                "PGN ", IsobusKern.Hex(51968L, 5), " (Prozessdaten), Befehl ", IsobusProzess.BefehlName(zaehler.Befehl),
+                "PGN ", IsobusKern.Hex(IsobusKern.PgnProzessdaten, 5), " (Prozessdaten), Befehl ", IsobusProzess.BefehlName(zaehler.Befehl),
                 ", ", IsobusKern.Hex(zaehler.Quelle, 2), " -> ", IsobusKern.Hex(zaehler.Ziel, 2),
                 ", Element ", zaehler.Element, ", DDI ", zaehler.Ddi
             });
@@ -822,7 +822,7 @@ public sealed class IsobusDekoder
         byte[] daten = n.Daten;
         if (daten.Length == 0) return;
         int funktion = daten[0];
-        bool vomGeraet = n.Pgn == 59136u;
+        bool vomGeraet = n.Pgn == IsobusKern.PgnEcuZuVt;
         VtFunktionZaehlen(vomGeraet ? "ECU->VT" : "VT->ECU", funktion);
         if (vomGeraet)
         {
@@ -1126,19 +1126,19 @@ public sealed class IsobusDekoder
         hof.Beobachte(n);
         // An address claim is only read when it carries exactly 8 bytes. Shorter claims are not
         // routed to any other branch.
-        if (n.Pgn == 60928u && n.Daten.Length == 8)
+        if (n.Pgn == IsobusKern.PgnAdressanspruch && n.Daten.Length == 8)
         {
             Adressanspruch(n);
         }
-        else if (n.Pgn == 58880u || n.Pgn == 59136u)
+        else if (n.Pgn == IsobusKern.PgnVtZuEcu || n.Pgn == IsobusKern.PgnEcuZuVt)
         {
             VtNachricht(n);
         }
-        else if (n.Pgn == 51968u)
+        else if (n.Pgn == IsobusKern.PgnProzessdaten)
         {
             TcNachricht(n);
         }
-        else if (n.Pgn == 65096u || n.Pgn == 65097u || n.Pgn == 61474u)
+        else if (n.Pgn == IsobusKern.PgnRadGeschwindigkeit || n.Pgn == IsobusKern.PgnBodenGeschwindigkeit || n.Pgn == IsobusKern.PgnMaschinenGeschwindigkeit)
         {
             Geschwindigkeit(n);
         }

@@ -50,7 +50,7 @@ public sealed class IsobusHofdaten
     {
         // Every process datum is counted under the fixed PGN 51968 (0xCB00) with one frame; the
         // passed datum itself is not read.
-        Zaehle(MerkmalProzessdaten, 51968u, 1);
+        Zaehle(MerkmalProzessdaten, IsobusKern.PgnProzessdaten, 1);
     }
 
     private void Zaehle(string merkmal, uint pgn, int rahmen)
