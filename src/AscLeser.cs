@@ -56,22 +56,22 @@ public static class AscLeser
     public static int Zeile(AscZustand s, string z, out Rekord r)
     {
         r = null;
-        if (Beginnt(z, "end triggerblock")) return 3;
+        if (Beginnt(z, "end triggerblock")) return TrcLeser.Kopf;
         // The header ends at the first line that isn't a header line; later header lines are no
         // longer recognised.
         if (!s.KopfVorbei)
         {
-            if (IstKopfZeile(s, z)) return 3;
+            if (IstKopfZeile(s, z)) return TrcLeser.Kopf;
             s.KopfVorbei = true;
         }
-        if (!Nachricht.IsMatch(z)) return 1;
+        if (!Nachricht.IsMatch(z)) return TrcLeser.Uebersprungen;
         string[] t = z.Split(Leer, StringSplitOptions.RemoveEmptyEntries);
         double ms = double.Parse(t[0], NumberStyles.Float, CultureInfo.InvariantCulture);
         // In relative mode each time adds to the previous one; the sum is kept in the state and
         // only grows.
         if (s.Relativ) { s.Summe += ms; ms = s.Summe; }
         // t[1] ist der Kanal: kein reines Ziffernwort (etwa CANFD) oder ein Fehlerrahmen → überspringen.
-        if (!IstZiffern(t[1]) || string.Equals(t[2], "ErrorFrame", StringComparison.OrdinalIgnoreCase)) return 1;
+        if (!IstZiffern(t[1]) || string.Equals(t[2], "ErrorFrame", StringComparison.OrdinalIgnoreCase)) return TrcLeser.Uebersprungen;
         // Seconds in the file, milliseconds in the record.
         return Rahmen(s, t, ms * 1000, out r);
     }
@@ -87,28 +87,28 @@ public static class AscLeser
     private static int Rahmen(AscZustand s, string[] t, double ms, out Rekord r)
     {
         r = null;
-        if (t.Length < 5) return 2;
+        if (t.Length < 5) return TrcLeser.Fehler;
         char art = char.ToLowerInvariant(t[4][0]);
-        if (art == 'r') return 1; // entfernter Rahmen enthält keine Daten
-        if (art != 'd' || t.Length < 6) return 2;
+        if (art == 'r') return TrcLeser.Uebersprungen; // entfernter Rahmen enthält keine Daten
+        if (art != 'd' || t.Length < 6) return TrcLeser.Fehler;
         string text = t[2];
         // A trailing x marks a 29-bit ID; the limits are 0x1FFFFFFF extended and 0x7FF standard.
         bool erweitert = text[text.Length - 1] == 'x' || text[text.Length - 1] == 'X';
         if (erweitert) text = text.Substring(0, text.Length - 1);
         uint kennung = Zahl(s, text);
-        if (kennung > (uint)(erweitert ? 0x1FFFFFFF : 0x7FF)) return 2;
+        if (kennung > (uint)(erweitert ? 0x1FFFFFFF : 0x7FF)) return TrcLeser.Fehler;
         // A larger DLC is cut to 8, and only 8 bytes are read.
         int laenge = (int)Math.Min(Zahl(s, t[5]), 8U); // höchstens 8 Datenbytes
-        if (t.Length < 6 + laenge) return 2;
+        if (t.Length < 6 + laenge) return TrcLeser.Fehler;
         byte[] nutzdaten = new byte[laenge];
         for (int i = 0; i < laenge; i++)
         {
             uint b = Zahl(s, t[6 + i]);
-            if (b > 255U) return 2;
+            if (b > 255U) return TrcLeser.Fehler;
             nutzdaten[i] = (byte)b;
         }
         r = TrcLeser.Neu(ms, kennung, erweitert, nutzdaten);
-        return 0;
+        return TrcLeser.Gut;
     }
 
     private static uint Zahl(AscZustand s, string text)

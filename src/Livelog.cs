@@ -35,10 +35,9 @@ public static class LivelogDekodierer
 
     private static string PgnHex(uint pgn)
     {
-        long wert = pgn;
         // PGNs up to 0xFFFF get four hex digits, larger ones five.
         int stellen = pgn <= 0xffff ? 4 : 5;
-        return IsobusKern.Hex(wert, stellen);
+        return IsobusKern.Hex(pgn, stellen);
     }
 
     private static string Inhalt(Inhaltsart art, Rekord r)
@@ -109,8 +108,8 @@ public static class LivelogDekodierer
     {
         switch (pgn)
         {
-            case 60928: return Inhaltsart.Adressanspruch;
-            case 65096: case 65097: case 61474: return Inhaltsart.Geschwindigkeit;
+            case IsobusKern.PgnAdressanspruch: return Inhaltsart.Adressanspruch;
+            case IsobusKern.PgnRadGeschwindigkeit: case IsobusKern.PgnBodenGeschwindigkeit: case IsobusKern.PgnMaschinenGeschwindigkeit: return Inhaltsart.Geschwindigkeit;
             case 65091: case 65092: return Inhaltsart.Zapfwelle;
             case 65093: case 65094: return Inhaltsart.Hubwerk;
         }
