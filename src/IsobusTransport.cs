@@ -29,7 +29,7 @@ public sealed class IsobusTransport
 	/// <summary>Der Transport-Adapter rekonstruiert die Nutzlast nur für Inhalt, den dieses Programm spaeter auswertet.</summary>
 	public static bool InhaltNoetig(uint pgn)
 	{
-		return pgn == 51968U || pgn == 58880U || pgn == 59136U || IsobusDiagnose.IstDiagnose(pgn);
+		return pgn == IsobusKern.PgnProzessdaten || pgn == IsobusKern.PgnVtZuEcu || pgn == IsobusKern.PgnEcuZuVt || IsobusDiagnose.IstDiagnose(pgn);
 	}
 
 	private sealed class Sitzung
@@ -74,19 +74,19 @@ public sealed class IsobusTransport
 		IsobusKern.Zerlege(kennung, out n.Prio, out n.Pgn, out n.Ziel, out n.Quelle);
 		if (d.Length >= 8)
 		{
-			if (n.Pgn == 60416U)
+			if (n.Pgn == IsobusKern.PgnTpCm)
 			{
 				TpCm(n);
 				return null;
 			}
-			if (n.Pgn == 51200U)
+			if (n.Pgn == IsobusKern.PgnEtpCm)
 			{
 				EtpCm(n);
 				return null;
 			}
-			if (n.Pgn == 60160U)
+			if (n.Pgn == IsobusKern.PgnTpDt)
 				return TpDt(n);
-			if (n.Pgn == 50944U)
+			if (n.Pgn == IsobusKern.PgnEtpDt)
 				return EtpDt(n);
 		}
 		return n;
@@ -172,7 +172,7 @@ public sealed class IsobusTransport
 			s.Anzahl++;
 		}
 		if (s.Puffer != null && seq >= 1 && seq <= s.Pakete)
-			Array.Copy(n.Daten, 1, s.Puffer, (seq - 1) * 7, TpPaketNutzlast);
+			Array.Copy(n.Daten, 1, s.Puffer, (seq - 1) * TpPaketNutzlast, TpPaketNutzlast);
 		// Completion depends on the number of distinct sequence numbers. Out-of-range numbers
 		// count too, so gaps are listed afterwards.
 		if (s.Anzahl < s.Pakete)
@@ -212,9 +212,9 @@ public sealed class IsobusTransport
 			return r;
 		}
 		// The copy never exceeds the buffer, even when laenge is larger.
-		int n2 = (int)Math.Min(laenge, (long)s.Puffer.Length);
-		byte[] puffer = new byte[n2];
-		Array.Copy(s.Puffer, puffer, n2);
+		int anzahl = (int)Math.Min(laenge, (long)s.Puffer.Length);
+		byte[] puffer = new byte[anzahl];
+		Array.Copy(s.Puffer, puffer, anzahl);
 		r.Daten = puffer;
 		return r;
 	}
@@ -267,10 +267,10 @@ public sealed class IsobusTransport
 		if (adr >= 0 && adr < s.Groesse && s.Adressen.Add(adr))
 		{
 			// The last packet may carry fewer than 7 useful bytes.
-			long n2 = Math.Min(7L, s.Groesse - adr);
-			if (s.Puffer != null && adr + n2 <= s.Puffer.Length)
-				Array.Copy(n.Daten, 1, s.Puffer, (int)adr, (int)n2);
-			s.Empfangen += n2;
+			long nutzBytes = Math.Min(7L, s.Groesse - adr);
+			if (s.Puffer != null && adr + nutzBytes <= s.Puffer.Length)
+				Array.Copy(n.Daten, 1, s.Puffer, (int)adr, (int)nutzBytes);
+			s.Empfangen += nutzBytes;
 		}
 		// Repeated packets are counted only once in Empfangen.
 		if (s.Empfangen < s.Groesse)
