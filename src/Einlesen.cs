@@ -33,10 +33,10 @@ public static class Einlesen
     {
         EinleseErgebnis erg = new EinleseErgebnis();
         string name = Path.GetFileName(pfad ?? "");
-        string nicht = "„" + name + "“ nicht eingelesen.";
+        string nichtEingelesen = "„" + name + "“ nicht eingelesen.";
         if (string.IsNullOrEmpty(pfad) || !File.Exists(pfad))
         {
-            erg.Fehler = Meldetext.Zwei(nicht, "Die Datei gibt es nicht (mehr).");
+            erg.Fehler = Meldetext.Zwei(nichtEingelesen, "Die Datei gibt es nicht (mehr).");
             return erg;
         }
 
@@ -50,18 +50,18 @@ public static class Einlesen
                 break;
             }
         }
-        catch (IOException e) { erg.Fehler = Meldetext.Zwei(nicht, "Die Datei lässt sich nicht lesen (" + e.Message + ")."); return erg; }
-        catch (UnauthorizedAccessException e) { erg.Fehler = Meldetext.Zwei(nicht, "Kein Zugriff auf die Datei (" + e.Message + ")."); return erg; }
+        catch (IOException e) { erg.Fehler = Meldetext.Zwei(nichtEingelesen, "Die Datei lässt sich nicht lesen (" + e.Message + ")."); return erg; }
+        catch (UnauthorizedAccessException e) { erg.Fehler = Meldetext.Zwei(nichtEingelesen, "Kein Zugriff auf die Datei (" + e.Message + ")."); return erg; }
 
         if (stat.FormatFehler.Length > 0)
         {
-            erg.Fehler = Meldetext.Zwei(nicht, "Kein lesbarer Mitschnitt: " + stat.FormatFehler + ".");
+            erg.Fehler = Meldetext.Zwei(nichtEingelesen, "Kein lesbarer Mitschnitt: " + stat.FormatFehler + ".");
             return erg;
         }
         if (stat.Rahmen == 0)
         {
             // Also an empty file or one with only header or unreadable lines.
-            erg.Fehler = Meldetext.Zwei(nicht, "Kein Mitschnitt: Die Datei enthält keine lesbaren CAN-Rahmen.");
+            erg.Fehler = Meldetext.Zwei(nichtEingelesen, "Kein Mitschnitt: Die Datei enthält keine lesbaren CAN-Rahmen.");
             return erg;
         }
         string endung = Endung(stat.Format);
@@ -77,10 +77,10 @@ public static class Einlesen
             // Move refuses an existing target, so a file that appeared meanwhile is kept.
             File.Move(temp, ziel);
         }
-        catch (IOException e) { return Fehlschlag(erg, nicht, e, ziel, temp); }
-        catch (UnauthorizedAccessException e) { return Fehlschlag(erg, nicht, e, ziel, temp); }
-        catch (ArgumentException e) { return Fehlschlag(erg, nicht, e, ziel, temp); }
-        catch (NotSupportedException e) { return Fehlschlag(erg, nicht, e, ziel, temp); }
+        catch (IOException e) { return Fehlschlag(erg, nichtEingelesen, e, ziel, temp); }
+        catch (UnauthorizedAccessException e) { return Fehlschlag(erg, nichtEingelesen, e, ziel, temp); }
+        catch (ArgumentException e) { return Fehlschlag(erg, nichtEingelesen, e, ziel, temp); }
+        catch (NotSupportedException e) { return Fehlschlag(erg, nichtEingelesen, e, ziel, temp); }
 
         erg.Erfolg = true;
         erg.Name = Path.GetFileNameWithoutExtension(ziel);
@@ -108,12 +108,12 @@ public static class Einlesen
         return ".trc";
     }
 
-    private static EinleseErgebnis Fehlschlag(EinleseErgebnis erg, string nicht, Exception e, string ziel, string temp)
+    private static EinleseErgebnis Fehlschlag(EinleseErgebnis erg, string nichtEingelesen, Exception e, string ziel, string temp)
     {
         try { if (File.Exists(temp)) File.Delete(temp); }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
-        erg.Fehler = Meldetext.Zwei(nicht, Export.FehlerText(e, ziel));
+        erg.Fehler = Meldetext.Zwei(nichtEingelesen, Export.FehlerText(e, ziel));
         return erg;
     }
 }

@@ -67,7 +67,7 @@ public static class IsobusBericht
       zeilen.Add(new[] {
         c.Umwandlung ? "SPN-Darstellung alt, nicht entschlüsselt (" + Hex(c.Roh, 8) + ")" : c.Spn.ToString(Inv),
         c.Fmi + " – " + IsobusDiagnose.FmiText(c.Fmi),
-        c.Zaehler == 127 ? "nicht verfügbar" : c.Zaehler.ToString(Inv),
+        c.Zaehler == IsobusDiagnose.ZaehlerNichtVerfuegbar ? "nicht verfügbar" : c.Zaehler.ToString(Inv),
         T(s, c.ErsteMs), T(s, c.LetzteMs), c.Anzahl.ToString(Inv) });
     if (zeilen.Count == 0)
     {
@@ -181,21 +181,21 @@ public static class IsobusBericht
       Zeile(sb, "");
     }
     n = 0;
-    foreach (IsobusPoolInfo p2 in v.Pools)
+    foreach (IsobusPoolInfo pool in v.Pools)
     {
       n++;
       Zeile(sb, "#### Pool " + n + ": Objekte nach Typ");
       Zeile(sb, "");
       List<string[]> z = new List<string[]>();
       // Types appear in the dictionary's enumeration order, without sorting.
-      foreach (KeyValuePair<string, int> kv in p2.Typen)
+      foreach (KeyValuePair<string, int> kv in pool.Typen)
         z.Add(new[] { kv.Key, kv.Value.ToString(Inv) });
       Tabelle(sb, new[] { "Typ", "Anzahl" }, z);
       // A negative AktiveMaske means no Working Set object was read from the pool, so the line is
       // left out.
-      if (p2.AktiveMaske >= 0)
+      if (pool.AktiveMaske >= 0)
       {
-        Zeile(sb, "Working Set: aktive Maske " + p2.AktiveMaske + ", Sprachen " + (p2.Sprachen.Length > 0 ? p2.Sprachen : "–") + ".");
+        Zeile(sb, "Working Set: aktive Maske " + pool.AktiveMaske + ", Sprachen " + (pool.Sprachen.Length > 0 ? pool.Sprachen : "–") + ".");
         Zeile(sb, "");
       }
     }

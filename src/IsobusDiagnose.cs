@@ -67,22 +67,22 @@ public static class IsobusDiagnose
         m.Blinken = d[1];
         // Only whole four-byte words count; e.g. 11 bytes give (11-2)/4 = 2 codes, and the last
         // byte is checked as remainder below.
-        int paare = (d.Length - LampenBytes) / CodeBytes;
-        int freieLeer = 0;
-        for (int i = 0; i < paare; i++)
+        int anzahlCodes = (d.Length - LampenBytes) / CodeBytes;
+        int leerMarken = 0;
+        for (int i = 0; i < anzahlCodes; i++)
         {
             var c = Code(d, LampenBytes + i * CodeBytes);
             // Empty-marker words are counted apart from real codes, so a message made only of
             // markers reads as "no fault" instead of as a message with zero codes.
-            if (IstKeinFehler(c)) freieLeer++;
+            if (IstKeinFehler(c)) leerMarken++;
             else m.Codes.Add(c);
         }
         // KeinFehler needs at least one marker and no real code; a message with both stays a fault
         // message.
-        m.KeinFehler = freieLeer > 0 && m.Codes.Count == 0;
+        m.KeinFehler = leerMarken > 0 && m.Codes.Count == 0;
         // Trailing bytes after the last whole code are expected to be 0xFF padding; any other
         // value sets Rest.
-        for (int i = LampenBytes + paare * CodeBytes; i < d.Length; i++)
+        for (int i = LampenBytes + anzahlCodes * CodeBytes; i < d.Length; i++)
             if (d[i] != 0xFF) m.Rest = true;
         return m;
     }
@@ -106,11 +106,11 @@ public static class IsobusDiagnose
     private static bool IstKeinFehler(IsobusFehlercode c)
     {
         // All-zero word: no SPN, no FMI, counter zero, conversion bit clear.
-        bool freiachsig = c.Spn == 0 && c.Fmi == 0 && c.Zaehler == 0 && !c.Umwandlung;
+        bool alleNull = c.Spn == 0 && c.Fmi == 0 && c.Zaehler == 0 && !c.Umwandlung;
         // All-ones word: SPN 524287 (19 bits set), FMI 31, counter 127 and conversion bit set.
-        bool keineRtid = c.Spn == KeinSpn && c.Fmi == FmiFuellwert
+        bool alleEins = c.Spn == KeinSpn && c.Fmi == FmiFuellwert
                          && c.Zaehler == ZaehlerNichtVerfuegbar && c.Umwandlung;
-        return freiachsig || keineRtid;
+        return alleNull || alleEins;
     }
 
     /// <summary>Klartext zum FMI; 22–30 bleiben nicht belegt.</summary>

@@ -46,9 +46,9 @@ public static class IsobusProzess
 	{
 		// The table name comes first. The proprietary range is only checked for DDIs the table
 		// does not contain.
-		string t6erName = IsobusTabellen.DdiTabelle(ddi);
-		if (t6erName != null)
-			return t6erName;
+		string tabellenName = IsobusTabellen.DdiTabelle(ddi);
+		if (tabellenName != null)
+			return tabellenName;
 		if (ddi >= 57344 && ddi <= 65534)
 			return "herstellereigene DDI (Proprietary, Bereich 57344..65534)";
 		return "unbekannte DDI (nicht in der Teiltabelle)";
@@ -118,30 +118,30 @@ public static class IsobusProzess
 		// only once.
 		lock (Klassen)
 		{
-				int Klasse;
-				if (Klassen.TryGetValue(ddi, out Klasse))
-					return Klasse;
+				int klasse;
+				if (Klassen.TryGetValue(ddi, out klasse))
+					return klasse;
 			// An unknown DDI is classified from an empty name, gets class 0, and is cached like
 			// any other.
 			string e = IsobusTabellen.DdiTabelle(ddi) ?? "";
-			Klasse = 0;
+			klasse = 0;
 			// The flags are independent bits, so one name can fall into several classes at once,
 			// e.g. set-point and farm data.
 			if (Enthaelt(e, "Work State") || Enthaelt(e, "Section Control State"))
-				Klasse |= KlasseTeilbreite;
+				klasse |= KlasseTeilbreite;
 			if (e.StartsWith("Setpoint", StringComparison.Ordinal)
 				&& Enthaelt(e, "Application Rate"))
-				Klasse |= KlasseSoll;
+				klasse |= KlasseSoll;
 			if (e.StartsWith("Actual", StringComparison.Ordinal)
 				&& Enthaelt(e, "Application Rate"))
-				Klasse |= KlasseIst;
+				klasse |= KlasseIst;
 			if (Enthaelt(e, "Prescription") || Enthaelt(e, "Total")
 				|| Enthaelt(e, "Yield") || Enthaelt(e, "Lifetime")
 				|| Enthaelt(e, "Position") || Enthaelt(e, "Latitude")
 				|| Enthaelt(e, "Longitude"))
-				Klasse |= KlasseHofdaten;
-			Klassen[ddi] = Klasse;
-			return Klasse;
+				klasse |= KlasseHofdaten;
+			Klassen[ddi] = klasse;
+			return klasse;
 		}
 	}
 

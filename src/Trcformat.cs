@@ -384,30 +384,30 @@ public static class TrcLeser
         // The data column comes last, so its internal spaces survive and are joined again by
         // HexAusText.
         string[] t = TeileBegrenzt(z, spalten.Length);
-        int it = Index(spalten, "T"), io = Index(spalten, "O"), ii = Index(spalten, "I");
-        int id = Index(spalten, "D"), il = Index(spalten, "l");
-        if (il < 0)
+        int iTyp = Index(spalten, "T"), iZeit = Index(spalten, "O"), iKennung = Index(spalten, "I");
+        int iDaten = Index(spalten, "D"), iLaenge = Index(spalten, "l");
+        if (iLaenge < 0)
         {
-            il = Index(spalten, "L");
+            iLaenge = Index(spalten, "L");
         }
         // Data is optional; time, type, ID and length are required.
-        if (it < 0 || io < 0 || ii < 0 || il < 0)
+        if (iTyp < 0 || iZeit < 0 || iKennung < 0 || iLaenge < 0)
         {
             return Fehler;
         }
-        string typ = t[it];
+        string typ = t[iTyp];
         // Nur die Datenrahmentypen DT, FD, FB und FE; alle anderen Typen werden übersprungen.
         if (typ != "DT" && typ != "FD" && typ != "FB" && typ != "FE")
         {
             return Uebersprungen;
         }
-        int dlc = Int32.Parse(t[il], NumberStyles.Integer, CultureInfo.InvariantCulture);
+        int dlc = Int32.Parse(t[iLaenge], NumberStyles.Integer, CultureInfo.InvariantCulture);
         byte[] daten = new byte[0];
-        if (dlc > 0 && id >= 0 && t.Length > id)
+        if (dlc > 0 && iDaten >= 0 && t.Length > iDaten)
         {
-            daten = HexAusText(t[id], dlc);
+            daten = HexAusText(t[iDaten], dlc);
         }
-        r = Neu(Zahl(t[io]), t[ii], t[ii].Length > 4, daten);
+        r = Neu(Zahl(t[iZeit]), t[iKennung], t[iKennung].Length > 4, daten);
         return Gut;
     }
 
