@@ -72,10 +72,10 @@ public static class Paket {
             foreach (string pfad in Quellen(ordner, basis, schwaerzen ? null : berichtPfad, schwaerzen))
                 e.Dateien.Add(Kopiere(pfad, Path.Combine(tempOrdner, Path.GetFileName(pfad))));
             if (schwaerzen) {
-                string schadet = SchwaerzeInsPaket(trcPfad, tempOrdner, basis, e);
+                string fehler = SchwaerzeInsPaket(trcPfad, tempOrdner, basis, e);
                 // A failed redaction discards everything copied so far, so no partial package with
                 // unredacted leftovers survives.
-                if (schadet != null) { e.Fehler = schadet; Aufraeumen(tempOrdner); tempOrdner = null; e.Dateien.Clear(); e.Schwaerzung = null; return e; }
+                if (fehler != null) { e.Fehler = fehler; Aufraeumen(tempOrdner); tempOrdner = null; e.Dateien.Clear(); e.Schwaerzung = null; return e; }
             }
             // Noch einmal nach dem Kopieren, vor dem Verschieben: die Aufnahme kann weiterlaufen
             if (!QuelleUnveraendert(trcPfad, geprueftBytes, geprueftZeitUtc)
@@ -123,7 +123,7 @@ public static class Paket {
     static string SchwaerzeInsPaket(string trcPfad, string tempOrdner, string basis, PaketErgebnis e) {
         SchwaerzZaehler z = new SchwaerzZaehler();
         LeseStatistik stat = new LeseStatistik();
-        string kopie = Path.Combine(tempOrdner, basis + "-geschwaerzt.trc");
+        string kopie = Path.Combine(tempOrdner, basis + Schwaerzen.Zusatz + ".trc");
         // The redacted copy is written directly into the temp folder, so the original is never
         // written to.
         ExportErgebnis exp = Export.Schreibe(ExportFormat.Trc, kopie, Schwaerzen.Schwaerze(TrcLeser.Lese(trcPfad, stat), z), null, MitschnittArbeit.StartZeit(trcPfad));
@@ -135,7 +135,7 @@ public static class Paket {
         z.Verworfen = stat.Zeilen - stat.Rahmen;
         AuswertungErgebnis aw = MitschnittArbeit.Auswerte(kopie);
         if (!aw.Erfolg) return "Der Bericht aus der geschwärzten Kopie ließ sich nicht erzeugen: " + aw.Fehler + " Es wurde kein Paket angelegt.";
-        string berichtTemp = Path.Combine(tempOrdner, basis + "-geschwaerzt.bericht.md");
+        string berichtTemp = Path.Combine(tempOrdner, basis + Schwaerzen.Zusatz + MitschnittArbeit.BerichtEndung);
         File.WriteAllText(berichtTemp, aw.Bericht.Replace("\r\n", "\n").Replace("\n", Ze), new UTF8Encoding(true));
         PaketDatei pkTrc = Beschreibe(kopie);
         PaketDatei pkBericht = Beschreibe(berichtTemp);
@@ -253,7 +253,7 @@ public static class Paket {
 
     static void SchwaerzText(StringBuilder sb, string name, SchwaerzZaehler z) {
         CultureInfo c = CultureInfo.InvariantCulture;
-        sb.Append(Ze).Append("Geschwärzt: ").Append(name).Append("-geschwaerzt").Append(".trc statt des Originals").Append(Ze);
+        sb.Append(Ze).Append("Geschwärzt: ").Append(name).Append(Schwaerzen.Zusatz).Append(".trc statt des Originals").Append(Ze);
         sb.Append("  Rahmen gesamt: ").Append(z.Gesamt.ToString(c)).Append(", davon geschwärzt: ").Append(z.Geschwaerzt.ToString(c)).Append(Ze);
         sb.Append("  Transportdaten (TP.DT, ETP.DT): ").Append(z.Transport.ToString(c)).Append(Ze);
         sb.Append("  Dateiserver: ").Append(z.Dateiserver.ToString(c)).Append(Ze);
@@ -261,7 +261,7 @@ public static class Paket {
         sb.Append("  Seriennummer (Identity Number im Address Claim): ").Append(z.Seriennummer.ToString(c)).Append(Ze);
         // Shown only when lines were actually dropped.
         if (z.Verworfen > 0) sb.Append("  Nicht gelesene oder nicht übernommene Zeilen (stehen nicht in der Kopie): ").Append(z.Verworfen.ToString(c)).Append(Ze);
-        sb.Append("Geschwärzt nach festen Regeln. Herstellereigene Nachrichten, Terminal- und Prozessdaten sind nicht geschwärzt und können weiter Betriebsdaten enthalten. Vor der Weitergabe selbst prüfen.").Append(Ze);
+        sb.Append(Schwaerzen.Ehrlichkeit).Append(Ze);
         sb.Append("Das Original und das unveränderte Protokoll (.log) liegen nicht bei. Der Bericht stammt aus der geschwärzten Kopie. Notiz (.md) und Markierungen sind von Hand geschriebener Text und werden nicht geschwärzt; sie vor der Weitergabe lesen.").Append(Ze);
     }
 

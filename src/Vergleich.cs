@@ -32,16 +32,16 @@ public sealed class VergleichsErgebnis
         {
             // Obergrenze der verglichenen Kennungen je Mitschnitt.
             sb.Append("- Hinweis: Je Mitschnitt werden höchstens ")
-              .Append(4096)
+              .Append(Vergleich.MaxKennungen)
               .Append(" Kennungen verglichen. Nicht verglichen: ")
               .Append(VerworfeneRahmenA).Append(" Rahmen in A, ")
               .Append(VerworfeneRahmenB).Append(" Rahmen in B.").Append(Ze);
         }
         sb.Append(Ze).Append("## Auffälligste Unterschiede").Append(Ze).Append(Ze);
-        int mit = 0;
+        int mitUnterschied = 0;
         // Counts all differing IDs, while the table below is capped at maxZeilen.
-        foreach (KennungVergleich z in Zeilen) { if (z.Auffaelligkeit > 0) { mit++; } }
-        if (mit == 0)
+        foreach (KennungVergleich z in Zeilen) { if (z.Auffaelligkeit > 0) { mitUnterschied++; } }
+        if (mitUnterschied == 0)
         {
             sb.Append("Keine Unterschiede gefunden.").Append(Ze);
         }
@@ -51,13 +51,13 @@ public sealed class VergleichsErgebnis
             // first row without a difference.
             Tabelle(sb, maxZeilen);
         }
-        if (mit > maxZeilen)
+        if (mitUnterschied > maxZeilen)
         {
-            sb.Append(Ze).Append("… und ").Append(mit - maxZeilen);
+            sb.Append(Ze).Append("… und ").Append(mitUnterschied - maxZeilen);
             sb.Append(" weitere Kennungen mit Unterschieden.").Append(Ze);
         }
         // Rows without a difference are only counted; they never appear in the table.
-        sb.Append(Ze).Append(Zeilen.Count - mit);
+        sb.Append(Ze).Append(Zeilen.Count - mitUnterschied);
         sb.Append(" Kennungen ohne erkennbaren Unterschied.").Append(Ze);
         return sb.ToString();
     }
