@@ -100,10 +100,10 @@ public sealed class Aufnahme
         // The setter takes the model's locks itself, so Melde doesn't write to a half-set stream.
         z.Protokoll = protokoll;
 
-        byte[] geraet = DciAdapter.OeffneUndPruefe();
-        string device, version, fs;
-        DciAdapter.FirmwareDaten(geraet, out device, out version, out fs);
-        z.SetzeFirmware(device, version, fs);
+        byte[] firmwareInfo = DciAdapter.OeffneUndPruefe();
+        string firmware, bootloader, seriennummer;
+        DciAdapter.FirmwareDaten(firmwareInfo, out firmware, out bootloader, out seriennummer);
+        z.SetzeFirmware(firmware, bootloader, seriennummer);
         DciAdapter.Konfiguriere();
         // The trace is opened only after the adapter is set up; a failure before that leaves no
         // .trc, only the .log.
@@ -161,7 +161,7 @@ public sealed class Aufnahme
         long frei = Speicherpruefung.FreiBytes(trcPfad);
         // A negative value means unknown and doesn't stop the recording. The limit is 52 428 800
         // bytes.
-        if (frei < 0 || frei >= 50L * 1024 * 1024) return false;
+        if (frei < 0 || frei >= Speicherpruefung.MindestFreiLaufend) return false;
         Ausgang = Ausgang.Speicher;
         z.Melde("Datenträger fast voll (" + frei / (1024L * 1024) + " MB frei): Aufnahme wird sauber beendet.");
         return true;

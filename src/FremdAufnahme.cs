@@ -134,7 +134,7 @@ public sealed class FremdAufnahme
     {
         long frei = Speicherpruefung.FreiBytes(trcPfad);
         // A negative value means the free space is unknown; that does not end the capture.
-        if (frei < 0 || frei >= 50L * 1024 * 1024) return false;
+        if (frei < 0 || frei >= Speicherpruefung.MindestFreiLaufend) return false;
         Ausgang = Ausgang.Speicher;
         z.Melde("Datenträger fast voll (" + frei / (1024 * 1024) + " MB frei): Aufnahme wird sauber beendet.");
         return true;
