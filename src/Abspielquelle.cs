@@ -102,13 +102,13 @@ public sealed class Abspielquelle
         // The writer goes to TextWriter.Null: nothing is written, but Verbuche still gets a
         // counter and a last time like in a live recording.
         TrcSchreiber nichts = new TrcSchreiber(TextWriter.Null);
-        LeseStatistik laufend = new LeseStatistik();
+        LeseStatistik stat = new LeseStatistik();
         List<Rekord> paket = new List<Rekord>();
         Stopwatch uhr = Stopwatch.StartNew();
         double beginn = double.NaN;  // Zeitstempel des ersten Rekords
         double vorherige = 0;        // letzter Rohzeitstempel, erkennt Lücken
         long letztesPaket = 0;       // Wanduhr-Zeit des letzten Verbuchens
-        foreach (Rekord r in TrcLeser.Lese(pfad, laufend))
+        foreach (Rekord r in TrcLeser.Lese(pfad, stat))
         {
             if (stoppen) return;
             // Eine lange Lücke wird auf eine kurze Pause verkürzt.
@@ -139,9 +139,9 @@ public sealed class Abspielquelle
         // The rest of the package; read errors or an empty file are reported only after the whole
         // file has been read.
         Gib(paket, nichts);
-        if (laufend.FormatFehler.Length > 0)
-            fehler = "Der Demo-Mitschnitt ist nicht lesbar: " + laufend.FormatFehler;
-        else if (laufend.Rahmen == 0)
+        if (stat.FormatFehler.Length > 0)
+            fehler = "Der Demo-Mitschnitt ist nicht lesbar: " + stat.FormatFehler;
+        else if (stat.Rahmen == 0)
             fehler = "Der Demo-Mitschnitt enthält keine Rahmen.";
     }
 

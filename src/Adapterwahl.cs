@@ -44,9 +44,9 @@ public sealed class Adapterwahl
         }
         string sperre = gesperrt == null ? "" : Meldetext.Zwei(
             gesperrt.Anzeigename + " nicht nutzbar.", ErsterTeil(gesperrt.Grund, ";"));
-        bool sucht = !string.IsNullOrEmpty(suchfehler);
+        bool suchGestoert = !string.IsNullOrEmpty(suchfehler);
         return new Adapterwahl(nutzbar != null ? AdapterArt.Fremd : AdapterArt.Keiner,
-            nutzbar, dciText, sperre, InfoFuer(sperre, hinweise, suchfehler), sucht ? Stufe.Fehler : Stufe.Info);
+            nutzbar, dciText, sperre, InfoFuer(sperre, hinweise, suchfehler), suchGestoert ? Stufe.Fehler : Stufe.Info);
     }
 
     private static string ErsterTeil(string text, string trenner)

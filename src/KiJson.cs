@@ -89,9 +89,9 @@ public static class KiJson
     /// ergeben null statt einer Ausnahme. null meldet einen fehlenden Pfad.</summary>
     public static object Pfad(object objekt, params string[] namen)
     {
-        object genau = objekt;
-        foreach (string n in namen) genau = Feld(genau, n);
-        return genau;
+        object aktuell = objekt;
+        foreach (string n in namen) aktuell = Feld(aktuell, n);
+        return aktuell;
     }
 
     public static string Text(object wert) { return wert as string; }

@@ -417,7 +417,7 @@ public sealed class KiFehler
     };
 }
 
-/// <summary>Fehler als Ausnahme, mit der der Kreuzhost die bestehende Fehlermeldung zeigt.</summary>
+/// <summary>Fehler als Ausnahme, mit der KiAuswertung die bestehende Fehlermeldung zeigt.</summary>
 public sealed class KiAusnahme : Exception
 {
     public readonly KiFehler Fehler;

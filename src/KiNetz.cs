@@ -226,10 +226,10 @@ internal static class KiNetz {
             while (text.Length < maxZeichen && (n = s.Read(bytes, 0, bytes.Length)) > 0) {
                 // The decoder keeps state between chunks, so a multi-byte character split across
                 // two reads is decoded whole.
-                int links = decoder.GetChars(bytes, 0, n, zeichen, 0);
+                int dekodiert = decoder.GetChars(bytes, 0, n, zeichen, 0);
                 // The slice is clipped to the space still free. For example, with 10 characters
                 // left and 4096 decoded, only 10 are appended.
-                text.Append(zeichen, 0, Math.Min(links, maxZeichen - text.Length));
+                text.Append(zeichen, 0, Math.Min(dekodiert, maxZeichen - text.Length));
                 // The elapsed time is checked only after a read returns, so a single slow read is
                 // bounded by ReadWriteTimeout, not by KoerperMs.
                 if (watch.ElapsedMilliseconds > KiNetz.KoerperMs) {
@@ -446,10 +446,10 @@ internal static class KiNetz {
         using (KiNetzRueckruf rueckruf = new KiNetzRueckruf(state)) {
             int port = rueckruf.Starte();
             adresse = "http://127.0.0.1:" + port + "/auth/callback";
-            string u = string.IsNullOrEmpty(gespeicherteId) ? "misaZa" : null;
+            string namensHinweis = string.IsNullOrEmpty(gespeicherteId) ? "misaZa" : null;
             OeffneBrowser(KiPkce.Anmeldeadresse(
                 AnmeldeBasis, clientId, adresse, state, nonce,
-                KiPkce.Challenge(verifier), hostId, Ressource, u));
+                KiPkce.Challenge(verifier), hostId, Ressource, namensHinweis));
             // Cancelling only sets the stop flag; Warte notices it on its next pass through the
             // loop, within about 30 ms.
             using (CancellationTokenRegistration meldung = abbruch.Register(rueckruf.Stop)) {

@@ -9,7 +9,7 @@ public sealed class KiModell
     public string Name;
 }
 
-/// <summary>Antwort einer Anfrage: der Kreuzhost braucht nur Status und Text.</summary>
+/// <summary>Antwort einer Anfrage: KiNetz braucht nur Status und Text.</summary>
 internal sealed class KiAntwort
 {
     public int Status;

@@ -143,8 +143,8 @@ public static class Programm {
 	// Verknüpfung anlegen und ausdrücklich beenden.
 	private static int LegeStartmenueAn() {
 		try {
-			string art = Startmenue.Anlegen();
-			MessageBox.Show("Verknüpfung angelegt:\n" + art, Titel,
+			string pfad = Startmenue.Anlegen();
+			MessageBox.Show("Verknüpfung angelegt:\n" + pfad, Titel,
 			                MessageBoxButtons.OK, MessageBoxIcon.Information);
 			return 0;
 		} catch (Exception ex) {
