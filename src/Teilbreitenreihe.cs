@@ -88,8 +88,8 @@ public sealed class Teilbreitenreihe : Control
         int[] e = Zaehle(w);
         // Only sections that are on count here; off and missing sections appear only in the total,
         // as in "3 von 8 an, 1 Fehler".
-        string s = e[1] + " von " + w.Length + " an";
-        if (e[2] > 0) s += ", " + e[2] + " Fehler";
+        string s = e[An] + " von " + w.Length + " an";
+        if (e[Fehler] > 0) s += ", " + e[Fehler] + " Fehler";
         if (e[4] > 0) s += ", " + e[4] + " unbekannt";
         return s;
     }
@@ -103,12 +103,12 @@ public sealed class Teilbreitenreihe : Control
             + Skala.Px(16) + Skala.Px(6) + Zeichnen.Breite(UngeprueftText, textSchrift) + Rand;
         if (k > Width) return false;
         if (werte.Length > 0) return true;
-        bool g;
+        bool gekuerzt;
         // Same width floor and two-line limit as ZeichneLeer, so the result matches what is
         // actually drawn.
-        List<string> l = Zeichnen.Begrenzt(LeerText, textSchrift, Math.Max(40, Width - 2 * Rand), 2, out g);
+        List<string> l = Zeichnen.Begrenzt(LeerText, textSchrift, Math.Max(40, Width - 2 * Rand), 2, out gekuerzt);
         int v = Height - (Rand + KopfH + KopfLuft) - Rand;
-        return !g && l.Count * Zeichnen.Zeilenabstand(textSchrift) <= v;
+        return !gekuerzt && l.Count * Zeichnen.Zeilenabstand(textSchrift) <= v;
     }
 
     void Beschreibe()
@@ -176,10 +176,10 @@ public sealed class Teilbreitenreihe : Control
         Absatz.ZeichneAbschnitt(g, "Teilbreiten", Rand, Width - 2 * Rand);
 
         // y ist die doppelte Mitte der Versalen der Kopfzeile
-        int[] kof = Zeichnen.Versalen(Absatz.AbschnittSchrift);
+        int[] versalen = Zeichnen.Versalen(Absatz.AbschnittSchrift);
         // This is twice the centre line; the halving happens in the shift below and, for text,
         // inside TextMitte, which avoids rounding twice.
-        int y = 2 * Rand + kof[0] + kof[1];
+        int y = 2 * Rand + versalen[0] + versalen[1];
         int x = Rand + Zeichnen.Breite("Teilbreiten", Absatz.AbschnittSchrift) + Skala.Px(14);
 
         int d = Skala.Px(16);
@@ -275,17 +275,16 @@ public sealed class Teilbreitenreihe : Control
         int x = r.X + (r.Width - bw) / 2;
         int y = r.Bottom;
         int voll = Math.Max(3, r.Height);
-        // The name says half, but this is 35 % of the height and is used for "aus"; "flach" (60 %)
-        // is used for unknown values. Both keep at least 3 px.
-        int halb = Math.Max(3, r.Height * 35 / 100);
-        int flach = Math.Max(3, r.Height * 60 / 100);
+        // "aus" is 35 % of the height, unknown values 60 %; both keep at least 3 px.
+        int drittelHoch = Math.Max(3, r.Height * 35 / 100);
+        int halbHoch = Math.Max(3, r.Height * 60 / 100);
 
         if (wert == An)
             using (SolidBrush b = new SolidBrush(Farben.Akzent))
                 g.FillRectangle(b, x, y - voll, bw, voll);
         else if (wert == Aus)
             using (SolidBrush b = new SolidBrush(Farben.Gedaempft))
-                g.FillRectangle(b, x, y - halb, bw, halb);
+                g.FillRectangle(b, x, y - drittelHoch, bw, drittelHoch);
         else if (wert == Fehler)
         {
             int strich = Math.Max(2, Skala.Px(3));
@@ -303,7 +302,7 @@ public sealed class Teilbreitenreihe : Control
                 g.FillRectangle(b, x, y - Math.Max(2, Skala.Px(2)), bw, Math.Max(2, Skala.Px(2)));
         else
             using (Pen p = new Pen(Farben.Gedaempft))
-                g.DrawRectangle(p, x, y - flach, Math.Max(1, bw - 1), flach - 1);
+                g.DrawRectangle(p, x, y - halbHoch, Math.Max(1, bw - 1), halbHoch - 1);
     }
 
     void ZeichneLegende(Graphics g)
