@@ -35,16 +35,16 @@ public static class Anzeige
     public static string Status(BedienZustand zustand, TimeSpan dauer, long rahmen,
                                 long fehlermeldungen, string meldung)
     {
-        bool bedeutung = !string.IsNullOrEmpty(meldung);
+        bool hatMeldung = !string.IsNullOrEmpty(meldung);
         switch (zustand)
         {
             case BedienZustand.Aufnahme: return "Nimmt auf · Nur Hören · " + Dauer(dauer) + " · "
                     + Zahl(rahmen) + " Rahmen · " + Zahl(fehlermeldungen) + " Fehler";
-            case BedienZustand.Bereit: return bedeutung ? meldung : "Bereit · Adapter vom Bus getrennt";
-            case BedienZustand.Verbinde: return bedeutung ? meldung : "Verbinde …";
-            case BedienZustand.Beende: return bedeutung ? meldung : "Beende …";
-            case BedienZustand.Fehler: return bedeutung ? meldung : "Fehler";
-            default: return bedeutung ? meldung : "Kein Adapter";
+            case BedienZustand.Bereit: return hatMeldung ? meldung : "Bereit · Adapter vom Bus getrennt";
+            case BedienZustand.Verbinde: return hatMeldung ? meldung : "Verbinde …";
+            case BedienZustand.Beende: return hatMeldung ? meldung : "Beende …";
+            case BedienZustand.Fehler: return hatMeldung ? meldung : "Fehler";
+            default: return hatMeldung ? meldung : "Kein Adapter";
         }
     }
 }

@@ -71,8 +71,8 @@ public static class Einstellungen
     /// <summary>Pfad der Einstellungsdatei unter den lokalen Anwendungsdaten.</summary>
     public static string Pfad()
     {
-        string gemein = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        return Path.Combine(Path.Combine(Path.Combine(gemein, "AlroTro"), "misaZa"), DateiName);
+        string anwendungsdaten = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        return Path.Combine(Path.Combine(Path.Combine(anwendungsdaten, "AlroTro"), "misaZa"), DateiName);
     }
 
     /// <summary>Beim ersten Zugriff wird gelesen (oder die Vorgabe gewählt); Setze und Zuruecksetzen

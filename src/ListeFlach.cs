@@ -566,7 +566,7 @@ public sealed class Livedaten
         var isobus = new IsobusDekoder();
         var sw = Stopwatch.StartNew();
         double letzteMs = 0;
-        long vergangenSeit = 0;
+        long letzteAnkunftMs = 0;
         // Starting at minus the interval allows the first publication as soon as data has been
         // processed.
         long version = 0, letztVeroeffentlicht = -VeroeffentlichenMs;
@@ -577,7 +577,7 @@ public sealed class Livedaten
             try
             {
                 List<Rekord> zuVerbuchen;
-                long nun;
+                long verworfenBisher;
                 lock (sperre)
                 {
                     // Waiting releases the lock so Gib can add records; the timeout wakes the loop
@@ -588,7 +588,7 @@ public sealed class Livedaten
                     // The queue is swapped under the lock and processed outside it, so producers
                     // are never blocked by the processing.
                     eingang = new List<Rekord>();
-                    nun = verworfen;
+                    verworfenBisher = verworfen;
                 }
                 foreach (var r in zuVerbuchen)
                 {
@@ -597,7 +597,7 @@ public sealed class Livedaten
                     try { zaehler.Verbuche(r); isobus.Verarbeite(r); this.Livelog.Aufnahme(r); } catch (Exception ex) { if (fehler == null) fehler = ex.GetType().Name + ": " + ex.Message; }
                     // The newest frame time is tied to the stopwatch reading of when it arrived,
                     // so the current bus time can be extrapolated later.
-                    if (r.Art == RekordArt.Rahmen && r.Ms > letzteMs) { letzteMs = r.Ms; vergangenSeit = sw.ElapsedMilliseconds; }
+                    if (r.Art == RekordArt.Rahmen && r.Ms > letzteMs) { letzteMs = r.Ms; letzteAnkunftMs = sw.ElapsedMilliseconds; }
                 }
                 // Once data has arrived, publishing continues every interval even without new
                 // records, so time-based values keep moving.
@@ -606,8 +606,8 @@ public sealed class Livedaten
                 letztVeroeffentlicht = sw.ElapsedMilliseconds;
                 // Estimated bus time: last frame time plus wall time since it, e.g. frame at 1000
                 // ms seen 300 ms ago gives 1300 ms.
-                double jetzt = letzteMs + (sw.ElapsedMilliseconds - vergangenSeit);
-                var neu = new LiveStand { Zaehler = zaehler.Schnappschuss(jetzt), Isobus = isobus.Schnappschuss(), Verworfen = nun, Version = ++version, Fehler = fehler };
+                double jetzt = letzteMs + (sw.ElapsedMilliseconds - letzteAnkunftMs);
+                var neu = new LiveStand { Zaehler = zaehler.Schnappschuss(jetzt), Isobus = isobus.Schnappschuss(), Verworfen = verworfenBisher, Version = ++version, Fehler = fehler };
                 // The new state is swapped under the lock so readers see either the old or the new
                 // state, never a partial one.
                 lock (sperre) stand = neu;

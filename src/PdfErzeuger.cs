@@ -154,7 +154,7 @@ public static class PdfSchreiber
     const double FussZeile = 9.5;
     const double FussUnten = 28;
 
-    const double Fehlbetrag = 0.000001;
+    const double Toleranz = 0.000001;
 
     const double KopfTop = SeiteHoehe - Rand;
     const double Satzhoehe = 728.49;
@@ -238,7 +238,7 @@ public static class PdfSchreiber
 
     static int BreiteFuer(double groesse)
     {
-        return (int)Math.Floor(481.88 / (Zeichenbreite * groesse) + Fehlbetrag);
+        return (int)Math.Floor(481.88 / (Zeichenbreite * groesse) + Toleranz);
     }
 
     static int Ueberschriftsstufe(string zeile, out string text)
@@ -777,7 +777,7 @@ public static class PdfSchreiber
 
         public bool Passt(double hoehe)
         {
-            return Kopf - hoehe >= Rand - Fehlbetrag;
+            return Kopf - hoehe >= Rand - Toleranz;
         }
 
         public void Text(string text, bool fett, double groesse, double hoehe)

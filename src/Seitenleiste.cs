@@ -63,11 +63,11 @@ public sealed class Seitenleiste : Control {
             eintraege[(int)s].SetBounds(innen, y, breite, eintraege[(int)s].Height);
             y += Skala.Px(48);
         }
-        NavEintrag hilfe = eintraege[(int)Seite.Info];
+        NavEintrag info = eintraege[(int)Seite.Info];
         NavEintrag einst = eintraege[(int)Seite.Einstellungen];
-        hilfe.SetBounds(innen, Height - Skala.Px(28) - hilfe.Height, breite, hilfe.Height);
+        info.SetBounds(innen, Height - Skala.Px(28) - info.Height, breite, info.Height);
         // Einstellungen sits 4 px above Info, so both move together when the height changes.
-        einst.SetBounds(innen, hilfe.Top - Skala.Px(4) - einst.Height, breite, einst.Height);
+        einst.SetBounds(innen, info.Top - Skala.Px(4) - einst.Height, breite, einst.Height);
     }
 
     protected override void OnPaint(PaintEventArgs e) {

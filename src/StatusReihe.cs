@@ -167,7 +167,7 @@ public sealed class StatusReihe : Control
         Zeichnen.Linie(g, 0, 0, Width, 0);
         Zeichnen.Linie(g, 0, Height - 1, Width, Height - 1);
 
-        int big = Skala.Px(16);
+        int symbolGroesse = Skala.Px(16);
         int th = Zeichnen.Zeilenabstand(titelSchrift);
         int wh = Zeichnen.Zeilenabstand(wertSchrift);
         int oben = InhaltOben(th, wh);
@@ -188,12 +188,12 @@ public sealed class StatusReihe : Control
 
             // Bildchen links vom Titel
             Symbole.Zeichne(g, symbole[i],
-                            new Rectangle(x, Zeichnen.SymbolOben(titelSchrift, y, big), big, big),
+                            new Rectangle(x, Zeichnen.SymbolOben(titelSchrift, y, symbolGroesse), symbolGroesse, symbolGroesse),
                             symbolFarbe);
             // The title shares the column with the 16 px icon and a 10 px gap, so it gets that
             // much less width.
-            TextRenderer.DrawText(g, Zeichnen.KuerzeWort(titel[i], titelSchrift, tb - big - Skala.Px(10)),
-                                  titelSchrift, new Point(x + big + Skala.Px(10), y), Farben.Fliesstext,
+            TextRenderer.DrawText(g, Zeichnen.KuerzeWort(titel[i], titelSchrift, tb - symbolGroesse - Skala.Px(10)),
+                                  titelSchrift, new Point(x + symbolGroesse + Skala.Px(10), y), Farben.Fliesstext,
                                   TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine
                                   | TextFormatFlags.NoPadding);
             y += th + Skala.Px(4);

@@ -59,11 +59,11 @@ public static class Symbole
         SmoothingMode alt = g.SmoothingMode;
         g.SmoothingMode = SmoothingMode.AntiAlias;
 
-        RectangleF rand = Pfad(s).GetBounds();
+        RectangleF umriss = Pfad(s).GetBounds();
         // Shifts the figure so the centre of its bounding box lies on 12,12; icons not drawn
         // centred in their data still appear centred.
-        float verschieben = 12 - (rand.X + rand.Width / 2);
-        float hochschieben = 12 - (rand.Y + rand.Height / 2);
+        float verschieben = 12 - (umriss.X + umriss.Width / 2);
+        float hochschieben = 12 - (umriss.Y + umriss.Height / 2);
 
         // A clone is transformed, because Transform changes the path in place and would ruin the
         // cached copy.
@@ -112,19 +112,19 @@ public static class Symbole
     // Zerlegt die Pfaddaten in Befehlsbuchstaben und Zahlen.
     public static List<string> Zerlege(string d)
     {
-        List<string> todaten = new List<string>();
+        List<string> teile = new List<string>();
         int i = 0;
         while (i < d.Length)
         {
             char b = d[i];
             if (char.IsLetter(b))
             {
-                todaten.Add(b.ToString());
+                teile.Add(b.ToString());
                 i++;
             }
             else if (b == '-' || b == '.' || char.IsDigit(b))
             {
-                int anfangBeginning = i;
+                int anfang = i;
                 bool dezimal = false;
                 if (b == '-')
                 {
@@ -141,7 +141,7 @@ public static class Symbole
                     }
                     i++;
                 }
-                todaten.Add(d.Substring(anfangBeginning, i - anfangBeginning));
+                teile.Add(d.Substring(anfang, i - anfang));
             }
             else
             {
@@ -149,7 +149,7 @@ public static class Symbole
                 i++;
             }
         }
-        return todaten;
+        return teile;
     }
 
     private static float Zahl(List<string> t, ref int i)

@@ -253,8 +253,8 @@ public sealed class TextAnsicht : Control, IRollbar
 
         if (umbrochen.Count == 0 && leerText.Length > 0)
         {
-            bool langer;
-            Zeichnen.Block(g, Zeichnen.Begrenzt(leerText, schrift, Textbreite, 3, out langer),
+            bool gekuerzt;
+            Zeichnen.Block(g, Zeichnen.Begrenzt(leerText, schrift, Textbreite, 3, out gekuerzt),
                 schrift, Rand, Skala.Px(12), Farben.Gedaempft);
         }
     }
