@@ -12,13 +12,13 @@ public sealed partial class Fenster : Form {
     /* Welche Sondertaste die Oberfläche zum Rollen benutzt: Rolltasten ohne
        Zusatztaste, dazu Strg+Home und Strg+Ende. */
     internal static Keys RollTaste(Keys taste) {
-        Keys taste0 = taste & Keys.KeyCode;
-        Keys taste1 = taste & Keys.Modifiers;
+        Keys kern = taste & Keys.KeyCode;
+        Keys zusatz = taste & Keys.Modifiers;
         // Only plain scroll keys count; Shift or Alt combinations return None so text selection
         // and menus keep them.
-        if(taste1 == Keys.None && IstRolltaste(taste0)) return taste0;
-        if(taste1 == Keys.Control && (taste0 == Keys.Home || taste0 == Keys.End))
-            return taste0;
+        if(zusatz == Keys.None && IstRolltaste(kern)) return kern;
+        if(zusatz == Keys.Control && (kern == Keys.Home || kern == Keys.End))
+            return kern;
         return Keys.None;
     }
 
@@ -331,7 +331,7 @@ public sealed partial class Fenster : Form {
     private void SetzeZustand(BedienZustand neu, string kurz, string hinweis, Stufe stufe) {
         // The per-state custom texts of the first two hint lines are dropped on every state
         // change, so they do not outlive their state.
-        if(neu != zustand) { eigenText[0] = null; eigenText[1] = null; }
+        if(neu != zustand) { eigenText[(int)Seite.Start] = null; eigenText[(int)Seite.Aufnahme] = null; }
         zustand = neu;
         statusKurz = kurz;
         hinweisText = hinweis;
@@ -572,12 +572,12 @@ public sealed partial class Fenster : Form {
 
     /* Die Aufnahme-Zellen; Werte nur während der Aufnahme oder der Demo. */
     private void ZeigeStatusAufnahme(Messdaten.Stand s, Befund befund, TimeSpan dauer) {
-        bool gibZeigt = zustand == BedienZustand.Aufnahme || demoAktiv;
+        bool zeigeWerte = zustand == BedienZustand.Aufnahme || demoAktiv;
         statusAufnahme.Setze(0, demoAktiv ? "Demo" : ZustandKurz(zustand), "", ZustandsFarbe(befund));
-        statusAufnahme.Setze(1, gibZeigt ? Anzeige.Dauer(dauer) : "–", "", Farben.Text);
-        statusAufnahme.Setze(2, gibZeigt ? Anzeige.Zahl(s.Rahmen) : "–", "", Farben.Text);
-        statusAufnahme.Setze(3, gibZeigt ? Anzeige.Zahl(s.Fehlermeldungen) : "–", "",
-            gibZeigt && s.Fehlermeldungen > 0 ? Farben.FehlerText : Farben.Text);
+        statusAufnahme.Setze(1, zeigeWerte ? Anzeige.Dauer(dauer) : "–", "", Farben.Text);
+        statusAufnahme.Setze(2, zeigeWerte ? Anzeige.Zahl(s.Rahmen) : "–", "", Farben.Text);
+        statusAufnahme.Setze(3, zeigeWerte ? Anzeige.Zahl(s.Fehlermeldungen) : "–", "",
+            zeigeWerte && s.Fehlermeldungen > 0 ? Farben.FehlerText : Farben.Text);
     }
 
     /* Der Hinweis, wenn nicht in den Standardordner gespeichert wird. */
@@ -632,7 +632,7 @@ public sealed partial class Fenster : Form {
     private void PruefeProtokollFehler(Messdaten.Stand s) {
         if(s.ProtokollFehler == null) {
             // Only the message slot this method set is cleared, and only when it was shown.
-            if(protokollFehlerGezeigt) eigenText[3] = null;
+            if(protokollFehlerGezeigt) eigenText[(int)Seite.Protokoll] = null;
             protokollFehlerGezeigt = false;
             return;
         }
@@ -654,7 +654,7 @@ public sealed partial class Fenster : Form {
 
             /* Der Adapter wird laufend gesucht, damit Start und Anzeige ihn
                bemerken, wenn er gesteckt wird. */
-            if(!demoAktiv && Bedienregeln.SuchtAdapter(zustand) && !schliessenNach && tickZaehler % 12 == 1) {
+            if(!demoAktiv && Bedienregeln.SuchtAdapter(zustand) && !schliessenNach && tickZaehler % SucheTakte == 1) {
                 StarteSuche();
             }
 

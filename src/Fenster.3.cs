@@ -148,7 +148,7 @@ public sealed partial class Fenster : Form
 			return;
 		}
 		var zusammenfassung = Ablage.Notiz(mitschnitt.TrcPfad, st.HatStart ? (DateTime?)st.Start : null,
-			DateTime.Now, st.Rahmen, st.Fehlermeldungen, "1.3.0", markierungen,
+			DateTime.Now, st.Rahmen, st.Fehlermeldungen, Programm.Version, markierungen,
 			fremdGeraet == null ? "dSPACE DCI-CAN2" : Adapterwahl.Name(fremdGeraet));
 		var notizFehler = Ablage.SchreibeNotiz(mitschnitt.TrcPfad, zusammenfassung);
 		// A failed note only gets reported and logged; the recording itself stays saved.
@@ -364,7 +364,7 @@ public sealed partial class Fenster : Form
 		// The list is only rebuilt when the Kennungen view is shown, the recording page is visible
 		// and the measurement version changed; the empty text above is still set every call so it
 		// follows the recording state.
-		if (zeigeLive || !seiten[1].Visible || s.Version == gesehenVersion)
+		if (zeigeLive || !seiten[(int)Seite.Aufnahme].Visible || s.Version == gesehenVersion)
 		{
 			return;
 		}
@@ -482,8 +482,8 @@ public sealed partial class Fenster : Form
 		liveWarnung = new HinweisZeile(2);
 		liveWarnung.AccessibleName = "Hinweis zur Live-Ansicht";
 		teilbreiten = new Teilbreitenreihe();
-		liveSoll = new WertZeile("Sollmenge", 120);
-		liveIst = new WertZeile("Istmenge", 120);
+		liveSoll = new WertZeile("Sollmenge", LiveTitelPx);
+		liveIst = new WertZeile("Istmenge", LiveTitelPx);
 		liveGeraeteTitel = new Absatz("Geräte am Bus", Farben.Text);
 		listeGeraete = BaueGeraeteliste();
 		liveGeraeteHinweis = new Absatz("Nur, was Geräte von sich aus senden. misaZa fragt nichts an.", Farben.Gedaempft);
@@ -551,23 +551,23 @@ public sealed partial class Fenster : Form
 			return 0;
 		}
 		var y = 0;
-		var xb = Skala.Px(AbsatzAbstandPx);
+		var abstand = Skala.Px(AbsatzAbstandPx);
 		liveZuendung.SetBounds(0, y, w, liveZuendung.Height);
-		y += liveZuendung.Height + xb;
+		y += liveZuendung.Height + abstand;
 		statusLive.SetBounds(0, y, w, statusLive.Height);
-		y += statusLive.Height + xb;
+		y += statusLive.Height + abstand;
 		liveWarnung.Visible = liveWarnungOffen;
 		if (liveWarnungOffen)
 		{
 			liveWarnung.SetBounds(0, y, w, liveWarnung.Height);
-			y += liveWarnung.Height + xb;
+			y += liveWarnung.Height + abstand;
 		}
 		teilbreiten.SetBounds(0, y, w, teilbreiten.Height);
-		y += teilbreiten.Height + xb;
+		y += teilbreiten.Height + abstand;
 		liveSoll.SetBounds(0, y, w, liveSoll.Height);
 		y += liveSoll.Height + Skala.Px(2);
 		liveIst.SetBounds(0, y, w, liveIst.Height);
-		y += liveIst.Height + xb;
+		y += liveIst.Height + abstand;
 		var gt = liveGeraeteTitel.HoeheFuer(w);
 		liveGeraeteTitel.SetBounds(0, y, w, gt);
 		y += gt + Skala.Px(4);
@@ -583,7 +583,7 @@ public sealed partial class Fenster : Form
 
 	private void AktualisiereLive(Messdaten.Stand s)
 	{
-		if (liveFlaeche == null || !zeigeLive || !seiten[1].Visible)
+		if (liveFlaeche == null || !zeigeLive || !seiten[(int)Seite.Aufnahme].Visible)
 		{
 			return;
 		}
@@ -604,7 +604,7 @@ public sealed partial class Fenster : Form
 		ZeigeLiveInhalte(stand, leer);
 		// Visible device rows follow the device count, clamped to 3..6; e.g. 2 devices give 3
 		// rows, 9 give 6.
-		var sichtbar = Math.Max(3, Math.Min(6, geraete.Count));
+		var sichtbar = Math.Max(MindestGeraeteZeilen, Math.Min(HoechstGeraeteZeilen, geraete.Count));
 		// A relayout is needed only when the warning row appears or disappears or the row count
 		// changes.
 		if (unvollstaendig != liveWarnungOffen || sichtbar != geraeteSichtbarZeilen)
@@ -696,7 +696,7 @@ public sealed partial class Fenster : Form
 		einstWarnEinheit = new Absatz("MB", Farben.Fliesstext);
 		einstWarnHilfe = Absatz.Hilfe("Darunter startet keine Aufnahme.");
 		einstStartTitel = Absatz.Abschnitt("Startmenü");
-		einstStartZeile = new WertZeile("Eintrag", 120);
+		einstStartZeile = new WertZeile("Eintrag", EinstTitelPx);
 		btnStartEinst = NeuerKnopf("Ins Startmenü legen", KnopfStil.Geist, Symbol.Startmenue, "", new EventHandler(delegate
 		{
 			LegeInsStartmenue();

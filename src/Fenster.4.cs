@@ -73,7 +73,7 @@ public sealed partial class Fenster : Form
 		string hinweis = Einstellungen.LadeHinweis;
 		// The load notice is only raised if no own page message exists yet, so a later save result
 		// is not overwritten on each display.
-		if (hinweis != null && eigenText[5] == null)
+		if (hinweis != null && eigenText[(int)Seite.Einstellungen] == null)
 			Melde(Seite.Einstellungen, Stufe.Warnung, hinweis, 0);
 		AktualisiereEinstGeaendert();
 	}
@@ -129,7 +129,7 @@ public sealed partial class Fenster : Form
 		// errors the user still has to read are kept.
 		if (offen && eigen && stufeEinst < Stufe.Warnung)
 		{
-			eigenText[5] = null;
+			eigenText[(int)Seite.Einstellungen] = null;
 			eigen = false;
 		}
 		if (!eigen)
@@ -169,7 +169,7 @@ public sealed partial class Fenster : Form
 		y += kopfEinst.Height + Skala.Px(14);
 		y = Stelle(einstText, rand, y, breite);
 
-		y = Stelle(einstOrdnerTitel, rand, y + Skala.Px(28), breite) + abstand;
+		y = Stelle(einstOrdnerTitel, rand, y + Skala.Px(AbschnittAbstandPx), breite) + abstand;
 		y = Stelle(einstOrdnerName, rand, y, breite) + unter;
 		// Bei genügend Breite steht der Wählen-Knopf neben dem Feld, sonst darunter.
 		bool nebenAnfasser = breite >= Skala.Px(OrdnerNebenPx);
@@ -192,7 +192,7 @@ public sealed partial class Fenster : Form
 		}
 		y = Stelle(einstOrdnerStand, rand, y + unter, breite);
 
-		y = Stelle(einstSpeicherTitel, rand, y + Skala.Px(28), breite) + abstand;
+		y = Stelle(einstSpeicherTitel, rand, y + Skala.Px(AbschnittAbstandPx), breite) + abstand;
 		y = Stelle(einstWarnName, rand, y, breite) + unter;
 		int warnBreite = Math.Min(breite, Skala.Px(160));
 		int einheitStelle = Skala.Px(SeitenRandPx);
@@ -203,15 +203,15 @@ public sealed partial class Fenster : Form
 			einstWarnEinheit.HoeheFuer(einheitStelle));
 		y = Stelle(einstWarnHilfe, rand, y + EingabeFeld.Hoehe + unter, breite);
 
-		y = Stelle(einstStartTitel, rand, y + Skala.Px(28), breite) + abstand;
+		y = Stelle(einstStartTitel, rand, y + Skala.Px(AbschnittAbstandPx), breite) + abstand;
 		einstStartZeile.SetBounds(rand, y, breite, einstStartZeile.Height);
 		y += einstStartZeile.Height + steuerAbstand;
 		btnStartEinst.Location = new Point(rand - Skala.Px(3), y);
 		y += btnStartEinst.Height;
 
-		y = Stelle(einstVorschlagTitel, rand, y + Skala.Px(28), breite) + abstand;
+		y = Stelle(einstVorschlagTitel, rand, y + Skala.Px(AbschnittAbstandPx), breite) + abstand;
 		y = Stelle(einstVorschlagHilfe, rand, y, breite) + abstand;
-		int zifferSpalte = Skala.Px(28);
+		int zifferSpalte = Skala.Px(ZifferPx);
 		for (int i = 0; i < txtVorschlag.Length; i++)
 		{
 			// Each digit label is centred on the height of its input field.
@@ -230,26 +230,26 @@ public sealed partial class Fenster : Form
 	/// <summary>Einstellungsfuß: die Knöpfe links, die Meldung rechts auf gleicher Höhe, solange der Platz reicht; sonst landet die Meldung eine Zeile darunter.</summary>
 	private void LegeEinstFussAus(int x, int w)
 	{
-		int fuss = Skala.Px(14);
+		int knopfOben = Skala.Px(14);
 		int knopfHoehe = btnEinstSpeichern.Height;
-		btnEinstSpeichern.Location = new Point(x - Skala.Px(3), fuss);
-		btnEinstVorgaben.Location = new Point(btnEinstSpeichern.Right + Skala.Px(10), fuss);
+		btnEinstSpeichern.Location = new Point(x - Skala.Px(3), knopfOben);
+		btnEinstVorgaben.Location = new Point(btnEinstSpeichern.Right + Skala.Px(10), knopfOben);
 		int meldungLinks = btnEinstVorgaben.Right + Skala.Px(16);
 		int platz = x + w - meldungLinks;
-		int hohe = fuss + knopfHoehe + Skala.Px(14);
+		int hoehe = knopfOben + knopfHoehe + Skala.Px(14);
 		Rectangle meldung;
 		// Example: with buttons ending at 300 and a right edge at 700 there are 400 pixels; if
 		// that falls below the minimum the message moves one row down and the footer grows by its
 		// height.
 		if (platz >= Skala.Px(MeldungsplatzMinPx))
-			meldung = new Rectangle(meldungLinks, fuss + (knopfHoehe - hintEinst.Height) / 2, platz, hintEinst.Height);
+			meldung = new Rectangle(meldungLinks, knopfOben + (knopfHoehe - hintEinst.Height) / 2, platz, hintEinst.Height);
 		else
 		{
-			meldung = new Rectangle(x, fuss + knopfHoehe + Skala.Px(4), w, hintEinst.Height);
-			hohe = meldung.Bottom + Skala.Px(14);
+			meldung = new Rectangle(x, knopfOben + knopfHoehe + Skala.Px(4), w, hintEinst.Height);
+			hoehe = meldung.Bottom + Skala.Px(14);
 		}
 		hintEinst.Bounds = meldung;
-		seiteEinst.SetzeFeste(0, hohe);
+		seiteEinst.SetzeFeste(0, hoehe);
 	}
 
 	private static int Stelle(Absatz a, int x, int y, int w)
@@ -274,7 +274,7 @@ public sealed partial class Fenster : Form
 	private void LadeEinstVorgaben()
 	{
 		txtOrdner.Text = "";
-		txtWarn.Text = 200L.ToString(CultureInfo.CurrentCulture);
+		txtWarn.Text = Einstellungen.VorgabeWarnMb.ToString(CultureInfo.CurrentCulture);
 		List<string> vorgaben = Einstellungen.VorgabeVorschlaege();
 		for (int i = 0; i < txtVorschlag.Length; i++)
 			txtVorschlag[i].Text = i < vorgaben.Count ? vorgaben[i] : "";
@@ -289,9 +289,9 @@ public sealed partial class Fenster : Form
 		// The accepted range is 50 to 1000000 megabytes; values outside it keep the old settings
 		// and focus the field.
 		if (!long.TryParse(txtWarn.Text.Trim(), NumberStyles.None, CultureInfo.CurrentCulture, out zahl) ||
-			zahl < 50 || zahl > 1000000)
+			zahl < Einstellungen.MinWarnMb || zahl > Einstellungen.MaxWarnMb)
 		{
-			Melde(Seite.Einstellungen, Stufe.Warnung, "Mindestplatz: ganze Zahl von " + 50 + " bis " + 1000000 + " Megabyte.");
+			Melde(Seite.Einstellungen, Stufe.Warnung, "Mindestplatz: ganze Zahl von " + Einstellungen.MinWarnMb + " bis " + Einstellungen.MaxWarnMb + " Megabyte.");
 			txtWarn.Fokus();
 			return null;
 		}
@@ -367,11 +367,11 @@ public sealed partial class Fenster : Form
 		infoLizenzTitel = new Absatz("Lizenzen und Hinweise", Farben.Text);
 		infoLizenzZeile = new Absatz(LizenzZeile, Farben.Fliesstext);
 		// der Hinweis wird in drei Absätze geteilt
-		int anrede = HinweisBlock.IndexOf("Es ersetzt keine");
-		int trenn = HinweisBlock.IndexOf("Mitschnitte können");
-		infoHinweisBlock = new Absatz(HinweisBlock.Substring(0, anrede).TrimEnd(), Farben.Fliesstext);
-		infoHinweisBlock2 = new Absatz(HinweisBlock.Substring(anrede, trenn - anrede).TrimEnd(), Farben.Fliesstext);
-		infoHinweisBlock3 = new Absatz(HinweisBlock.Substring(trenn), Farben.Fliesstext);
+		int anfangZwei = HinweisBlock.IndexOf("Es ersetzt keine");
+		int anfangDrei = HinweisBlock.IndexOf("Mitschnitte können");
+		infoHinweisBlock = new Absatz(HinweisBlock.Substring(0, anfangZwei).TrimEnd(), Farben.Fliesstext);
+		infoHinweisBlock2 = new Absatz(HinweisBlock.Substring(anfangZwei, anfangDrei - anfangZwei).TrimEnd(), Farben.Fliesstext);
+		infoHinweisBlock3 = new Absatz(HinweisBlock.Substring(anfangDrei), Farben.Fliesstext);
 		btnLizenzen = NeuerKnopf(LizenzenAnzeigen, KnopfStil.Geist, Symbol.Datei, "", delegate { SchalteLizenzen(); });
 		btnLizenzen.MesseTexte(new[] { LizenzenAnzeigen, LizenzenAusblenden }, new[] { "", "" });
 		lizenzText = new TextAnsicht();
@@ -440,7 +440,7 @@ public sealed partial class Fenster : Form
 		{
 			"Version", "Copyright", "Entwickler", "Programm", "Speicherordner", "Schrift", "Bitrate"
 		})
-			infoTitelPx = Math.Max(infoTitelPx, (int)Math.Ceiling(Zeichnen.Breite(titel, Farben.Normal(11.5f)) / Skala.Faktor) + 16);
+			infoTitelPx = Math.Max(infoTitelPx, (int)Math.Ceiling(Zeichnen.Breite(titel, Farben.Normal(11.5f)) / Skala.Faktor) + InfoTitelLuftPx);
 		infoVersion = new WertZeile("Version", infoTitelPx);
 		infoCopyright = new WertZeile("Copyright", infoTitelPx);
 		infoAutor = new WertZeile("Entwickler", infoTitelPx);
@@ -490,7 +490,7 @@ public sealed partial class Fenster : Form
 
 	private void AktualisiereInfo()
 	{
-		infoVersion.Setze("1.3.0");
+		infoVersion.Setze(Programm.Version);
 		infoCopyright.Setze("© 2026 Erika Muster");
 		infoAutor.Setze("Erika Muster");
 		infoExe.Setze(System.Reflection.Assembly.GetExecutingAssembly().Location);
@@ -545,7 +545,7 @@ public sealed partial class Fenster : Form
 		btnOrdnerInfo.MindestBreite = 0;
 		btnSelbsttest.MindestBreite = 0;
 		int gleich = Math.Max(btnOrdnerInfo.Width, btnSelbsttest.Width);
-		int abstand = Skala.Px(10);
+		int abstand = Skala.Px(AbsatzAbstandPx);
 		// The 3 extra pixels allow for the negative left shift of the button row.
 		if (btnStartmenue.Width + 2 * gleich + 2 * abstand <= w + Skala.Px(3))
 		{
@@ -577,7 +577,7 @@ public sealed partial class Fenster : Form
 		bool adapter = zustand == BedienZustand.Bereit || zustand == BedienZustand.Aufnahme;
 		string adapterText = statusKurz;
 		StarteAuftrag(Seite.Info, "Selbsttest", null,
-			() => Selbsttest.Laufe(ordner, "1.3.0", prozent, adapter, adapterText),
+			() => Selbsttest.Laufe(ordner, Programm.Version, prozent, adapter, adapterText),
 			obj => ZeigeSelbsttest((List<PruefErgebnis>)obj));
 	}
 

@@ -174,13 +174,13 @@ public sealed partial class Fenster : Form
             Melde(Seite.LiveProtokoll, Stufe.Fehler, fehler, 0);
             return;
         }
-        string l1Fehler = LivelogAnsicht.Pruefe(f);
-        if (l1Fehler != null)
+        string pruefFehler = LivelogAnsicht.Pruefe(f);
+        if (pruefFehler != null)
         {
-            Melde(Seite.LiveProtokoll, Stufe.Fehler, l1Fehler, 0);
+            Melde(Seite.LiveProtokoll, Stufe.Fehler, pruefFehler, 0);
             return;
         }
-        eigenText[6] = null;
+        eigenText[(int)Seite.LiveProtokoll] = null;
         hintLivelog.Leere();
         // An empty filter is stored as null, and null means no filtering.
         llFilter = f.IstLeer ? null : f;
@@ -306,7 +306,7 @@ public sealed partial class Fenster : Form
     {
         // Updates are skipped while the page is hidden. The version check below catches up once it
         // is shown again.
-        if (seiteLivelog == null || !seiten[6].Visible)
+        if (seiteLivelog == null || !seiten[(int)Seite.LiveProtokoll].Visible)
         {
             return;
         }
@@ -780,7 +780,7 @@ public sealed partial class Fenster : Form
         vergleichA = trcPfad;
         vergleichAName = name ?? "";
         btnVergleich.Text = VergleichKnopfText(trcPfad != null);
-        eigenText[2] = null;
+        eigenText[(int)Seite.Mitschnitte] = null;
         if (trcPfad != null)
         {
             hintMitschnitte.Setze(Stufe.Info, VergleichZeilenText(vergleichAName));

@@ -123,7 +123,7 @@ public sealed partial class Fenster
         }
         // Reports over 400000 characters are rejected before the consent dialog, so nothing leaves
         // the machine.
-        if (bericht.Length > 400000)
+        if (bericht.Length > KiAuswertung.MaxBerichtZeichen)
         {
             Melde(Seite.Mitschnitte, Stufe.Fehler, Meldetext.Zwei(
                 "Der Bericht ist zu lang für die KI-Auswertung.",
@@ -182,7 +182,7 @@ public sealed partial class Fenster
             // This limits UI updates to one every 100 ms. With parts arriving every 10 ms, only
             // about every tenth part triggers a redraw, and the others wait in the buffer for the
             // next one.
-            if (jetzt - kiLetzterTakt < 100) return;
+            if (jetzt - kiLetzterTakt < KiTaktMs) return;
             kiLetzterTakt = jetzt;
             // The snapshot is taken inside the lock, so the UI thread gets a finished string and
             // never reads the StringBuilder while it is being written.
@@ -284,21 +284,21 @@ public sealed partial class Fenster
     {
         // The text width gets 10 % plus 16 px of room. For example, 200 px of text gives 200 * 11
         // / 10 + 16 = 236 px.
-        int zehntel = Zeichnen.Breite(text, KiSchrift) * 11 / 10 + Skala.Px(16);
+        int textBreite = Zeichnen.Breite(text, KiSchrift) * 11 / 10 + Skala.Px(16);
         int breiteGes = 0, hoehe = 0;
         foreach (Control k in knoepfe) { breiteGes += k.Width; hoehe = Math.Max(hoehe, k.Height); }
 
-        if (zehntel + breiteGes > w)
+        if (textBreite + breiteGes > w)
         {
             y = LegeAbsatz(a, x, y, w) + Skala.Px(4);
             // Buttons in text style have a 25 px inner margin and others 3 px. The shift lines
             // their visible edge up with the text.
             return LegeFluss(knoepfe, x - Skala.Px(((KnopfFlach)knoepfe[0]).Stil == KnopfStil.Text ? 25 : 3), y, w);
         }
-        int ah = a.HoeheFuer(zehntel);
+        int ah = a.HoeheFuer(textBreite);
         // The text is centred vertically on the tallest button in the row.
-        a.SetBounds(x, y + (hoehe - ah) / 2, zehntel, ah);
-        int kx = x + zehntel;
+        a.SetBounds(x, y + (hoehe - ah) / 2, textBreite, ah);
+        int kx = x + textBreite;
         foreach (Control k in knoepfe)
         {
             k.Location = new Point(kx, y + (hoehe - k.Height) / 2);
@@ -313,12 +313,12 @@ public sealed partial class Fenster
         int rand = Skala.Px(25);
         kiRoll.SetBounds(x - rand, y, w + rand, Math.Max(Skala.Px(60), hoehe));
         int h = kiRoll.Height;
-        int bi = Math.Max(Skala.Px(200), kiRoll.BreiteInnen - rand);
+        int breiteInnen = Math.Max(Skala.Px(200), kiRoll.BreiteInnen - rand);
         int eng = Skala.Px(AbsatzAbstandPx);
         int gesamt;
-        if (!KiAngemeldet) gesamt = LegeKiAbgemeldet(rand, 0, bi);
-        else if (kiSicht == KiSicht.Modellwahl) gesamt = LegeKiModellwahl(rand, 0, bi, h);
-        else gesamt = LegeKiBereit(rand, 0, bi, h, eng);
+        if (!KiAngemeldet) gesamt = LegeKiAbgemeldet(rand, 0, breiteInnen);
+        else if (kiSicht == KiSicht.Modellwahl) gesamt = LegeKiModellwahl(rand, 0, breiteInnen, h);
+        else gesamt = LegeKiBereit(rand, 0, breiteInnen, h, eng);
         // If the content is taller than the view, it keeps its full height so it can scroll.
         // Otherwise it is capped to the view height.
         kiRoll.SetzeInhaltHoehe(gesamt > h ? gesamt + Skala.Px(4) : Math.Min(gesamt + Skala.Px(4), h));
@@ -353,24 +353,24 @@ public sealed partial class Fenster
         int hoehe = Math.Max(btnKiAbmelden.Height, abo ? btnKiNutzung.Height : 0);
 
         // Ein kurzer Satz sitzt neben den Knöpfen, er bricht nur, wenn es nicht geht.
-        int zehntel = Zeichnen.Breite(text, KiSchrift) * 21 / 20 + Skala.Px(8);
+        int textBreite = Zeichnen.Breite(text, KiSchrift) * 21 / 20 + Skala.Px(8);
         int tinteX = x + tinte[1] + Skala.Px(14) - btnKiNutzung.SichtLinks;
         int abmeldeX = x + w - btnKiAbmelden.Width;
         // With a subscription, the usage button follows the visible end of the text (tinte[1]).
         // Otherwise only the text has to fit before the logout button.
-        bool nebeneinander = (abo ? tinteX + btnKiNutzung.Width : x + zehntel) <= abmeldeX;
+        bool nebeneinander = (abo ? tinteX + btnKiNutzung.Width : x + textBreite) <= abmeldeX;
 
         if (!nebeneinander)
             return LegeKiZeile(kiNutzung, text,
                 abo ? new Control[] { btnKiNutzung, btnKiAbmelden } : new Control[] { btnKiAbmelden }, x, y, w);
 
         if (abo)
-            zehntel = Math.Min(zehntel, tinteX + btnKiNutzung.SichtLinks - x);
+            textBreite = Math.Min(textBreite, tinteX + btnKiNutzung.SichtLinks - x);
 
-        int th = kiNutzung.HoeheFuer(zehntel);
+        int th = kiNutzung.HoeheFuer(textBreite);
         int mitte = y + (hoehe - btnKiAbmelden.Height) / 2;
         // The text is placed so its baseline matches the logout button's baseline, not its top.
-        kiNutzung.SetBounds(x, mitte + btnKiAbmelden.Grundlinie - kiNutzung.Grundlinie, zehntel, th);
+        kiNutzung.SetBounds(x, mitte + btnKiAbmelden.Grundlinie - kiNutzung.Grundlinie, textBreite, th);
         if (abo)
             btnKiNutzung.Location = new Point(tinteX, y + (hoehe - btnKiNutzung.Height) / 2);
         btnKiAbmelden.Location = new Point(abmeldeX, mitte);
@@ -381,9 +381,9 @@ public sealed partial class Fenster
     {
         // Knopf und Modellkennung teilen sich die Zeile, nur wenn der Platz nicht reicht,
         // steht der Knopf eine Zeile tiefer.
-        bool gesaetzt = kiStatus.Modell.Length > 0;
-        string marke = gesaetzt ? "Modell: " : "";
-        string kennung = gesaetzt ? kiStatus.Modell : KiModellText;
+        bool gesetzt = kiStatus.Modell.Length > 0;
+        string marke = gesetzt ? "Modell: " : "";
+        string kennung = gesetzt ? kiStatus.Modell : KiModellText;
         int knopfRand = w - btnKiModell.Width - Skala.Px(AbsatzAbstandPx);
         // Below 120 px of room beside the button, the button moves to the next line.
         bool nebeneinander = knopfRand >= Skala.Px(120);
@@ -396,7 +396,7 @@ public sealed partial class Fenster
         string text = marke + Zeichnen.KuerzeWort(kennung, KiSchrift, Math.Max(Skala.Px(40), platz * 10 / 11 - markeBreite));
         kiModellName.Setze(text);
         kiModellName.AccessibleDescription = KiModellText;
-        int zehntel = Zeichnen.Breite(text, KiSchrift) * 11 / 10 + Skala.Px(16);
+        int textBreite = Zeichnen.Breite(text, KiSchrift) * 11 / 10 + Skala.Px(16);
 
         if (!nebeneinander)
         {
@@ -405,7 +405,7 @@ public sealed partial class Fenster
             return y + btnKiModell.Height;
         }
         btnKiModell.Location = new Point(x + w - btnKiModell.Width, y);
-        kiModellName.SetBounds(x, y + btnKiModell.Grundlinie - kiModellName.Grundlinie, zehntel, kiModellName.HoeheFuer(zehntel));
+        kiModellName.SetBounds(x, y + btnKiModell.Grundlinie - kiModellName.Grundlinie, textBreite, kiModellName.HoeheFuer(textBreite));
         return y + btnKiModell.Height;
     }
 
@@ -431,17 +431,17 @@ public sealed partial class Fenster
         if (btnKiAbbruch.Visible) knoepfe.Add(btnKiAbbruch);
 
         // Die Knöpfe sitzen am rechten Rand, rechtsbündig hinter dem Feld.
-        int knopfe = 0, kh = 0;
+        int knoepfeBreite = 0, kh = 0;
         int spalt = Skala.Px(AbsatzAbstandPx);
-        foreach (Control k in knoepfe) { knopfe += k.Width; kh = Math.Max(kh, k.Height); }
-        int knopfX = x + w - knopfe;
-        int klein = knopfX + Skala.Px(3) - spalt - x;
+        foreach (Control k in knoepfe) { knoepfeBreite += k.Width; kh = Math.Max(kh, k.Height); }
+        int knopfX = x + w - knoepfeBreite;
+        int feldBreite = knopfX + Skala.Px(3) - spalt - x;
 
         // The question field and its buttons share one row only if the field gets at least 240 px.
-        if (klein >= Skala.Px(240))
+        if (feldBreite >= Skala.Px(240))
         {
             int zh = Math.Max(kh, EingabeFeld.Hoehe);
-            kiFrage.SetBounds(x, y + (zh - EingabeFeld.Hoehe) / 2, klein, EingabeFeld.Hoehe);
+            kiFrage.SetBounds(x, y + (zh - EingabeFeld.Hoehe) / 2, feldBreite, EingabeFeld.Hoehe);
             foreach (Control k in knoepfe)
             {
                 k.Location = new Point(knopfX, y + (zh - k.Height) / 2);
@@ -453,7 +453,7 @@ public sealed partial class Fenster
         y += EingabeFeld.Hoehe + eng;
         // The extra 3 px allow for the buttons' invisible margin. Only when they still do not fit
         // do they wrap.
-        if (knopfe <= w + Skala.Px(3))
+        if (knoepfeBreite <= w + Skala.Px(3))
         {
             foreach (Control k in knoepfe)
             {
@@ -476,13 +476,13 @@ public sealed partial class Fenster
         bool nebeneinander = false;
         if (btnKiKopieren.Visible)
         {
-            int kBreite = btnKiKopieren.Height;
+            int knopfHoehe = btnKiKopieren.Height;
             neben = w - btnKiKopieren.Width - Skala.Px(AbsatzAbstandPx);
-            int zn = Math.Max(kiAntwortKopf.HoeheFuer(neben), kBreite);
+            int zn = Math.Max(kiAntwortKopf.HoeheFuer(neben), knopfHoehe);
             // The copy button sits beside the header only if the header gets at least
-            // KennungenMindestPx and the row is no taller than stacking would be.
-            nebeneinander = neben >= Skala.Px(KennungenMindestPx) && zn <= khoehe + lücke + kBreite;
-            zeile = nebeneinander ? zn : khoehe + lücke + kBreite;
+            // 240 px and the row is no taller than stacking would be.
+            nebeneinander = neben >= Skala.Px(240) && zn <= khoehe + lücke + knopfHoehe;
+            zeile = nebeneinander ? zn : khoehe + lücke + knopfHoehe;
             kopfBreite = nebeneinander ? neben : w;
         }
 
@@ -549,7 +549,7 @@ public sealed partial class Fenster
         List<string> zeilen = MitschnittArbeit.Zeilen(ansichtText.AllerText());
         string name; PdfErgebnis ergebnis;
         string fehler = BerichtPdf.Speichere(ansichtDatei, zeilen,
-            "1.3.0", DateTime.Now, out name, out ergebnis);
+            Programm.Version, DateTime.Now, out name, out ergebnis);
 
         if (fehler != null) { Melde(Seite.Mitschnitte, Stufe.Fehler,
             Meldetext.Zwei("PDF nicht gespeichert.", fehler), 0); return; }
@@ -571,18 +571,18 @@ public sealed partial class Fenster
             + "Positionsdaten und die Seriennummer überschrieben sind. Herstellereigene Nachrichten, "
             + "Terminal- und Prozessdaten bleiben darin lesbar.\r\n\r\nUnverändert: Mitschnitt und "
             + "Protokoll werden so kopiert, wie sie sind.",
-            new[] { "Abbrechen", "Unverändert", "Geschwärzt" }, 2, 0, true);
+            new[] { "Abbrechen", "Unverändert", "Geschwärzt" }, PaketGeschwaerzt, PaketAbbrechen, true);
         // Index 0 is "Abbrechen" and also the result when the dialog is closed. Index 2 means
         // redacted.
-        if (wahl == 0) { Melde(Seite.Mitschnitte, Stufe.Info, "Weitergabe-Paket abgebrochen.", 8); return; }
-        StartePaket(pfad, name, wahl == 2);
+        if (wahl == PaketAbbrechen) { Melde(Seite.Mitschnitte, Stufe.Info, "Weitergabe-Paket abgebrochen.", 8); return; }
+        StartePaket(pfad, name, wahl == PaketGeschwaerzt);
     }
 
     private void StartePaket(string trc, string name, bool schwaerzen)
     {
         StarteMitVorpruefung(schwaerzen ? "Geschwärztes Weitergabe-Paket" : "Weitergabe-Paket", trc, name, true,
             delegate(AuswertungErgebnis a)
-                { return MitschnittArbeit.ErstellePaket(trc, a, "1.3.0", DateTime.Now, schwaerzen); },
+                { return MitschnittArbeit.ErstellePaket(trc, a, Programm.Version, DateTime.Now, schwaerzen); },
             delegate(object o) { ZeigePaket((PaketErgebnis)o); });
     }
 
@@ -595,12 +595,12 @@ public sealed partial class Fenster
             "Weitergabe-Paket angelegt: " + Path.GetFileName(p.Ordner),
             p.Dateien.Count + " Dateien, Prüfsummen in der LIESMICH.txt. „Ordner öffnen“ zeigt den Ort."), 0); return; }
 
-        SchwaerzZaehler z = p.Schwaerzung;
+        SchwaerzZaehler zaehler = p.Schwaerzung;
         Melde(Seite.Mitschnitte, Stufe.Warnung, Meldetext.Zwei(
             "Geschwärztes Paket angelegt: " + Path.GetFileName(p.Ordner),
-            Anzeige.Zahl(z.Geschwaerzt) + " von " + Anzeige.Zahl(z.Gesamt) + " Rahmen geschwärzt "
-            + "(Transport " + Anzeige.Zahl(z.Transport) + ", Dateiserver " + Anzeige.Zahl(z.Dateiserver)
-            + ", Position " + Anzeige.Zahl(z.Position) + ", Seriennummer " + Anzeige.Zahl(z.Seriennummer)
+            Anzeige.Zahl(zaehler.Geschwaerzt) + " von " + Anzeige.Zahl(zaehler.Gesamt) + " Rahmen geschwärzt "
+            + "(Transport " + Anzeige.Zahl(zaehler.Transport) + ", Dateiserver " + Anzeige.Zahl(zaehler.Dateiserver)
+            + ", Position " + Anzeige.Zahl(zaehler.Position) + ", Seriennummer " + Anzeige.Zahl(zaehler.Seriennummer)
             + "). Herstellereigene, Terminal- und Prozessdaten bleiben lesbar: vor der Weitergabe selbst prüfen."), 0);
     }
 
@@ -694,11 +694,11 @@ public sealed partial class Fenster
     // Die Reiter stehen nebeneinander oben links; der Zeitverlauf nur, wenn es ihn gibt.
     private int LegeVerlaufReiter(int x, int y)
     {
-        KnopfFlach[] z = VerlaufReiterDa
+        KnopfFlach[] reiterKnoepfe = VerlaufReiterDa
             ? new KnopfFlach[] { btnReiterBericht, btnReiterVerlauf, btnReiterKi }
             : new KnopfFlach[] { btnReiterBericht, btnReiterKi };
         int xi = x - Skala.Px(25);
-        foreach (KnopfFlach k in z)
+        foreach (KnopfFlach k in reiterKnoepfe)
         {
             k.Location = new Point(xi, y);
             // Each button has a 25 px inner margin, so the next one starts 16 px after the

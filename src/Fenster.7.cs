@@ -38,16 +38,16 @@ public sealed partial class Fenster : Form
         };
         BaueAktionen();
 
-        Spalte[] spA = {
+        Spalte[] spalten = {
             new Spalte("Mitschnitt", 0, false),
             new Spalte("Datum", 136, false),
             new Spalte("Größe", 88, true),
-            new Spalte("Dateien", KennungenMindestPx, false, "Welche Dateien zu diesem Mitschnitt gehören: trc, log, Notiz, Markierungen, Fehlerprotokoll"),
+            new Spalte("Dateien", 240, false, "Welche Dateien zu diesem Mitschnitt gehören: trc, log, Notiz, Markierungen, Fehlerprotokoll"),
         };
         // Sample text for measuring the column width, so that every date fits in the "dd.MM.yyyy
         // HH:mm" format that MitschnittZelle writes.
-        spA[1].Muster = "00.00.0000 00:00";
-        listeMitschnitte = new ListeFlach(spA, Farben.Normal(10f));
+        spalten[1].Muster = "00.00.0000 00:00";
+        listeMitschnitte = new ListeFlach(spalten, Farben.Normal(10f));
         listeMitschnitte.AccessibleName = "Mitschnitte";
         listeMitschnitte.Quelle(new ZeilenQuelle(MitschnittZelle));
         ordnerZeile = new WertZeile("Ordner", FussTitelPx);
@@ -212,7 +212,7 @@ public sealed partial class Fenster : Form
             Melde(Seite.Mitschnitte, Stufe.Ok, zeilen.Count == 0
                 ? "Aktualisiert: noch keine Mitschnitte im Ordner."
                 : Meldetext.Zwei("Aktualisiert: " + zeilen.Count + (zeilen.Count == 1 ? " Mitschnitt" : " Mitschnitte") + " · " + Anzeige.Groesse(summe),
-                    zeilen.Count >= 500 ? "Nur die neuesten; ältere liegen weiter im Ordner." : ""), 8);
+                    zeilen.Count >= Mitschnitte.MaxZeilen ? "Nur die neuesten; ältere liegen weiter im Ordner." : ""), 8);
         }
     }
 
@@ -348,7 +348,7 @@ public sealed partial class Fenster : Form
         btnOrdnerStart.Location = new Point(btnPruefen.Right + Skala.Px(AbsatzAbstandPx), y);
         Rectangle knoepfe = Rectangle.Union(btnStartKnopf.Bounds, btnOrdnerStart.Bounds);
         y += btnStartKnopf.Height + Skala.Px(11);
-        int hintBreite = Math.Min(w, Skala.Px(600));
+        int hintBreite = Math.Min(w, Skala.Px(HinweisBreitePx));
         hintStart.SetBounds(x, y, hintBreite, hintStart.Height);
         y += hintStart.Height + Skala.Px(14);
         statusStart.SetBounds(x, y, Math.Min(w, Skala.Px(BlockBreitePx)), statusStart.Height);

@@ -58,8 +58,8 @@ public sealed partial class Fenster : Form
 
     const int TickMs = 250;
     readonly Messdaten z = new Messdaten();
-    readonly Drossel tickFehler = new Drossel(60000);
-    readonly Drossel oberflaechenFehler = new Drossel(60000);
+    readonly Drossel tickFehler = new Drossel(FehlerAbstandMs);
+    readonly Drossel oberflaechenFehler = new Drossel(FehlerAbstandMs);
 
     Mitschnitt aufnahme = null;
     ResetAuftrag auftrag = null;
@@ -147,8 +147,8 @@ public sealed partial class Fenster : Form
     KnopfFlach btnStartEinst;
     WertZeile einstStartZeile;
     HinweisZeile hintEinst;
-    Absatz[] einstZiffer = new Absatz[9];
-    EingabeFeld[] txtVorschlag = new EingabeFeld[9];
+    Absatz[] einstZiffer = new Absatz[Einstellungen.MaxVorschlaege];
+    EingabeFeld[] txtVorschlag = new EingabeFeld[Einstellungen.MaxVorschlaege];
     bool einstOffen;
     const int OrdnerNebenPx = 640;
     const int AbschnittAbstandPx = 28;

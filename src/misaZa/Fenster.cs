@@ -85,7 +85,7 @@ using System.Windows.Forms;
             btnAnsichtKi = NeuerKnopf("Mit KI besprechen", KnopfStil.Geist, Symbol.Frage, "",
                 (o, e) => BesprecheMitKi());
 
-            ansichtPfad = new WertZeile("Gespeichert", KiTaktMs);
+            ansichtPfad = new WertZeile("Gespeichert", 100);
             BaueAnsichtPdf();
             BaueVerlauf();
             BaueKi();
@@ -225,7 +225,7 @@ using System.Windows.Forms;
             try
             {
                 if (!Programm.OeffneAusserhalbWindows(ziel)) System.Diagnostics.Process.Start("explorer.exe", ziel);
-                Melde(Seite.Mitschnitte, Stufe.Ok, KiBesprechen.Erfolg, DwmDunkleTitelleiste);
+                Melde(Seite.Mitschnitte, Stufe.Ok, KiBesprechen.Erfolg, 20);
             }
             catch (System.ComponentModel.Win32Exception)
             {
