@@ -9,7 +9,7 @@ using System.Text;
 using System.Windows.Forms;
 
 // ============================================================
-// Abschnitt A.1: Zeitverlauf - Markierungen laden
+// Zeitverlauf - Markierungen laden
 // ============================================================
 //
 // Die Markierungen einer Aufnahme liegen in einer Datei neben ihr

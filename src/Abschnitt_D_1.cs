@@ -8,7 +8,7 @@ using System.Windows.Forms;
 
 
 // ============================================================
-// Abschnitt D: Busquellen und gs_usb
+// Busquellen und gs_usb
 // ============================================================
 
 public static class BusquelleZeit

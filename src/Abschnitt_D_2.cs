@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 
 // ============================================================
-// Abschnitt D.2: PCAN- und Kvaser-Bibliotheken
+// PCAN- und Kvaser-Bibliotheken
 // ============================================================
 
 public interface IPcanBibliothek

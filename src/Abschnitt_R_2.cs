@@ -1,5 +1,5 @@
 // ============================================================
-// Abschnitt R.2: Reiter, Zeitverlauf und KI
+// Reiter, Zeitverlauf und KI
 // ============================================================
 
 internal enum AnsichtReiter

@@ -107,7 +107,7 @@ public sealed class KvaserQuelle : IBusquelle
             uint dlc, flags, zeit;
             // Only the first read waits up to 100 ms; the rest poll without waiting, so one call
             // blocks at most briefly and then drains what is queued, up to 512 frames.
-            int st = bib.Lies(handle, i == 0 ? 100 : 0, out kennung, puffer, out dlc, out flags, out zeit);
+            int st = bib.Lies(handle, i == 0 ? BusquelleZeit.LeseWartezeitMs : 0, out kennung, puffer, out dlc, out flags, out zeit);
             if (st == KeineNachricht) break;
             // The loop stops after the first failing status, and the error is only thrown once
             // frames already read have been added to the list.

@@ -641,8 +641,8 @@ public sealed class KiAuswertung
         lock (Sperre)
         {
             Nachspeichern();
-            string hinweisarbeit;
-            return Lade(out hinweisarbeit);
+            string hinweis;
+            return Lade(out hinweis);
         }
     }
 
@@ -658,11 +658,11 @@ public sealed class KiAuswertung
         {
             return;
         }
-        string hinweisarbeit;
-        KiZugang ablage = KiAblage.Lade(ordner, out hinweisarbeit);
+        string hinweis;
+        KiZugang ablage = KiAblage.Lade(ordner, out hinweis);
         // A read note means the file could not be read, so it is not safe to overwrite it.
-        bool arbeitslos = hinweisarbeit == null && ablage.Zustand() == KiZustand.Abo;
-        if (arbeitslos && ablage.RefreshToken == OffenBasis)
+        bool ablageMitAbo = hinweis == null && ablage.Zustand() == KiZustand.Abo;
+        if (ablageMitAbo && ablage.RefreshToken == OffenBasis)
         {
             string speicherfehler = KiAblage.Speichere(ordner, Offen);
             if (speicherfehler != null)
@@ -723,12 +723,12 @@ public sealed class KiAuswertung
         {
             lock (Sperre)
             {
-                string hinweisarbeit = KiAblage.Speichere(ordner, z);
-                if (hinweisarbeit == null && OffenOrdner == ordner)
+                string speicherfehler = KiAblage.Speichere(ordner, z);
+                if (speicherfehler == null && OffenOrdner == ordner)
                 {
                     VergissOffen();
                 }
-                return hinweisarbeit;
+                return speicherfehler;
             }
         }
     }
@@ -765,8 +765,8 @@ public sealed class KiAuswertung
             }
             lock (Sperre)
             {
-                string hinweisarbeit = KiAblage.Speichere(ordner, neu);
-                if (hinweisarbeit == null)
+                string speicherfehler = KiAblage.Speichere(ordner, neu);
+                if (speicherfehler == null)
                 {
                     VergissOffen();
                     break;
@@ -774,7 +774,7 @@ public sealed class KiAuswertung
                 Offen = neu;
                 OffenOrdner = ordner;
                 OffenBasis = basis;
-                OffenHinweis = hinweisarbeit;
+                OffenHinweis = speicherfehler;
             }
         }
     }
@@ -847,9 +847,9 @@ public sealed class KiAuswertung
     private string Speicherhinweis()
     {
         VersucheNachzuspeichern();
-        string hinweisarbeit;
-        Lade(out hinweisarbeit);
-        return hinweisarbeit;
+        string hinweis;
+        Lade(out hinweis);
+        return hinweis;
     }
 
     // Führt einen Aufruf mit dem passenden Zugangstoken aus; bei 401 wird das

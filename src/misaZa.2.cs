@@ -309,25 +309,25 @@ public static class VerlaufRechnung {
 	/// <summary>Lagen der Achsenbeschriftungen - überlappende mittlere Beschriftungen erhalten -1.</summary>
 	public static int[] AchsenLagen(IList<int> xs, IList<int> breiten, int links, int rechts, int luft) {
 		int n = xs.Count;
-		int[] laengen = new int[n];
-		for (int i = 0; i < n; i++) laengen[i] = -1;
-		if (n == 0) return laengen;
+		int[] lagen = new int[n];
+		for (int i = 0; i < n; i++) lagen[i] = -1;
+		if (n == 0) return lagen;
 		// First and last labels are always placed, clamped inside links and rechts. Middle labels
 		// are dropped when they would touch the previous one or the last one.
-		laengen[0] = Math.Max(links, Math.Min(xs[0] - breiten[0] / 2, rechts - breiten[0]));
+		lagen[0] = Math.Max(links, Math.Min(xs[0] - breiten[0] / 2, rechts - breiten[0]));
 		int rechtsGrenze = int.MaxValue;
 		if (n > 1) {
-			laengen[n - 1] = Math.Max(links, Math.Min(xs[n - 1] - breiten[n - 1] / 2, rechts - breiten[n - 1]));
-			rechtsGrenze = laengen[n - 1];
+			lagen[n - 1] = Math.Max(links, Math.Min(xs[n - 1] - breiten[n - 1] / 2, rechts - breiten[n - 1]));
+			rechtsGrenze = lagen[n - 1];
 		}
-		int frei = laengen[0] + breiten[0];
+		int frei = lagen[0] + breiten[0];
 		for (int i = 1; i < n - 1; i++) {
 			int xp = Math.Max(links, Math.Min(rechts - breiten[i], xs[i] - breiten[i] / 2));
 			if (xp < frei + luft || xp + breiten[i] + luft > rechtsGrenze) continue;
-			laengen[i] = xp;
+			lagen[i] = xp;
 			frei = xp + breiten[i];
 		}
-		return laengen;
+		return lagen;
 	}
 
 	/// <summary>Zeitwert als Sekunden, Minuten:Sekunden oder Stunden:Minuten:Sekunden.</summary>
@@ -347,10 +347,10 @@ public static class VerlaufRechnung {
 
 	/// <summary>Text wortweise vom Ende her kürzen, bis er passt - sonst nur die Nummer, null wenn nichts passt.</summary>
 	public static string Gekuerzt(string nr, string text, int platz, Func<string, int> breite, string auslassung) {
-		string[] saetze = text.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-		for (int n = saetze.Length; n >= 1; n--) {
+		string[] woerter = text.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+		for (int n = woerter.Length; n >= 1; n--) {
 			// Drops whole words from the end and appends auslassung only when something was cut.
-			string kurz = nr + " " + string.Join(" ", saetze, 0, n) + (n < saetze.Length ? auslassung : "");
+			string kurz = nr + " " + string.Join(" ", woerter, 0, n) + (n < woerter.Length ? auslassung : "");
 			if (breite.Invoke(kurz) <= platz) return kurz;
 		}
 		return breite.Invoke(nr) <= platz ? nr : null;
@@ -381,13 +381,13 @@ public static class VerlaufRechnung {
 			else {
 				// Truncates on the side with more room. If even that fails, only the number is
 				// tried on the other side.
-				bool self = linkerPlatz > rechterPlatz;
+				bool nachLinks = linkerPlatz > rechterPlatz;
 				anzeige = Gekuerzt(nr, texte[i].Length > 0 ? texte[i] : "ohne Text",
-					self ? linkerPlatz : rechterPlatz, breite, auslassung);
-				m.Links = self;
+					nachLinks ? linkerPlatz : rechterPlatz, breite, auslassung);
+				m.Links = nachLinks;
 				if (anzeige == null) {
-					anzeige = Gekuerzt(nr, "", self ? rechterPlatz : linkerPlatz, breite, auslassung);
-					m.Links = !self;
+					anzeige = Gekuerzt(nr, "", nachLinks ? rechterPlatz : linkerPlatz, breite, auslassung);
+					m.Links = !nachLinks;
 				}
 			}
 			// An unplaced marker still advances frei to its own position.

@@ -548,19 +548,19 @@ public sealed class RollFlaeche : Control, IRollbar
 
     public void ZeigeSteuerelement(Control c)
     {
-        int oben = c.Top, abstand = c.Height;
+        int oben = c.Top, hoehe = c.Height;
         // Sums the offsets of the parent controls up to inhalt, so oben is measured in content
         // coordinates.
         for (Control h = c.Parent; h != null && h != inhalt; h = h.Parent)
             oben += h.Top;
         /* ein kurzer Überhang über und unter dem Steuerelement bleibt sichtbar */
         int rand = Skala.Px(16);
-        int alt = oben - rand;
-        int neu = oben + abstand + rand;
-        if (alt < balken.Wert)
-            balken.Wert = alt <= Skala.Px(NaheAmAnfangPx) ? 0 : alt;
-        else if (neu > balken.Wert + SichtHoehe || oben + abstand > Schnitt(balken.Wert))
-            balken.Wert = Math.Min(neu - SichtHoehe, Math.Max(0, alt));
+        int anfang = oben - rand;
+        int ende = oben + hoehe + rand;
+        if (anfang < balken.Wert)
+            balken.Wert = anfang <= Skala.Px(NaheAmAnfangPx) ? 0 : anfang;
+        else if (ende > balken.Wert + SichtHoehe || oben + hoehe > Schnitt(balken.Wert))
+            balken.Wert = Math.Min(ende - SichtHoehe, Math.Max(0, anfang));
     }
 
     /* Vorhalt in Pixeln - liegt eine Zeilenkante innerhalb dieser Luft über dem unteren Rand, endet der Schnitt dort. */

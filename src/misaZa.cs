@@ -24,14 +24,14 @@ public static class FremdBibliotheken
         {
             // Only channel numbers 81..88 are probed and shown as channel 1..8. State 1 is free,
             // state 2 busy, and any other state or a non-zero return skips the channel.
-            for (ushort kanal = 81; kanal <= 88; kanal++)
+            for (ushort kanal = PcanKonstanten.ErsterKanal; kanal <= PcanKonstanten.LetzterKanal; kanal++)
             {
                 uint zustand;
                 uint rc = bib.LeseKanalZustand(kanal, out zustand);
-                if (rc != 0) continue;
-                if (zustand != 1 && zustand != 2) continue;
-                bool frei = zustand == 1;
-                int index = kanal - 81 + 1;
+                if (rc != PcanKonstanten.Ok) continue;
+                if (zustand != PcanKonstanten.KanalFrei && zustand != PcanKonstanten.KanalBelegt) continue;
+                bool frei = zustand == PcanKonstanten.KanalFrei;
+                int index = kanal - PcanKonstanten.ErsterKanal + 1;
                 geraete.Add(new FremdGeraet(FremdArt.Peak, "PEAK PCAN-USB, Kanal " + index, "",
                     kanal.ToString(), frei, frei ? "" : GrundBelegt));
             }
@@ -63,16 +63,16 @@ public static class FremdBibliotheken
         {
             bib.Initialisiere();
             int anzahl;
-            if (bib.Anzahl(out anzahl) != 0) return geraete;
+            if (bib.Anzahl(out anzahl) != KvaserKonstanten.Ok) return geraete;
             for (int kanal = 0; kanal < anzahl; kanal++)
             {
                 uint faehigkeiten;
-                if (bib.LeseFaehigkeiten(kanal, out faehigkeiten) != 0) continue;
+                if (bib.LeseFaehigkeiten(kanal, out faehigkeiten) != KvaserKonstanten.Ok) continue;
                 // Channels with either of these capability bits set are skipped.
-                if ((faehigkeiten & 0x00030000u) != 0) continue;
+                if ((faehigkeiten & (KvaserKonstanten.FaehigVirtuell | KvaserKonstanten.FaehigSimuliert)) != 0) continue;
                 string name;
                 // An error or an empty name falls back to a generic name.
-                if (bib.LeseGeraetename(kanal, out name) != 0 || name.Length == 0) name = "Kvaser-Adapter";
+                if (bib.LeseGeraetename(kanal, out name) != KvaserKonstanten.Ok || name.Length == 0) name = "Kvaser-Adapter";
                 geraete.Add(new FremdGeraet(FremdArt.Kvaser, name + " (Kanal " + kanal + ")", "", kanal.ToString(), true, ""));
             }
         }
@@ -498,7 +498,7 @@ public static class GsUsbBittiming
         // Capping brp by FclkCan/(250000*kleinste) guarantees that bitzeit >= kleinste >= 3, so
         // bitzeit-2 below cannot underflow.
         ulong kleinste = 1UL + c.Tseg1Min + c.Tseg2Min;
-        ulong brpHoechst = Math.Min((ulong)c.BrpMax, c.FclkCan / (250000UL * kleinste));
+        ulong brpHoechst = Math.Min((ulong)c.BrpMax, c.FclkCan / (Bitrate * kleinste));
         double besteGuete = double.MaxValue;
         ulong besteBitzeit = 0;
         bool gefunden = false;
@@ -507,7 +507,7 @@ public static class GsUsbBittiming
         {
             // This skips brp values the device cannot set when BrpMin is not a multiple of BrpInc.
             if (brp == 0 || brp % c.BrpInc != 0) continue;
-            ulong bitzeitkanal = brp * 250000;
+            ulong bitzeitkanal = brp * Bitrate;
             // Only divisors that reach exactly 250 kbit/s are taken. Example: 48 MHz with brp 12
             // gives 16 quanta per bit.
             if (c.FclkCan % bitzeitkanal != 0) continue;
@@ -617,13 +617,13 @@ public sealed class GsUsbQuelle : IBusquelle
 
     public int Lies(List<Rekord> ziel)
     {
-        byte[] rest = new byte[PufferGroesse];
-        int gelesen = transport.BulkLesen(rest, 100);
+        byte[] puffer = new byte[PufferGroesse];
+        int gelesen = transport.BulkLesen(puffer, BusquelleZeit.LeseWartezeitMs);
         if (gelesen <= 0) return 0;
         int vorher = ziel.Count;
         // Without hardware time, the frame gets the arrival time in microseconds since Oeffne.
         ulong eingang = (ulong)(uhr.ElapsedTicks * 1000000.0 / Stopwatch.Frequency);
-        leser.Zerlege(rest, gelesen, eingang, ziel);
+        leser.Zerlege(puffer, gelesen, eingang, ziel);
         return ziel.Count - vorher;
     }
 
@@ -753,13 +753,13 @@ public sealed class GsUsbRahmenLeser
             }
             // Only an echo_id of 0xffffffff marks a received frame. Any other value is a transmit
             // echo, so it is not decoded as bus data.
-            uint echo1 = Lies32(p, pos);
-            if (echo1 == EchoEmpfang) Eins(p, pos, groesse, ersatzZeitUs, ziel);
+            uint echoId = Lies32(p, pos);
+            if (echoId == EchoEmpfang) Eins(p, pos, groesse, ersatzZeitUs, ziel);
             else
             {
                 // Only the first foreign echo_id is kept for the message. Parsing still continues,
                 // so that the received frames of this transfer land in ziel before the exception.
-                if (!hatAntwort) antwort = echo1;
+                if (!hatAntwort) antwort = echoId;
                 hatAntwort = true;
             }
             pos += groesse;
@@ -799,7 +799,7 @@ public sealed class GsUsbRahmenLeser
         }
         // A classic frame never carries more than 8 bytes. A DLC of 9..15 is therefore cut to 8
         // here.
-        r.Laenge = Math.Min(dlc, 8);
+        r.Laenge = Math.Min(dlc, DatenKlassisch);
         r.Daten = new byte[r.Laenge];
         Array.Copy(p, pos + Kopf, r.Daten, 0, r.Laenge);
         if ((kennung & FlagFehler) != 0)

@@ -171,10 +171,10 @@ using System.Windows.Forms;
         {
             // Switches to minutes from 120 s and to hours from 3600 s. Plan.Minuten and
             // Plan.Stunden use the same thresholds, so these labels match the planned ones.
-            return VerlaufRechnung.ZeitText(sekunden, daten.AchsenEnde >= 120, daten.AchsenEnde >= 3600);
+            return VerlaufRechnung.ZeitText(sekunden, daten.AchsenEnde >= VerlaufRechnung.MinutenAb, daten.AchsenEnde >= 3600);
         }
 
-        private string ScalaText(SpurInfo i, double v)
+        private string SkalaText(SpurInfo i, double v)
         {
             return i.Skala.Text(v) + " " + i.Einheit;
         }
@@ -184,13 +184,13 @@ using System.Windows.Forms;
             // The gutter must hold the time unit, which ZeichneAchse draws left of the first
             // label, plus half of the label at 0, which is centred on the plot's left edge.
             int breit = Breit(VerlaufRechnung.ZeitEinheit(daten.AchsenEnde), kleinSchrift)
-                + Skala.Px(16) + Breit(AchsenText(0), kleinSchrift) / 2;
+                + Skala.Px(TitelAbstandPx) + Breit(AchsenText(0), kleinSchrift) / 2;
             foreach (SpurInfo i in infos)
             {
                 if (!i.Hat) continue;
                 // Tracks without values draw no scale labels, so their labels do not widen the
                 // gutter.
-                breit = Math.Max(breit, Math.Max(Breit(ScalaText(i, i.Hi), kleinSchrift), Breit(ScalaText(i, i.Lo), kleinSchrift)));
+                breit = Math.Max(breit, Math.Max(Breit(SkalaText(i, i.Hi), kleinSchrift), Breit(SkalaText(i, i.Lo), kleinSchrift)));
             }
             return breit + Skala.Px(12);
         }
@@ -224,7 +224,7 @@ using System.Windows.Forms;
             p.MarkenH = daten.Marken.Count > 0 ? Zeile(kleinSchrift) + Skala.Px(4) : 0;
             p.KopfH = Hoch(kopfSchrift) + Hoch(kleinSchrift);
             p.AchsenH = Skala.Px(6) + Zeile(kleinSchrift) + Skala.Px(4);
-            p.Minuten = daten.AchsenEnde >= 120;
+            p.Minuten = daten.AchsenEnde >= VerlaufRechnung.MinutenAb;
             p.Stunden = daten.AchsenEnde >= 3600;
             p.ZeitAbstand = Math.Max(Skala.Px(64), Breit(VerlaufRechnung.ZeitText(daten.AchsenEnde, p.Minuten, p.Stunden), kleinSchrift) + Skala.Px(16));
             // Tick positions depend on the plot width and the minimum spacing, so they have to be
@@ -445,7 +445,7 @@ using System.Windows.Forms;
             // anything out.
             Plan pl = plan ?? Berechne(roll.BreiteInnen, roll.Height);
             // Same room as GutterBreite requires for the time unit and half of the 0 label.
-            if (pl.Links < Zeichnen.Breite(VerlaufRechnung.ZeitEinheit(daten.AchsenEnde), kleinSchrift) + Skala.Px(16) + Breit(AchsenText(0), kleinSchrift) / 2) return false;
+            if (pl.Links < Zeichnen.Breite(VerlaufRechnung.ZeitEinheit(daten.AchsenEnde), kleinSchrift) + Skala.Px(TitelAbstandPx) + Breit(AchsenText(0), kleinSchrift) / 2) return false;
             int rand = pl.Kante;
             foreach (SpurInfo i in infos)
             {
@@ -454,8 +454,8 @@ using System.Windows.Forms;
                 if (name + wert > rand) return false;
                 // Stage 3 is the shortest form that still contains the assumption, so only that
                 // form has to fit.
-                if (Zeichnen.Breite(Zeile2(i, 3), kleinSchrift) > rand) return false;
-                int skalaBreit = Math.Max(Zeichnen.Breite(ScalaText(i, i.Hi), kleinSchrift), Zeichnen.Breite(ScalaText(i, i.Lo), kleinSchrift));
+                if (Zeichnen.Breite(QuellZeile(i, 3), kleinSchrift) > rand) return false;
+                int skalaBreit = Math.Max(Zeichnen.Breite(SkalaText(i, i.Hi), kleinSchrift), Zeichnen.Breite(SkalaText(i, i.Lo), kleinSchrift));
                 if (i.Hat && skalaBreit + Skala.Px(10) > pl.Links) return false;
             }
             return true;
@@ -467,14 +467,14 @@ using System.Windows.Forms;
             if (plan == null || infos.Count == 0) return 0;
             // Content y of the lower visible edge: the view bottom minus the fixed marker strip,
             // shifted by the scroll offset.
-            int oben = roll.SichtgrenzeUnten - plan.MarkenH + roll.Balken.Wert;
+            int unten = roll.SichtgrenzeUnten - plan.MarkenH + roll.Balken.Wert;
             int ganz = 0;
             foreach (Control c in inhaltTeile)
             {
-                if (c.Top < oben && c.Bottom > oben) angeschnitten = true;
+                if (c.Top < unten && c.Bottom > unten) angeschnitten = true;
                 // Counts parts lying entirely between the scroll offset and the lower edge. Footer
                 // lines are counted as well.
-                if (c.Bottom <= oben && c.Top >= roll.Balken.Wert) ganz++;
+                if (c.Bottom <= unten && c.Top >= roll.Balken.Wert) ganz++;
             }
             return ganz;
         }
@@ -522,7 +522,7 @@ using System.Windows.Forms;
         }
 
         /// Quelle und Annahme einer Spur, in erkennbaren Kürzungsstufen
-        private string Zeile2(SpurInfo i, int stufe)
+        private string QuellZeile(SpurInfo i, int stufe)
         {
             if (!i.Annahme) return i.Quelle;
             // Shortening order: first drop "zu prüfen" behind the source, then the whole source.
@@ -557,8 +557,8 @@ using System.Windows.Forms;
 
             // Quelle und Annahme, bei Bedarf gekürzt
             int stufe = 0;
-            while (stufe < 3 && Zeichnen.Breite(Zeile2(i, stufe), kleinSchrift) > p.Kante) stufe++;
-            string zeile = Zeile2(i, stufe);
+            while (stufe < 3 && Zeichnen.Breite(QuellZeile(i, stufe), kleinSchrift) > p.Kante) stufe++;
+            string zeile = QuellZeile(i, stufe);
             int zeilenY = Zeichnen.Mitte2(new Rectangle(0, o + Hoch(kopfSchrift), 1, Hoch(kleinSchrift)));
             int an = zeile.IndexOf("Annahme", StringComparison.Ordinal);
             // Only the part from "Annahme" onwards gets the warning colour. Measuring with a "|"
@@ -653,7 +653,7 @@ using System.Windows.Forms;
 
         private void ZeichneSkalenwerte(Graphics g, SpurInfo i, Rectangle plot, float oben, float hoehe)
         {
-            string oberer = ScalaText(i, i.Hi), unterer = ScalaText(i, i.Lo);
+            string oberer = SkalaText(i, i.Hi), unterer = SkalaText(i, i.Lo);
             int y1 = (int)Math.Round(Y(i, i.Hi, oben, hoehe));
             int y2 = (int)Math.Round(Y(i, i.Lo, oben, hoehe));
             int rechts = plot.Left - Skala.Px(4), links = rechts - Skala.Px(6);

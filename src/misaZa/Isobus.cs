@@ -127,8 +127,7 @@ public static class IsobusDdop
     static int Element(Daten d, int oid, int j, Sammlung s)
     {
         IsobusDdopElement e = new IsobusDdopElement();
-        int typ = d.U8(j);
-        e.Typ = typ;
+        e.Typ = d.U8(j);
         e.Bezeichner = d.Text(j + 1, out j);
         e.Nummer = d.U16(j);
         e.Eltern = d.U16(j + 2);
