@@ -1,260 +1,402 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
-using System.Text;
 
-/// <summary>
-/// Livelog-Dekodierer: bildet aus einem Rahmen mit erweiterter Kennung eine
-/// Zeile der Nachrichtenliste. Für wenige bekannte PGNs wird der Inhalt als
-/// Klartext gezeigt (Adressanspruch, Geschwindigkeit, Zapfwellendrehzahl,
-/// Hubwerksstellung), sonst „nicht angezeigt“.
-/// </summary>
-public static class LivelogDekodierer
-{
-    public const string NichtAngezeigt = "nicht angezeigt";
-    private const int ZielAlle = 255;
-    private const double GeschwindigkeitKmhJeBit = 0.0036;
-    private const double ZapfwelleJeBit = 0.125;
-    private const double HubwerkProzentJeBit = 0.4;
-    private const int GueltigMaxWort = 0xFAFF;
-    private const int GueltigMaxByte = 0xFA;
+// Das Live-Log: die rohen Rahmen der laufenden Aufnahme, je Zeile zerlegt,
+// dazu ein Zaehlstand je PGN und Quelle.
+//
+// Pause ist ein Blick, kein Anhalten: die Aufnahme laeuft weiter, die Anzeige
+// liest bis zum Weiter den eingefrorenen Stand.
+public sealed class Livelog {
+	// Der Anzeigepuffer haelt nur die juengsten Zeilen.
+	public const int MaxZeilen = 5000;
+	public Livelog() : this(MaxZeilen) { }
 
-    /// <summary>Die Listenzeile zu einem Rahmen, oder null für andere Rekorde.</summary>
-    public static LivelogZeile Zeile(Rekord r)
-    {
-        if (r == null || r.Art != RekordArt.Rahmen || !r.Erweitert) return null;
-        int prioritaet, ziel, quelle;
-        uint pgn;
-        IsobusKern.Zerlege(r.Kennung, out prioritaet, out pgn, out ziel, out quelle);
-        var inhaltsart = Erlaubt(pgn);
-        string inhalt = Inhalt(inhaltsart, r);
-        return new LivelogZeile(r.Ms, r.Kennung, pgn, quelle, ziel, r.Laenge,
-                                PgnHex(pgn), IsobusKern.PgnName(pgn),
-                                ziel == ZielAlle ? "alle" : IsobusKern.Hex(ziel, 2), inhalt);
-    }
+	readonly LivelogZeile[] ring;
+	readonly object sperre = new object();
+	readonly Dictionary<long, LivelogSumme> summen = new Dictionary<long, LivelogSumme>();
+	int kopf = 0;
+	int belegt = 0;
+	long gesamt = 0;
+	long verworfen = 0;
+	long summenVerworfen = 0;
+	long version = 0;
+	bool pausiert = false;
+	long gesamtBeiPause = 0;
+	LivelogStand eingefroren = null;
 
-    private static string PgnHex(uint pgn)
-    {
-        // PGNs up to 0xFFFF get four hex digits, larger ones five.
-        int stellen = pgn <= 0xffff ? 4 : 5;
-        return IsobusKern.Hex(pgn, stellen);
-    }
+	public const int MaxSummen = 4096;
 
-    private static string Inhalt(Inhaltsart art, Rekord r)
-    {
-        if (art == Inhaltsart.Keiner) return NichtAngezeigt;
-        byte[] d = r.Daten;
-        // The length is capped at the actual data length so a reported length longer than the
-        // buffer cannot read past it.
-        int n = d == null ? 0 : Math.Min(r.Laenge, d.Length);
-        if (art == Inhaltsart.Adressanspruch)
-        {
-            // An address claim is only decoded with exactly eight bytes.
-            if (n != 8) return "unvollständig (" + n + " Byte)";
-            var f = new byte[8];
-            Array.Copy(d, f, 8);
-            var name = IsobusName.Aus(f);
-            return "Hersteller " + name.HerstellerText + ", Funktion " + name.FunktionText;
-        }
-        // The other decoded PGNs need eight bytes; shorter frames show only their hex bytes.
-        if (n < 8) return "unvollständig (" + n + " Byte): " + Hex(d, n);
-        return Klartext(art, d) + " · " + Hex(d, n);
-    }
+	public Livelog(int maxZeilen) {
+		// The requested size is clamped to 1..MaxZeilen, so zero or a negative size still yields a
+		// one-slot ring and a larger one is capped at 5000.
+		this.ring = new LivelogZeile[Math.Max(1, Math.Min(maxZeilen, MaxZeilen))];
+	}
 
-    private static string Klartext(Inhaltsart art, byte[] d)
-    {
-        if (art == Inhaltsart.Geschwindigkeit)
-        {
-            // Little-endian 16-bit value; example: bytes 10 27 give 0x2710 = 10000, times 0.0036 =
-            // 36,0 km/h.
-            long wert = d[0] | (d[1] << 8);
-            // Values above 0xFAFF are treated as invalid, not converted.
-            return wert > GueltigMaxWort ? "Geschwindigkeit ungültig"
-                                         : "Geschwindigkeit " + Dezimal(wert * GeschwindigkeitKmhJeBit) + " km/h";
-        }
-        if (art == Inhaltsart.Zapfwelle)
-        {
-            long wert = d[0] | (d[1] << 8);
-            return wert > GueltigMaxWort ? "Drehzahl ungültig"
-                                         : "Drehzahl " + Dezimal(wert * ZapfwelleJeBit) + " 1/min";
-        }
-        // Hitch position uses one byte at 0.4 % per bit, e.g. 0xFA = 250 gives 100,0 %; above 0xFA
-        // it is invalid.
-        return d[0] > GueltigMaxByte ? "Stellung ungültig"
-                                     : "Stellung " + Dezimal(d[0] * HubwerkProzentJeBit) + " %";
-    }
+	public long Version { get { lock (sperre) { return version; } } }
+	public bool Pausiert { get { lock (sperre) { return pausiert; } } }
 
-    private static string Dezimal(double wert)
-    {
-        // A decimal comma is forced regardless of the current culture.
-        return wert.ToString("0.0", CultureInfo.InvariantCulture).Replace('.', ',');
-    }
+	public void Aufnahme(Rekord r) {
+		LivelogZeile zeile = LivelogDekodierer.Zeile(r);
+		if (zeile == null) { return; }
+		lock (sperre) {
+			gesamt++;
+			version++;
+			// Ring is full: the slot at kopf holds the oldest line, so kopf moves on and that line
+			// is overwritten by the store below. verworfen counts these evictions.
+			if (belegt == ring.Length) {
+				// Der Aelteste faellt heraus.
+				kopf = (kopf + 1) % ring.Length;
+				belegt--;
+				verworfen++;
+			}
+			// The free slot sits belegt places after kopf, modulo the length. Example with length
+			// 5000, kopf 4998 and belegt 3: the new line goes to slot 1.
+			ring[(kopf + belegt) % ring.Length] = zeile;
+			belegt++;
+			Zaehle(zeile);
+		}
+	}
 
-    private static string Hex(byte[] d, int n)
-    {
-        var s = new StringBuilder();
-        for (int i = 0; i < n; i++)
-        {
-            if (i > 0) s.Append(' ');
-            s.Append(d[i].ToString("X2", CultureInfo.InvariantCulture));
-        }
-        return s.ToString();
-    }
+	void Zaehle(LivelogZeile z) {
+		// Key is the PGN shifted left by 8 with the low source byte in the low 8 bits, so every
+		// PGN and source pair gets its own entry. Example: PGN 0xF004 from source 0x00 gives
+		// 0xF00400.
+		long schluessel = ((long)z.Pgn << 8) | (uint)(z.Quelle & 0xFF);
+		LivelogSumme s;
+		if (!summen.TryGetValue(schluessel, out s)) {
+			// Once 4096 distinct pairs exist, new pairs are only counted in summenVerworfen. Pairs
+			// already present keep counting.
+			if (summen.Count >= MaxSummen) { summenVerworfen++; return; }
+			s = new LivelogSumme() { Pgn = z.Pgn, Quelle = z.Quelle, PgnText = z.PgnText, Name = z.Name, ErsteMs = z.Ms };
+			summen[schluessel] = s;
+		}
+		s.Anzahl++;
+		s.LetzteMs = z.Ms;
+		s.Kennung = z.Kennung;
+	}
 
-    private enum Inhaltsart { Keiner, Adressanspruch, Geschwindigkeit, Zapfwelle, Hubwerk }
+	public void Pausiere() {
+		lock (sperre) {
+			if (pausiert) { return; }
+			// The frozen copy is taken under the same lock that Aufnahme uses, so it cannot hold a
+			// half-written line.
+			eingefroren = Kopiere();
+			gesamtBeiPause = gesamt;
+			pausiert = true;
+			version++;
+		}
+	}
 
-    /// <summary>Welche Inhaltsart für eine PGN als Klartext gezeigt wird.</summary>
-    private static Inhaltsart Erlaubt(uint pgn)
-    {
-        switch (pgn)
-        {
-            case IsobusKern.PgnAdressanspruch: return Inhaltsart.Adressanspruch;
-            case IsobusKern.PgnRadGeschwindigkeit: case IsobusKern.PgnBodenGeschwindigkeit: case IsobusKern.PgnMaschinenGeschwindigkeit: return Inhaltsart.Geschwindigkeit;
-            case 65091: case 65092: return Inhaltsart.Zapfwelle;
-            case 65093: case 65094: return Inhaltsart.Hubwerk;
-        }
+	public void Weiter() {
+		lock (sperre) {
+			if (!pausiert) { return; }
+			pausiert = false;
+			eingefroren = null;
+			version++;
+		}
+	}
 
-        return Inhaltsart.Keiner;
-    }
+	public LivelogStand Lies() {
+		lock (sperre) {
+			// While paused, the lines and sums come from the frozen copy, but the counters are the
+			// live ones, so SeitPause shows how many frames arrived since Pausiere.
+			LivelogStand s = pausiert ? eingefroren : Kopiere();
+			return new LivelogStand() {
+				Zeilen = s.Zeilen, Summen = s.Summen,
+				Gesamt = pausiert ? gesamt : s.Gesamt,
+				Verworfen = pausiert ? verworfen : s.Verworfen,
+				SummenVerworfen = pausiert ? summenVerworfen : s.SummenVerworfen,
+				Pausiert = pausiert,
+				SeitPause = pausiert ? gesamt - gesamtBeiPause : 0
+			};
+		}
+	}
+
+	/// <summary>
+	/// Must be called with sperre held. The lines come out oldest first, and the sums are sorted by
+	/// key, so by PGN first and then by source.
+	/// </summary>
+	LivelogStand Kopiere() {
+		LivelogStand s = new LivelogStand();
+		s.Zeilen = new LivelogZeile[belegt];
+		for (int i = 0; i < belegt; i++) { s.Zeilen[i] = ring[(kopf + i) % ring.Length]; }
+		List<long> schluessel = new List<long>(summen.Keys);
+		schluessel.Sort();
+		s.Summen = new LivelogSumme[schluessel.Count];
+		// The sums are copied because Zaehle keeps changing the live objects after the snapshot is
+		// handed out.
+		for (int i = 0; i < schluessel.Count; i++) { s.Summen[i] = summen[schluessel[i]].Kopie(); }
+		s.Gesamt = gesamt;
+		s.Verworfen = verworfen;
+		s.SummenVerworfen = summenVerworfen;
+		return s;
+	}
 }
 
-/// <summary>
-/// Hilfen für die Darstellung (Quelle wird angereichert, sobald ihr Name im Bus
-/// bekannt ist) und den Filter.
-/// </summary>
-public static class LivelogAnsicht
-{
-    /// <summary>Adresse als Hex, mit dem Gerätenamen dahinter, wenn er bekannt ist.</summary>
-    public static string QuelleText(int adresse, Dictionary<int, string> geraete)
-    {
-        string nr = IsobusKern.Hex(adresse, 2);
-        string name;
-        return geraete != null && geraete.TryGetValue(adresse, out name) && name.Length > 0 ? nr + " · " + name : nr;
-    }
+// Reine Busauslastungs*schätzung*.
+public static class BuslastSchaetzung {
+	public const double Bitrate = 250000;
+	// Kopf plus Ende, ohne Stopfbits.
+	public const int KopfBitsStandard = 47;
+	public const int KopfBitsErweitert = 67;
+	// Konservativer Zuschlag für Stopfbits.
+	public const double StopfZuschlag = 0.2;
 
-    /// <summary>Namen der Teilnehmer je Adresse: die Funktion, sonst der Hersteller, sonst leer.</summary>
-    public static Dictionary<int, string> Geraetenamen(IsobusSchnappschuss s)
-    {
-        var namen = new Dictionary<int, string>();
-        if (s == null) return namen;
-        foreach (var geraet in s.Teilnehmer)
-        {
-            if (geraet.Name == null) continue;
-            string funktion = geraet.Name.FunktionText, hersteller = geraet.Name.HerstellerText;
-            // The function text is preferred; "unbekannt" and empty texts fall through, and with
-            // neither the name stays empty.
-            string name = (!string.IsNullOrEmpty(funktion) && funktion != "unbekannt") ? funktion
-                        : (!string.IsNullOrEmpty(hersteller) && hersteller != "unbekannt") ? hersteller : "";
-            namen[geraet.Adresse] = name;
-        }
-        return namen;
-    }
+	public static double Bits(bool erweitert, int laenge) {
+		// The length is clamped to 0..8 data bytes, so longer lengths are billed as 8 bytes.
+		int b = laenge < 0 ? 0 : (laenge > 8 ? 8 : laenge);
+		double nominal = (erweitert ? KopfBitsErweitert : KopfBitsStandard) + 8.0 * b;
+		// Example: an extended frame with 8 bytes is (67 + 64) * 1.2 = 157.2 bits.
+		return nominal * (1 + StopfZuschlag);
+	}
 
-    /// <summary>Anzeigetext einer Zeile.</summary>
-    public static string[] Zellen(LivelogZeile z, Dictionary<int, string> geraete)
-    {
-        return new[] { (z.Ms / 1000.0).ToString("F3", CultureInfo.InvariantCulture),
-                       z.PgnText, z.Name, QuelleText(z.Quelle, geraete),
-                       z.ZielText, z.Laenge.ToString(CultureInfo.InvariantCulture), z.Inhalt };
-    }
+	public static double Bits(Rekord r) { return Bits(r.Erweitert, r.Laenge); }
 
-    /// <summary>Anzeigetext einer Summenzeile; ohne bestimmbare Rate steht ein Strich.</summary>
-    public static string[] ZellenSumme(LivelogSumme s, Dictionary<int, string> geraete)
-    {
-        double rate = s.Rate;
-        return new[] { s.PgnText, s.Name, QuelleText(s.Quelle, geraete),
-                       Anzeige.Zahl(s.Anzahl),
-                       rate < 0 ? "–" : rate.ToString("0.0", CultureInfo.InvariantCulture).Replace('.', ',') };
-    }
-
-    /// <summary>Hinweis, wenn der Filter ein Datenmuster enthält, das hier nicht geprüft werden kann; sonst null.</summary>
-    public static string Pruefe(Rahmenfilter f)
-    {
-        return f != null && f.Muster != null
-            ? "Datenmuster (daten=) gibt es hier nicht: Die Nutzdaten werden nicht gespeichert. "
-            + "Filtern geht nach pgn, quelle, zeit und kennung."
-            : null;
-    }
-
-    private static bool Passt(Rahmenfilter f, Rekord probe, double ms, uint kennung)
-    {
-        if (f == null || f.IstLeer) return true;
-        // One probe record is reused for every row; only time and identifier are set, so filters
-        // on other fields see the probe's fixed values.
-        probe.Ms = ms; probe.Kennung = kennung;
-        return f.Passt(probe);
-    }
-
-    private static Rekord Probe() { return new Rekord { Art = RekordArt.Rahmen, Erweitert = true, HatZeit = true }; }
-
-    public static List<LivelogZeile> Filtere(LivelogZeile[] zeilen, Rahmenfilter f)
-    {
-        var ergebnis = new List<LivelogZeile>();
-        var probe = Probe();
-        foreach (var z in zeilen) if (Passt(f, probe, z.Ms, z.Kennung)) ergebnis.Add(z);
-        return ergebnis;
-    }
-
-    /// <summary>Summen werden mit Kennung und Zeit ihrer letzten Nachricht gefiltert.</summary>
-    public static List<LivelogSumme> FiltereSummen(LivelogSumme[] summen, Rahmenfilter f)
-    {
-        var ergebnis = new List<LivelogSumme>();
-        var probe = Probe();
-        foreach (var s in summen) if (Passt(f, probe, s.LetzteMs, s.Kennung)) ergebnis.Add(s);
-        return ergebnis;
-    }
-
-    /// <summary>Tabulatorgetrennter Text mit Kopfzeile, eine Zeile je Eintrag.</summary>
-    public static string KopierText(IList<string[]> zeilen, string[] kopf)
-    {
-        var s = new StringBuilder();
-        s.Append(string.Join("\t", kopf));
-        foreach (var z in zeilen) s.Append("\r\n").Append(string.Join("\t", z));
-        return s.ToString();
-    }
-
-    public static readonly string[] KopfNachrichten =
-        { "Zeit (s)", "PGN", "Name", "Quelle", "Ziel", "Länge", "Inhalt" };
-    public static readonly string[] KopfSumme = { "PGN", "Name", "Quelle", "Anzahl", "Rate (1/s)" };
+	public static double Prozent(double bits, double sekunden) {
+		if (sekunden <= 0) { return 0; }
+		// Example: 157.2 bits per frame at 1000 frames in one second is 157200 / 250000 = 62.88
+		// percent.
+		return bits / (Bitrate * sekunden) * 100.0;
+	}
 }
 
-/// <summary>Zeile der Nachrichtenliste mit den bereits gebildeten Spaltentexten.</summary>
-public sealed class LivelogZeile
-{
-    public readonly double Ms;
-    public readonly uint Kennung, Pgn;
-    public readonly int Quelle, Ziel, Laenge;
-    public readonly string PgnText, Name, ZielText, Inhalt;
-    public LivelogZeile(double ms, uint kennung, uint pgn, int quelle, int ziel,
-                        int laenge, string pgnText, string name, string zielText, string inhalt)
-    {
-        Ms = ms; Kennung = kennung; Pgn = pgn; Quelle = quelle; Ziel = ziel;
-        Laenge = laenge; PgnText = pgnText; Name = name; ZielText = zielText; Inhalt = inhalt;
-    }
+// Einträge der Tabellen im Schnappschuss: lesbare Zeilen aus den rohen
+// Zählwerken.
+public sealed class QuellenZeile {
+	public int Adresse;        // 0 bis 253
+	public long Rahmen;
+	public double LetzterMs;
 }
 
-/// <summary>Summenzeile einer PGN und Quelle. Die Rate ergibt sich aus Anzahl und Zeitspanne zwischen erster und letzter Nachricht, -1 wenn sie nicht bestimmbar ist.</summary>
-public sealed class LivelogSumme
-{
-    public uint Pgn;
-    public int Quelle;
-    public uint Kennung;
-    public string PgnText, Name;
-    public long Anzahl;
-    public double ErsteMs, LetzteMs;
-    /// <summary>
-    /// Rate needs at least two messages and a positive time span; n messages span n-1 intervals,
-    /// e.g. 11 messages over 2 s give 5,0 per second.
-    /// </summary>
-    public double Rate { get { double d = (LetzteMs - ErsteMs) / 1000.0; return Anzahl >= 2 && d > 0 ? (Anzahl - 1) / d : -1; } }
-    public LivelogSumme Kopie() { return (LivelogSumme)MemberwiseClone(); }
+public sealed class PgnZeile {
+	public uint Pgn;
+	public long Rahmen;
+	public double MittlererZyklusMs; // -1, solange unbestimmt (weniger als zwei)
 }
 
-/// <summary>Schnappschuss des Livelogs für die Anzeige.</summary>
-public sealed class LivelogStand
-{
-    public long Gesamt, Verworfen, SummenVerworfen, SeitPause;
-    public bool Pausiert;
-    public LivelogZeile[] Zeilen = new LivelogZeile[0];
-    public LivelogSumme[] Summen = new LivelogSumme[0];
+// Fester Schnappschuss der Live-Zählwerte: alles Lesbare liegt hier fertig
+// zerlegt vor, die Anzeige sperrt nur für die Kopie.
+public sealed class LiveSchnappschuss {
+	public long GesamtRahmen;
+	public double RahmenProSekunde2s;
+	public double RahmenProSekundeMittel;
+	public double GeschaetzteBuslastProzent2s;
+	public double GeschaetzteBuslastProzentMittel;
+	// Letzte 60 Sekunden, Index 0 die älteste.
+	public double[] VerlaufGeschaetzteBuslastProzent;
+	public double[] VerlaufRahmenProSekunde;
+	public int AnzahlKennungen;
+	public bool KennungenAbgeschnitten;
+	public List<QuellenZeile> Quellen;
+	public long RahmenAndereQuellen; // Standardrahmen und Quellen ab 254
+	public List<PgnZeile> TopPgn;    // die 10 häufigsten PGN
+}
+
+// Die Live-Zählwerte, ohne eigenen Thread und ohne Dateizugriff. Die Werte
+// sind Schätzungen aus 250 kBit/s und je Rahmen 47 oder 67 Kopfbits,
+// 8 Bit je Datenbyte und 20 Prozent konservativem Stopfzuschlag.
+public sealed class Livezaehler {
+	// 20 Zählfenster à 100 Millisekunden ergeben gleitend die letzten
+	// zwei Sekunden. Je Fenster auch ein Rahmenzähler, damit die Rahmen/s
+	// nur auf das feste 2-Sekunden-Fenster laufen.
+	public const int FensterEimer = 20;
+	public const double EimerMs = 100.0;
+	public const int VerlaufSekunden = 60;
+
+	// Bewusst beschränkte Tabellen: über der Grenze wird nicht mehr
+	// aufgenommen, nur gezählt.
+	public const int MaxQuellen = 254;
+	public const int MaxKennungen = 4096;
+	public const int MaxPgn = 1024;
+	public const int TopAnzahl = 10;
+
+	readonly object sperre = new object();
+	readonly long[] eimerId = new long[FensterEimer];
+	readonly long[] eimerRahmen = new long[FensterEimer];
+	readonly double[] eimerBits = new double[FensterEimer];
+	readonly long[] sekId = new long[VerlaufSekunden];
+	readonly long[] sekRahmen = new long[VerlaufSekunden];
+	readonly double[] sekBits = new double[VerlaufSekunden];
+	readonly long[] quelleRahmen = new long[MaxQuellen];
+	readonly double[] quelleLetzter = new double[MaxQuellen];
+	readonly Dictionary<uint, bool> kennungen = new Dictionary<uint, bool>();
+	readonly Dictionary<uint, PgnStand> pgns = new Dictionary<uint, PgnStand>();
+	long gesamt = 0;
+	double gesamtBits = 0;
+	long andere = 0;
+	bool kennungenAbgeschnitten = false;
+	double ersterMs = 0;
+
+	public Livezaehler() {
+		for (int i = 0; i < FensterEimer; i++) { eimerId[i] = -1; }
+		for (int i = 0; i < VerlaufSekunden; i++) { sekId[i] = -1; }
+	}
+
+	// Je Rekord; gezählt werden nur Datenrahmen.
+	public void Verbuche(Rekord r) {
+		if (r == null || r.Art != RekordArt.Rahmen) { return; }
+		double ms = r.Ms < 0 ? 0 : r.Ms;
+		double bits = BuslastSchaetzung.Bits(r);
+		lock (sperre) {
+			if (gesamt == 0) { ersterMs = ms; }
+			gesamt++;
+			gesamtBits += bits;
+			Eintragen(eimerId, eimerRahmen, eimerBits,
+				(long)Math.Floor(ms / EimerMs), bits);
+			Eintragen(sekId, sekRahmen, sekBits, (long)Math.Floor(ms / 1000.0), bits);
+			KennungMerken(r);
+			if (r.Erweitert) { QuelleUndPgn(r, ms); } else { andere++; }
+		}
+	}
+
+	// Ältere Umlaufwerte werden verworfen, sonst würde ein verspäteter
+	// Rahmen ein jüngeres Fenster löschen.
+	static void Eintragen(long[] ids, long[] rahmen, double[] bits, long id, double b) {
+		// Window ids only grow, so the slot is the id modulo the slot count. A slot holding a
+		// newer id rejects a late frame, and a slot holding an older id is reset before it counts.
+		int i = (int)(id % ids.Length);
+		if (ids[i] > id) { return; }
+		if (ids[i] < id) { ids[i] = id; rahmen[i] = 0; bits[i] = 0; }
+		rahmen[i]++;
+		bits[i] += b;
+	}
+
+	void KennungMerken(Rekord r) {
+		// Bit 31 marks standard identifiers here, so a standard and an extended frame with the
+		// same numeric id count as two identifiers.
+		uint schluessel = r.Kennung | (r.Erweitert ? 0u : 0x80000000u);
+		if (kennungen.ContainsKey(schluessel)) { return; }
+		if (kennungen.Count >= MaxKennungen) { kennungenAbgeschnitten = true; return; }
+		kennungen.Add(schluessel, true);
+	}
+
+	void QuelleUndPgn(Rekord r, double ms) {
+		uint pgn;
+		int quelle;
+		J1939.Zerlege(r.Kennung, out pgn, out quelle);   // Quelle ist hier 0 bis 255
+		// Addresses 254 and 255 have no slot and are added to andere, together with the standard
+		// frames.
+		if (quelle < MaxQuellen) {
+			quelleRahmen[quelle]++;
+			quelleLetzter[quelle] = ms;
+		} else {
+			andere++;
+		}
+		PgnStand stand;
+		if (!pgns.TryGetValue(pgn, out stand)) {
+			// Once MaxPgn distinct PGNs exist, new PGNs are dropped without being counted. Only
+			// the identifier table records truncation.
+			if (pgns.Count >= MaxPgn) { return; }
+			stand = new PgnStand() { Erster = ms, Letzter = ms };
+			pgns[pgn] = stand;
+		}
+		stand.Rahmen++;
+		// Erster and Letzter are widened in both directions, so out-of-order timestamps still give
+		// the full span.
+		if (ms < stand.Erster) { stand.Erster = ms; }
+		if (ms > stand.Letzter) { stand.Letzter = ms; }
+	}
+
+	// Fixer Schnappschuss aller Zählwerte unter der Sperre.
+	public LiveSchnappschuss Schnappschuss(double jetztMs) {
+		LiveSchnappschuss s = new LiveSchnappschuss();
+		s.VerlaufGeschaetzteBuslastProzent = new double[VerlaufSekunden];
+		s.VerlaufRahmenProSekunde = new double[VerlaufSekunden];
+		s.Quellen = new List<QuellenZeile>();
+		lock (sperre) {
+			s.GesamtRahmen = gesamt;
+			Fenster(s, jetztMs);
+			Verlauf(s, jetztMs);
+			s.AnzahlKennungen = kennungen.Count;
+			s.KennungenAbgeschnitten = kennungenAbgeschnitten;
+			s.RahmenAndereQuellen = andere;
+			QuellenFuellen(s);
+			s.TopPgn = TopPgnBilden();
+		}
+		return s;
+	}
+
+	void Fenster(LiveSchnappschuss s, double jetztMs) {
+		if (gesamt == 0) { return; }
+		// Ein Zeitpunkt vor dem ersten Rahmen zählt als der erste Rahmen.
+		double t = jetztMs < ersterMs ? ersterMs : jetztMs;
+		long eimer = (long)Math.Floor(t / EimerMs);
+		long rahmen = 0;
+		double bits = 0;
+		for (int i = 0; i < FensterEimer; i++) {
+			// Only slots whose id lies in the last 20 windows up to and including the current one
+			// count. Stale slots and slots ahead of t are skipped.
+			if (eimerId[i] <= eimer - FensterEimer || eimerId[i] > eimer) { continue; }
+			rahmen += eimerRahmen[i];
+			bits += eimerBits[i];
+		}
+		// In den ersten zwei Sekunden zählt nur die Spanne seit dem ersten
+		// Rahmen, mindestens aber ein Fenster.
+		double span = (FensterEimer - 1) * EimerMs + (t - eimer * EimerMs);
+		// Early in a recording the span is shortened to the time since the first frame, so the
+		// rate is not diluted by time before it.
+		if (t - ersterMs < span) { span = t - ersterMs; }
+		if (span < EimerMs) { span = EimerMs; }
+		s.RahmenProSekunde2s = rahmen / (span / 1000.0);
+		s.GeschaetzteBuslastProzent2s = BuslastSchaetzung.Prozent(bits, span / 1000.0);
+		double laufSek = (t - ersterMs) / 1000.0;
+		// The 1 ms floor avoids a division by zero when only one frame has been seen.
+		if (laufSek < 0.001) { laufSek = 0.001; }
+		s.RahmenProSekundeMittel = gesamt / laufSek;
+		s.GeschaetzteBuslastProzentMittel = BuslastSchaetzung.Prozent(gesamtBits, laufSek);
+	}
+
+	void Verlauf(LiveSchnappschuss s, double jetztMs) {
+		long sek = (long)Math.Floor((jetztMs < 0 ? 0 : jetztMs) / 1000.0);
+		for (int i = 0; i < VerlaufSekunden; i++) {
+			// Index 0 holds the second 59 seconds before now, and index 59 holds the current
+			// second.
+			long id = sek - (VerlaufSekunden - 1) + i;
+			if (id < 0) { continue; }   // vor Beginn der Zeitrechnung, Werte bleiben 0
+			int j = (int)(id % VerlaufSekunden);
+			if (sekId[j] != id) { continue; }   // Fenster ist veraltet oder leer
+			s.VerlaufRahmenProSekunde[i] = sekRahmen[j];
+			s.VerlaufGeschaetzteBuslastProzent[i] = BuslastSchaetzung.Prozent(sekBits[j], 1.0);
+		}
+	}
+
+	void QuellenFuellen(LiveSchnappschuss s) {
+		for (int q = 0; q < MaxQuellen; q++) {
+			long n = quelleRahmen[q];
+			if (n == 0) { continue; }
+			QuellenZeile z = new QuellenZeile();
+			z.Adresse = q;
+			z.Rahmen = n;
+			z.LetzterMs = quelleLetzter[q];
+			s.Quellen.Add(z);
+		}
+	}
+
+	List<PgnZeile> TopPgnBilden() {
+		List<PgnZeile> l = new List<PgnZeile>();
+		foreach (KeyValuePair<uint, PgnStand> kv in pgns) {
+			PgnZeile z = new PgnZeile();
+			z.Pgn = kv.Key;
+			z.Rahmen = kv.Value.Rahmen;
+			z.MittlererZyklusMs = kv.Value.Rahmen < 2 ? -1
+				: (kv.Value.Letzter - kv.Value.Erster) / (kv.Value.Rahmen - 1);
+			l.Add(z);
+		}
+		l.Sort(delegate(PgnZeile a, PgnZeile b) {
+			// Sorted by frame count, highest first. Ties go by ascending PGN, so the order stays
+			// stable from one snapshot to the next.
+			int c = b.Rahmen.CompareTo(a.Rahmen);
+			return c != 0 ? c : a.Pgn.CompareTo(b.Pgn);
+		});
+		if (l.Count > TopAnzahl) { l.RemoveRange(TopAnzahl, l.Count - TopAnzahl); }
+		return l;
+	}
+
+	// Zählstand einer PGN: Rahmen und der Abstand des allerersten zum
+	// allerletzten Rahmen, durch die Zwischenliegenden geteilt.
+	sealed class PgnStand {
+		public long Rahmen;
+		public double Erster;
+		public double Letzter;
+	}
 }
