@@ -448,7 +448,8 @@ public static class TrcLeser
             return Uebersprungen;
         }
         // CAN FD: nach "##" steht eine Flaggenziffer vor den Daten.
-        if (m.Groups[4].Value == "##")
+        bool fd = m.Groups[4].Value == "##";
+        if (fd)
         {
             // Drops the single flag digit after "##". For example, "##1AABB" gives data "AABB".
             rest = rest.Length > 0 ? rest.Substring(1) : rest;
@@ -460,7 +461,7 @@ public static class TrcLeser
         // candump seconds become milliseconds. An ID longer than three digits counts as extended,
         // for example 123 standard and 00000123 extended.
         r = Neu(Zahl(m.Groups[1].Value) * 1000, kennung, kennung.Length > 3,
-            HexAusText(rest, m.Groups[4].Value == "##" ? 64 : 8));
+            HexAusText(rest, fd ? 64 : 8));
         return Gut;
     }
 
