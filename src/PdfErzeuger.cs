@@ -701,7 +701,7 @@ public static class PdfSchreiber
         {
             einzug++;
         }
-        int fortsetzung = einzug + 2; //Folgezeilen einer Aufzaehlung "- " stehen unter dem Text
+        int fortsetzung = einzug; //Folgezeilen stehen unter dem Text, bei einer Aufzaehlung "- " hinter dem Strich
         if (text.Length - einzug >= 2 && string.CompareOrdinal(text, einzug, "- ", 0, 2) == 0)
         {
             fortsetzung = einzug + 2;

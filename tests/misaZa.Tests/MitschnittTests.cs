@@ -118,6 +118,22 @@ public class MitschnittTests : IDisposable
     }
 
     [Fact]
+    public void PdfRuecktNurFolgezeilenEinerAufzaehlungEin()
+    {
+        string lang = string.Join(" ", System.Linq.Enumerable.Repeat("Wort", 30));
+        PdfErgebnis pe = PdfSchreiber.Erzeuge(new[] { "# Kopf " + lang, "Absatz " + lang, "- Punkt " + lang }, "t", "t.pdf", "1.3.0", DateTime.Now);
+        string inhalt = Encoding.GetEncoding("iso-8859-1").GetString(pe.Bytes);
+        var einzuege = new List<int>();
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(inhalt, @"\(( *)Wort.*?\) Tj"))
+        {
+            einzuege.Add(m.Groups[1].Length);
+        }
+        // Überschrift (3 Zeilen) und Absatz (2 Zeilen) brechen bündig um; nur die Aufzählung
+        // rückt ihre Folgezeile unter ihren Text.
+        Assert.Equal(new[] { 0, 0, 0, 2 }, einzuege.ToArray());
+    }
+
+    [Fact]
     public void ZeitverlaufHatSpurenUndMarke()
     {
         string trc = Schreibe("2026-05-04_09-15-02", true, 8);
